@@ -1,0 +1,14 @@
+namespace Evdevo.BrisaRa
+{
+    /// <summary>
+    /// Unknown is first, so an unset value reads as Unknown.
+    /// </summary>
+    public enum ClientType
+    {
+        Unknown,
+        DotNetWinForms,
+        JavaSwing,
+        JavaAndroid,
+        MonoTouchIos
+    }
+}

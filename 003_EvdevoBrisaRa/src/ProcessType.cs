@@ -1,0 +1,12 @@
+namespace Evdevo.BrisaRa
+{
+    /// <summary>
+    /// Unknown is first, so an unset value reads as Unknown.
+    /// </summary>
+    public enum ProcessType
+    {
+        Unknown,
+        Host,
+        Guest
+    }
+}

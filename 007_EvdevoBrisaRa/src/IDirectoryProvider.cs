@@ -1,0 +1,11 @@
+using System;
+
+namespace Evdevo.BrisaRa
+{
+  public interface IDirectoryProvider
+  {
+    void SetDirectoryPath(string settingsKey, string path);
+    string GetDirectoryPath(string settingsKey);
+    event EventHandler<EventArgs> DirectoryPathsChanged;
+  }
+}

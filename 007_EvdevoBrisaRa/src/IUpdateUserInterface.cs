@@ -1,0 +1,7 @@
+namespace Evdevo.BrisaRa
+{
+  public interface IUpdateUserInterface
+  {
+    void UpdateUserInterface();
+  }
+}

@@ -1,0 +1,9 @@
+namespace Evdevo.BrisaRa
+{
+  public enum LayoutType
+  {
+    Normal = 0,
+
+    Compact = 1,
+  }
+}
