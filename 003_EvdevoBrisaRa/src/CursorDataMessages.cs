@@ -2,8 +2,6 @@ using System;
 namespace Evdevo.BrisaRa {
     [Message((byte)'p')]
     public class CursorPositionMessage : CursorMessage {
-        public CorePoint Position { get; set; }
-        public int CursorID { get; set; }
 
         /// <summary>
         /// Subclasses reuse this text, so it never shows StandardCursor, HotSpot or the image

@@ -10,7 +10,7 @@ namespace Evdevo.BrisaRa
         /// loop ends when a call leaves the whole buffer unused, so that final empty buffer is
         /// never returned.
         /// </summary>
-        public static IList<ArraySegment<Byte>> Process(IDeflate deflater, ref ArraySegment<Byte> inputBuffer, DeflateFlushType flushType, int outputBufferSize = 2048)
+        public static IList<ArraySegment<Byte>> Process(IDeflate deflater, ref ArraySegment<Byte> inputBuffer, DeflaterFlushType flushType, int outputBufferSize = 2048)
         {
             Extensions.AssertArgumentNonNull(deflater);
 

@@ -1,3 +1,4 @@
+using System.IO;
 namespace Evdevo.BrisaRa
 {
     public interface ITypeSerializer

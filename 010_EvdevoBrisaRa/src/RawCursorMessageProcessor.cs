@@ -58,7 +58,7 @@ namespace Evdevo.BrisaRa
       // exists.
       if (!_cursorMap.TryGetValue(cursorMessage.CursorID, out _cursor))
       {
-        var standardCursorMessage = cursorMessage as StandardCursorMessage;
+        var standardCursorMessage = cursorMessage as StandardCursorPositionMessage;
         if (standardCursorMessage != null)
           _standardCursorMap.TryGetValue(standardCursorMessage.StandardCursor, out _cursor);
 
