@@ -7,8 +7,8 @@ namespace Evdevo.BrisaRa
     /// </summary>
     public static class HostMessageType
     {
-        public const byte HostConnectionActionMessage = 69;
-        public const byte ConsentHostMessage = 70;
+        public const byte HostConnectionActionMessage = 0x90;
+        public const byte ConsentHostMessage = 0x91;
     }
 
     public abstract class InitiateSessionMessage : HandshakeMessage

@@ -3,18 +3,18 @@ using System.IO;
 
 namespace Evdevo.BrisaRa
 {
-    public sealed class DateTimeSerializer : ITypeSerializer<DateTime>
+    public sealed class DateTimeSerializer : TypeSerializerBase<DateTime>
     {
         /// <summary>
         /// Stored as one Int64 through ToBinary, which keeps the Kind, so Local, Utc and
         /// Unspecified survive a round trip.
         /// </summary>
-        public void Serialize(BinaryWriter writer, DateTime obj)
+        public override void SerializeType(BinaryWriter writer, DateTime obj, ConstraintAttribute constraint = null)
         {
             writer.Write(obj.ToBinary());
         }
 
-        public DateTime Deserialize(BinaryReader reader)
+        public override DateTime DeserializeType(BinaryReader reader, ConstraintAttribute constraint = null)
         {
             return DateTime.FromBinary(reader.ReadInt64());
         }
