@@ -8,6 +8,11 @@ namespace Evdevo.BrisaRa
         Invisible,
         ViewOnly,
         HostDraw,
-        AllDraw
+        AllDraw,
+        // How drawn annotations are emphasized, chosen on the annotation control panel.
+        EmphasizeLast,
+        EmphasizeAll,
+        EmphasizeNone,
+        EmphasizeNever
     }
 }

@@ -52,7 +52,7 @@ namespace Evdevo.BrisaRa
       {
         this.existingAnnotationOperations.Clear();
       }
-      else if (operationType == AnnotationOperationType.Erase)
+      else if (operationType == AnnotationOperationType.Remove)
       {
         // Walks backward so RemoveAt does not shift entries not yet visited; every matching entry
         // is removed, not just the last.

@@ -4,6 +4,7 @@ namespace Evdevo.BrisaRa
   using System.Windows.Forms;
   using System.Collections.Generic;
   using System.Drawing;
+  using System.Linq;
 
   /// <summary>
   /// Info panel that lets the local user share their own desktop, choosing one monitor or all and
@@ -242,7 +243,7 @@ namespace Evdevo.BrisaRa
       {
         if (!object.Equals(commandArgument, (object) this.SelectedMonitorIndex))
           return CommandState.Available;
-        return CommandState.Checked;
+        return CommandState.Selected;
       }
 
       /// <summary>

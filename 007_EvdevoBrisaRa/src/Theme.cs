@@ -4,6 +4,7 @@ namespace Evdevo.BrisaRa {
   using System.Drawing;
   using System.Drawing.Drawing2D;
   using System.Drawing.Imaging;
+  using System.Linq;
   using System.Windows.Forms;
 
   /// <summary>

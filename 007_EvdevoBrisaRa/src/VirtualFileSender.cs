@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Evdevo.BrisaRa.Client;
 
 namespace Evdevo.BrisaRa
 {

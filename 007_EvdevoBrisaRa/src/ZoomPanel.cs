@@ -27,7 +27,7 @@ namespace Evdevo.BrisaRa
 
     protected override Control[] CreateChildControls()
     {
-      return this.GetSortedZoomScales().Select<float, Control>((Func<float, Control>) (zs => this.CreateControlFromZoomScale(zs))).ToArray<Control>();
+      return this.GetSortedZoomScales().Select<float, Control>((System.Func<float, Control>) (zs => this.CreateControlFromZoomScale(zs))).ToArray<Control>();
     }
 
     private Control CreateControlFromZoomScale(float zoomScale)
