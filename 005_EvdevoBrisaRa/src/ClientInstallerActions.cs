@@ -11,7 +11,7 @@ namespace Evdevo.BrisaRa
   public static class ClientInstallerActions
   {
     [CustomAction]
-    public static ActionResult FixupServiceArguments(Session session)
+    public static ActionResult FixupServiceArguments(Microsoft.Deployment.WindowsInstaller.Session session)
     {
       var clientLaunchParametersCollection = new NameValueCollection();
 
@@ -81,7 +81,7 @@ namespace Evdevo.BrisaRa
     /// starts with "?" as a query string. A missing key leaves the collection unchanged, and errors
     /// are logged and ignored.
     /// </summary>
-    static void TryOverwriteClientLaunchParameters(Session session, NameValueCollection nameValueCollection, String oldServiceName)
+    static void TryOverwriteClientLaunchParameters(Microsoft.Deployment.WindowsInstaller.Session session, NameValueCollection nameValueCollection, String oldServiceName)
     {
       try
       {
@@ -118,7 +118,7 @@ namespace Evdevo.BrisaRa
     /// For each key in the source, all existing values in the destination are dropped and replaced.
     /// Keys not in the source are kept. Parse errors are logged and ignored.
     /// </summary>
-    static void TryOverwriteClientLaunchParameters(Session session, String sourceString, NameValueCollection destination)
+    static void TryOverwriteClientLaunchParameters(Microsoft.Deployment.WindowsInstaller.Session session, String sourceString, NameValueCollection destination)
     {
       try
       {

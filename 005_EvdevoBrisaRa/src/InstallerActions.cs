@@ -10,7 +10,7 @@ namespace Evdevo.BrisaRa
   public static class InstallerActions
   {
     [CustomAction]
-    public static ActionResult CheckLicense(Session session)
+    public static ActionResult CheckLicense(Microsoft.Deployment.WindowsInstaller.Session session)
     {
       var installLocationBin = session["OLD_INSTALLLOCATION_BIN"];
       // Runs the old install's service executable, not the new one, so the licenses are judged by
@@ -54,7 +54,7 @@ namespace Evdevo.BrisaRa
     }
 
     [CustomAction]
-    public static ActionResult SetInstallLocationFromOld(Session session)
+    public static ActionResult SetInstallLocationFromOld(Microsoft.Deployment.WindowsInstaller.Session session)
     {
       var installLocationBin = session["OLD_INSTALLLOCATION_BIN"];
 
@@ -66,7 +66,7 @@ namespace Evdevo.BrisaRa
     }
 
     [CustomAction]
-    public static ActionResult BackupConfiguration(Session session)
+    public static ActionResult BackupConfiguration(Microsoft.Deployment.WindowsInstaller.Session session)
     {
       var installLocation = session["INSTALLLOCATION"];
 
@@ -99,7 +99,7 @@ namespace Evdevo.BrisaRa
     }
 
     [CustomAction]
-    public static ActionResult BackupFiles(Session session)
+    public static ActionResult BackupFiles(Microsoft.Deployment.WindowsInstaller.Session session)
     {
       var installLocation = session["INSTALLLOCATION"];
 
@@ -219,7 +219,7 @@ namespace Evdevo.BrisaRa
     }
 
     [CustomAction]
-    public static ActionResult RestoreUpgradeableBackupFiles(Session session)
+    public static ActionResult RestoreUpgradeableBackupFiles(Microsoft.Deployment.WindowsInstaller.Session session)
     {
       // CustomActionData is expected as "backup|install|previousVersion". Fewer parts throw
       // IndexOutOfRangeException.
@@ -266,8 +266,8 @@ namespace Evdevo.BrisaRa
     {
       try
       {
-        var sourcePath = Path.Combine(sourceBasePath, relativePath);
-        var destinationPath = Path.Combine(destinationBasePath, overrideDestinationRelativePath ?? relativePath);
+        var sourcePath = Path.Combine(sourceBasePath, relativePath.Replace('\\', Path.DirectorySeparatorChar));
+        var destinationPath = Path.Combine(destinationBasePath, (overrideDestinationRelativePath ?? relativePath).Replace('\\', Path.DirectorySeparatorChar));
 
         if (File.Exists(sourcePath))
         {
@@ -289,7 +289,7 @@ namespace Evdevo.BrisaRa
     }
 
     [CustomAction]
-    public static ActionResult AlertBackupFiles(Session session)
+    public static ActionResult AlertBackupFiles(Microsoft.Deployment.WindowsInstaller.Session session)
     {
       // Here CustomActionData is only the backup folder path. If the folder was fully pruned, no
       // message is shown.

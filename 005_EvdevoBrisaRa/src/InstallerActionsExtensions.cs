@@ -12,7 +12,7 @@ namespace Evdevo.BrisaRa
     /// Tries prefix1 to prefix9 in order. Lookup errors are skipped, and null is returned if none
     /// is set.
     /// </summary>
-    public static string GetFirstNumberedProperty(this Session session, String propertyPrefix)
+    public static string GetFirstNumberedProperty(this Microsoft.Deployment.WindowsInstaller.Session session, String propertyPrefix)
     {
       for (var i = 1; i < 10; i++)
       {
@@ -92,7 +92,7 @@ namespace Evdevo.BrisaRa
       }
     }
 
-    public static void LogInstallerMessage(this Session session, String format, params Object[] args)
+    public static void LogInstallerMessage(this Microsoft.Deployment.WindowsInstaller.Session session, String format, params Object[] args)
     {
       using (var record = new Record())
       {
@@ -102,7 +102,7 @@ namespace Evdevo.BrisaRa
       }
     }
 
-    public static DialogResult ShowInstallerMessageBox(this Session session, Object message, MessageBoxIcon icon, MessageBoxButtons buttons)
+    public static DialogResult ShowInstallerMessageBox(this Microsoft.Deployment.WindowsInstaller.Session session, Object message, MessageBoxIcon icon, MessageBoxButtons buttons)
     {
       using (var record = new Record())
       {
@@ -110,7 +110,7 @@ namespace Evdevo.BrisaRa
 
         // The icon and button enum values are combined by bitwise OR into the InstallMessage
         // flags, so Windows Installer shows a native dialog and returns the user's choice.
-        return session.Message(InstallMessage.User | (InstallMessage)icon | (InstallMessage)buttons, record);
+        return (DialogResult)session.Message(InstallMessage.User | (InstallMessage)icon | (InstallMessage)buttons, record);
       }
     }
   }
