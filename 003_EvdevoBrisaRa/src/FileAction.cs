@@ -10,6 +10,9 @@ namespace Evdevo.BrisaRa
         Run,
         RunElevated = 4,
         RunSilentElevated = 2,
-        AddToToolbox = 3
+        AddToToolbox = 3,
+        // Toolbox operations on the other side.
+        CreateOrOverwrite = 5,
+        Delete = 6
     }
 }
