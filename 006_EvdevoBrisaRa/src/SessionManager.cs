@@ -224,7 +224,7 @@ namespace Evdevo.BrisaRa
                             sessionGroupInfoCache.Clear();
 
                             var sessionInfo = sessionInfos.TryGetValue(sessionID);
-                            if (sessionInfo.Item1 != null)
+                            if (sessionInfo?.Item1 != null)
                             {
                                 AddSessionEvent(sessionInfo, ProcessType.Host, SessionEventType.ConcurrencyExceeded, null);
                                 sessionInfo.Item2.RefreshFromSession(sessionInfo.Item1);
@@ -340,13 +340,13 @@ namespace Evdevo.BrisaRa
 
         /// <summary>
         /// Returns the session entry or throws a SessionDoesNotExist fault. A missing ID comes back
-        /// from TryGetValue with a null Item1.
+        /// from TryGetValue as null.
         /// </summary>
         private Tuple<Session, SessionSummary> DemandSessionInfo(Guid sessionID)
         {
             var sessionInfo = sessionInfos.TryGetValue(sessionID);
 
-            if (sessionInfo.Item1 == null)
+            if (sessionInfo?.Item1 == null)
             {
                 var faultDetail = new SessionManagerFault { Type = SessionManagerFaultType.SessionDoesNotExist, SessionID = sessionID };
 
@@ -454,7 +454,7 @@ namespace Evdevo.BrisaRa
                 // SessionAlreadyExists carrying the existing session's ID.
                 if (invitationType == InvitationType.CodeInvitation)
                 {
-                    var otherSession = sessionInfos.FirstOrDefault(si => si.Item1.InvitationType == InvitationType.CodeInvitation && String.Equals(si.Item1.Tag, tag, StringComparison.InvariantCultureIgnoreCase)).Item1;
+                    var otherSession = sessionInfos.FirstOrDefault(si => si.Item1.InvitationType == InvitationType.CodeInvitation && String.Equals(si.Item1.Tag, tag, StringComparison.InvariantCultureIgnoreCase))?.Item1;
 
                     if (otherSession != null)
                         ThrowSessionAlreadyExists(otherSession);
@@ -705,7 +705,7 @@ namespace Evdevo.BrisaRa
 
                 var info = sessionInfos.TryGetValue(sessionID);
 
-                sessions = info.Item1;
+                sessions = info?.Item1;
             }
 
             return sessions;
@@ -719,7 +719,7 @@ namespace Evdevo.BrisaRa
             {
                 RunMaintenance();
 
-                sessionSummary = sessionInfos.TryGetValue(sessionID).Item2;
+                sessionSummary = sessionInfos.TryGetValue(sessionID)?.Item2;
             }
 
             return sessionSummary;
@@ -937,12 +937,12 @@ namespace Evdevo.BrisaRa
         /// positive, and returns the newest version whether it was woken by a change, by Dispose,
         /// or by the timeout. A value of 0 or less returns immediately.
         /// </summary>
-        public long WaitForChange(long version, int milliseconds)
+        public long WaitForChange(long version, long milliseconds)
         {
             lock (syncLock)
             {
                 if (milliseconds > 0 && version == this.version)
-                    Monitor.Wait(syncLock, milliseconds);
+                    Monitor.Wait(syncLock, (int)Math.Min(milliseconds, int.MaxValue));
 
                 return this.version;
             }

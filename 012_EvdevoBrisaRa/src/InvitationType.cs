@@ -9,9 +9,9 @@ namespace Evdevo.BrisaRa
     /// </summary>
     public enum InvitationType
     {
-        Listed,
-        Code,
-        Email,
-        Self
+        ListedInvitation,
+        CodeInvitation,
+        EmailInvitation,
+        SelfInvitation
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml;
 using System.Xml.Serialization;
@@ -11,14 +12,8 @@ namespace Evdevo.BrisaRa
   /// Represents a BrisaRa Session.
   /// </summary>
   [DataContract(Namespace = "Evdevo.BrisaRa", Name = "s")]
-  public class Session : ICloneable
+  public class Session : SessionBase, ICloneable
   {
-    /// <summary>
-    /// Gets or sets the ID of this session.
-    /// </summary>
-    [DataMember(Name = "id")]
-    public Guid SessionID { get; set; }
-
     /// <summary>
     /// Gets or sets the type of this session.
     /// </summary>
@@ -30,12 +25,6 @@ namespace Evdevo.BrisaRa
     /// </summary>
     [DataMember(Name = "na")]
     public String Name { get; set; }
-
-    /// <summary>
-    /// Gets or sets the host who created this session.
-    /// </summary>
-    [DataMember(Name = "h")]
-    public String Host { get; set; }
 
     /// <summary>
     /// Gets or sets a value indicating whether this session is public.
@@ -117,7 +106,7 @@ namespace Evdevo.BrisaRa
     /// <summary>
     /// Gets or sets the known guest session address.
     /// </summary>
-    [DataMember(Name = "gna")]
+    [DataMember(Name = "gna"), XmlIgnore]
     public IPAddress GuestNetworkAddress { get; set; }
 
     /// <summary>
@@ -143,6 +132,29 @@ namespace Evdevo.BrisaRa
     /// </summary>
     [DataMember(Name = "lav")]
     public long LastAlteredVersion { get; set; }
+
+    /// <summary>
+    /// Gets or sets the events of this session, oldest first.
+    /// </summary>
+    [DataMember(Name = "es")]
+    public List<SessionEvent> Events { get; set; }
+
+    /// <summary>
+    /// Returns whether any event of this session has the specified type.
+    /// </summary>
+    public bool HasEventType(SessionEventType eventType)
+    {
+      return this.Events.Exists(e => e.EventType == eventType);
+    }
+
+    /// <summary>
+    /// Joins the data of the AddedNote events in order, as UpdateSessionWithEvent builds Notes: "a"
+    /// then "b" gives "a; b".
+    /// </summary>
+    public String GetNotesSummary()
+    {
+      return String.Join("; ", this.Events.Where(e => e.EventType == SessionEventType.AddedNote).Select(e => e.Data).ToArray());
+    }
 
     #region ICloneable Members
 
@@ -495,7 +507,7 @@ namespace Evdevo.BrisaRa
     /// <summary>
     /// Gets or sets the known network address of this connection's client.
     /// </summary>
-    [DataMember(Name = "ip")]
+    [DataMember(Name = "ip"), XmlIgnore]
     public IPAddress NetworkAddress { get; set; }
 
     /// <summary>
@@ -609,6 +621,29 @@ namespace Evdevo.BrisaRa
     /// </summary>
     [DataMember(Name = "d")]
     public String Data { get; set; }
+
+    /// <summary>
+    /// Gets or sets the type of the process that caused this event.
+    /// </summary>
+    [DataMember(Name = "pt")]
+    public ProcessType ProcessType { get; set; }
+
+    /// <summary>
+    /// Events are equal when all their values are; a copy received over the service channel
+    /// matches the original.
+    /// </summary>
+    public override bool Equals(object obj)
+    {
+      var other = obj as SessionEvent;
+
+      return other != null && other.EventID == this.EventID && other.EventType == this.EventType && other.Time == this.Time &&
+        other.Host == this.Host && other.Data == this.Data && other.ProcessType == this.ProcessType;
+    }
+
+    public override int GetHashCode()
+    {
+      return Extensions.GetCombinedHashCode(0, this.EventID, this.EventType, this.Time, this.Host, this.Data, this.ProcessType);
+    }
   }
 
   /// <summary>

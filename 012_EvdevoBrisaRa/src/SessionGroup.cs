@@ -16,6 +16,8 @@ namespace Evdevo.BrisaRa
     public string Name { get; set; }
     [DataMember(Name = "st"), XmlAttribute]
     public SessionType SessionType { get; set; }
+    [DataMember(Name = "isi"), XmlAttribute]
+    public bool IncludeSelfInvitations { get; set; }
   }
 
   [DataContract(Namespace = "Evdevo.BrisaRa", Name = "sgs")]
@@ -43,6 +45,22 @@ namespace Evdevo.BrisaRa
     /// </summary>
     [DataMember(Name = "sf"), XmlAttribute]
     public string SessionFilter { get; set; }
+    [DataMember(Name = "ili"), XmlAttribute]
+    public bool IncludeListedInvitations { get; set; }
+    [DataMember(Name = "ici"), XmlAttribute]
+    public bool IncludeCodeInvitations { get; set; }
+    [DataMember(Name = "iei"), XmlAttribute]
+    public bool IncludeEmailInvitations { get; set; }
+    /// <summary>
+    /// The tag, host and notes filters are wildcard patterns (* and ?), matched without case; '$'
+    /// names are replaced by the caller's variables first.
+    /// </summary>
+    [DataMember(Name = "tf"), XmlAttribute]
+    public string TagFilter { get; set; }
+    [DataMember(Name = "hf"), XmlAttribute]
+    public string HostFilter { get; set; }
+    [DataMember(Name = "nf"), XmlAttribute]
+    public string NotesFilter { get; set; }
   }
 
   [XmlRoot("SessionGroups")]
