@@ -7,6 +7,7 @@ namespace Evdevo.BrisaRa
     {
         Unknown,
         Host,
-        Guest
+        Guest,
+        Attended
     }
 }
