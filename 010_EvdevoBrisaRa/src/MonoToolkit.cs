@@ -92,7 +92,7 @@ namespace Evdevo.BrisaRa
 
     public override Thread CreateThread(string name, CorePriority priority, ParameterizedThreadStart threadStart)
     {
-      return new Thread(threadStart) { Name = name, Priority = priority };
+      return new Thread(threadStart) { Name = name, Priority = (ThreadPriority)priority };
     }
 
     public override IVideoFileEncoder CreateVideoFileEncoder()
@@ -161,7 +161,7 @@ namespace Evdevo.BrisaRa
 
     private static unsafe bool IsLibraryNameValid(byte* chars, byte* libraryNameBytes, int libraryNameLength)
     {
-      return chars.CompareMemory(libraryNameBytes, libraryNameLength) && chars[libraryNameLength] == '.';
+      return MonoExtensions.CompareMemory(chars, libraryNameBytes, libraryNameLength) && chars[libraryNameLength] == '.';
     }
 
     private static bool AreFlagsValid(int flags)
@@ -182,7 +182,7 @@ namespace Evdevo.BrisaRa
 
     public override object BuildEmitPlatformInvokeProxy(Type type, string libraryNameOrPath)
     {
-      return new PlatformInvokeProxyBuilder(libraryNameOrPath).BuildProxy(type);
+      return new PinvokeProxyBuilder(libraryNameOrPath).BuildProxy(type);
     }
 
     public override INativeLibrary LoadNativeLibraryFromResourceStream(string resourceName, Stream resourceStream)

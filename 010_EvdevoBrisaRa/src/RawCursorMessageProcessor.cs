@@ -37,7 +37,7 @@ namespace Evdevo.BrisaRa
         }
 
         return map;
-      });
+      }) ?? new Dictionary<StandardCursor, RawCursor>();
     }
 
     public object Cursor
