@@ -38,10 +38,21 @@ namespace Evdevo.BrisaRa
             return nativeLibrary;
         }
 
-        static NativeLibrary CreateInstance(Assembly assembly, string resourceFormat, bool gzipped)
+        /// <summary>
+        /// Loads the library at once, for the life of the process, from a file of its own name in a
+        /// new temporary directory, so that a DllImport of that name finds the module loaded.
+        /// </summary>
+        public static NativeLibrary Load(string libraryName, Assembly assembly, string resourceFormat, bool gzipped)
+        {
+            var nativeLibrary = CreateInstance(assembly, resourceFormat, gzipped, libraryName + ".dll");
+            nativeLibrary.EnsureLoaded();
+            return nativeLibrary;
+        }
+
+        static NativeLibrary CreateInstance(Assembly assembly, string resourceFormat, bool gzipped, string libraryFileName = null)
         {
             string resourceName = string.Format(resourceFormat, Constants.WordSizeBits);
-            string libraryPath = Path.GetTempFileName();
+            string libraryPath = libraryFileName == null ? Path.GetTempFileName() : Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, libraryFileName);
 
             try
             {
