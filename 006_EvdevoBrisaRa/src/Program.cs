@@ -65,7 +65,7 @@ static class Program
 
             case "resx2properties":
             {
-                using var resourceStream = File.OpenWrite(parameter2);
+                using var resourceStream = File.Create(parameter2);
                 ServerExtensions.WriteResXToProperties(parameter1, resourceStream);
 
                 return 0;
@@ -161,7 +161,7 @@ static class Program
         {
             new AppDomainRootObjectConfigurationService("BrisaRa Session Manager", instanceId, typeof(SessionManagerServiceHost), executingDirectory, null, "web.config", "Bin", configurationSections),
 
-            new AppDomainRootObjectConfigurationService("BrisaRa Relay", instanceId, typeof(Relay), executingDirectory, null, "web.config", "Bin", configurationSections),
+            new AppDomainRootObjectConfigurationService("BrisaRa Relay", instanceId, typeof(RelayManager), executingDirectory, null, "web.config", "Bin", configurationSections),
 
             new WebServerAppDomainService("BrisaRa Web Server", instanceId, executingDirectory, KickStartWebServer)
         };

@@ -119,7 +119,7 @@ namespace Evdevo.BrisaRa
                                         if (guestExitGracefullyEventIndex != -1)
                                         {
                                             // get index of most recent connect event
-                                            int guestConnectEventIndex = session.Events.FindLastIndex(se => se.ProcessType == ProcessType.Attended && se.EventType == SessionEventType.Connect);
+                                            int guestConnectEventIndex = session.Events.FindLastIndex(se => se.ProcessType == ProcessType.Attended && se.EventType == SessionEventType.Connected);
 
                                             // if the connect event preceded the process exiting gracefully event
                                             if (guestConnectEventIndex < guestExitGracefullyEventIndex)
@@ -221,7 +221,7 @@ namespace Evdevo.BrisaRa
                             {
                                 CreateSessionMessage2 createSessionMessage2 = createSessionMessage as CreateSessionMessage2;
 
-                                byte[] encryptionKey = this.encryptionKeyDecryptor.Decrypt(Extensions.CopySegment(createSessionMessage.EncryptedEncryptionKey), false);
+                                byte[] encryptionKey = this.encryptionKeyDecryptor.Decrypt(createSessionMessage.EncryptedEncryptionKey, false);
 
                                 networkConnection.MaxEncryptionKeyBitLength = encryptionKey.Length * 8;
 
@@ -229,7 +229,7 @@ namespace Evdevo.BrisaRa
                                 try { sessionManagerChannel.CreateSession(createSessionMessage.SessionID, encryptionKey, createSessionMessage.Tag, createSessionMessage2 == null ? null : createSessionMessage2.Host); }
                                 catch (FaultException<SessionManagerFault> ex)
                                 {
-                                    if (ex.Detail.Type == SessionManagerFaultType.SessionAlreadyCreated)
+                                    if (ex.Detail.Type == SessionManagerFaultType.SessionAlreadyExists)
                                         existingSessionID = ex.Detail.SessionID;
                                 }
                             }
@@ -262,7 +262,7 @@ namespace Evdevo.BrisaRa
                             else
                             {
                                 // determine if the session is licensed
-                                SessionManagerFaultType sessionManagerFaultType = this.TryAddSessionEvent(((InitiateSessionMessage)message).SessionID, ((InitiateSessionMessage)message).ProcessType, SessionEventType.Connect, networkConnection.RemoteEndPointAddressString);
+                                SessionManagerFaultType sessionManagerFaultType = this.TryAddSessionEvent(((InitiateSessionMessage)message).SessionID, ((InitiateSessionMessage)message).ProcessType, SessionEventType.Connected, networkConnection.RemoteEndPointAddressString);
                                 if (sessionManagerFaultType != SessionManagerFaultType.Unknown)
                                 {
                                     doReceiveAgain = this.TrySendMessage(networkConnection, new SessionNotLicensedMessage(), ref connectionsToClose);
@@ -318,7 +318,7 @@ namespace Evdevo.BrisaRa
                         {
                             EndSessionMessage endSessionMessage = (EndSessionMessage)message;
 
-                            this.TryAddSessionEvent(endSessionMessage.SessionID, endSessionMessage.ProcessType, SessionEventType.Disconnect, null);
+                            this.TryAddSessionEvent(endSessionMessage.SessionID, endSessionMessage.ProcessType, SessionEventType.Disconnected, null);
 
                             RelayNetworkConnection boundNetworkConnection = this.networkConnections.Find(n => n.SessionID == endSessionMessage.SessionID && n.ProcessType != endSessionMessage.ProcessType);
 
