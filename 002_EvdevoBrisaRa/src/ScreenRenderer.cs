@@ -1,4 +1,3 @@
-using Evdevo.BrisaRa.Collections;
 using System;
 using System.IO;
 namespace Evdevo.BrisaRa
@@ -119,7 +118,7 @@ namespace Evdevo.BrisaRa
 				int num2 = 0;
 				// Loops until count bytes have been produced. When the inflater stalls, it pulls
 				// the next queued message as input, which blocks this thread inside Decode.
-				while ((num += (num2 = this.Inflater.Process(rowBuffer, offset + num, count - num, DeflaterFlushType.SYNC_FLUSH))) < count)
+				while ((num += (num2 = this.Inflater.Process(rowBuffer, offset + num, count - num, DeflaterFlushType.Sync))) < count)
 				{
 					if (num2 == 0)
 					{
@@ -140,7 +139,7 @@ namespace Evdevo.BrisaRa
 			public void ProcessDanglingData(ArraySegment<byte> data)
 			{
 				this.Inflater.SetInput(data.Array, data.Offset, data.Count);
-				this.Inflater.Process((byte[])null, DeflaterFlushType.SYNC_FLUSH);
+				this.Inflater.Process((byte[])null, DeflaterFlushType.Sync);
 			}
 		}
 	}

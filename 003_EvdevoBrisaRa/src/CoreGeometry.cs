@@ -43,6 +43,7 @@ namespace Evdevo.BrisaRa
 
         public Size ToSize() { return new Size(this.Width, this.Height); }
 
+        public static CoreSize operator *(CoreSize s, float scale) { return new CoreSize((int)Math.Round(s.Width * scale), (int)Math.Round(s.Height * scale)); }
         public static bool operator ==(CoreSize a, CoreSize b) { return a.Width == b.Width && a.Height == b.Height; }
         public static bool operator !=(CoreSize a, CoreSize b) { return !(a == b); }
         public override bool Equals(object obj) { return obj is CoreSize && (CoreSize)obj == this; }
@@ -85,6 +86,7 @@ namespace Evdevo.BrisaRa
             return right > x && bottom > y ? new CoreRect(x, y, right - x, bottom - y) : new CoreRect();
         }
 
+        public static CoreRect operator *(CoreRect r, float scale) { return new CoreRect((int)Math.Round(r.X * scale), (int)Math.Round(r.Y * scale), (int)Math.Round(r.Width * scale), (int)Math.Round(r.Height * scale)); }
         public static CoreRect operator +(CoreRect r, CorePoint offset) { return new CoreRect(r.Location + offset, r.Size); }
         public static CoreRect operator -(CoreRect r, CorePoint offset) { return new CoreRect(r.Location - offset, r.Size); }
         public static bool operator ==(CoreRect a, CoreRect b) { return a.Location == b.Location && a.Size == b.Size; }

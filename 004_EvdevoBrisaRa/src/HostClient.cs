@@ -575,7 +575,7 @@ namespace Evdevo.BrisaRa {
 									var tempFilePath = filePath;
 									var files = FileData.GetFileDatas(tempFilePath);
 									FileSender.EnsureRunState(true);
-									FileSender.EnqueueItem(Tuple.Create<IEnumerable<FileData>, FileAction>(files, FileAction.OpenFile));
+									FileSender.EnqueueItem(Tuple.Create<IEnumerable<FileData>, FileAction>(files, FileAction.Run));
 								};
 								SetFileSystemItemIcon(fileMenuItem, filePath);
 								items.Add(fileMenuItem);
@@ -924,7 +924,7 @@ namespace Evdevo.BrisaRa {
 
 		protected override void ProcessMessage(object message) {
 			if (message is SessionConnectionsChangedMessage)
-				guestSessionAttributes = ((SessionConnectionsChangedMessage)message).Connections.Where(GuestConnectionInfoFilter).Select(GuestConnectionInfoAttributesSelector).FirstOrDefault();
+				guestSessionAttributes = ((SessionConnectionsChangedMessage)message).Connections.Where(GuestConnectionInfoFilter.Invoke).Select(GuestConnectionInfoAttributesSelector.Invoke).FirstOrDefault();
 
 			base.ProcessMessage(message);
 		}

@@ -17,7 +17,7 @@ namespace Evdevo.BrisaRa
         /// <param name="fileName">The string to transform.</param>
         /// <returns>The transformed version of the string.</returns>
         [SuppressMessage("Microsoft.Globalization", "CA1308", Justification = "LEGACY")]
-        public static string MakeValidFileName(string fileName)
+        public static string MakeValidFileName(this string fileName)
         {
             // Each forbidden character becomes '_' one for one, so the length never changes and
             // distinct inputs can map to the same name. Path separators are replaced too, so the

@@ -7,6 +7,9 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
+// The example program opens the internal panels too.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ClientExamples")]
+
 namespace Evdevo.BrisaRa
 {
   public static class WindowsConstants
@@ -31,7 +34,7 @@ namespace Evdevo.BrisaRa
     SleepingForFreeLicense,
   }
 
-  public static class ClientConstants
+  public static partial class ClientConstants
   {
     public static ClientResourceManager Resources
     {
@@ -105,7 +108,7 @@ namespace Evdevo.BrisaRa
     }
   }
 
-  public static class WindowsClientExtensions
+  public static partial class WindowsClientExtensions
   {
     public static Color CreateGray(int level)
     {
