@@ -35,9 +35,10 @@ namespace Evdevo.BrisaRa
     /// <summary>
     /// Looks resources up in the packs that derived classes load: for the current UI culture, an
     /// Override pack wins over a Default one, and a pack of the culture over one of its parents.
-    /// The merged table is cached per culture until InvalidateCache.
+    /// The merged table is cached per culture until InvalidateCache. It is a ResourceManager, so
+    /// it serves wherever one is asked for.
     /// </summary>
-    public abstract class ResourceManagerEx
+    public abstract class ResourceManagerEx : System.Resources.ResourceManager
     {
         readonly object syncLock = new object();
         List<ResourcePack> resourcePacks;
@@ -83,12 +84,12 @@ namespace Evdevo.BrisaRa
             return new ResourcePack(assembly, this.LoadResourcesFromFile(filePath), precedence, culture);
         }
 
-        public string GetString(string key)
+        public override string GetString(string key)
         {
             return this.GetObject(key) as string;
         }
 
-        public object GetObject(string key)
+        public override object GetObject(string key)
         {
             object value;
             return this.GetResources(Thread.CurrentThread.CurrentUICulture).TryGetValue(key, out value) ? value : null;

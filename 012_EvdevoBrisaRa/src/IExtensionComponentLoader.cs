@@ -9,4 +9,12 @@ namespace Evdevo.BrisaRa
     /// </summary>
     object LoadRuntimeObject(ExtensionRuntime extensionRuntime, ExtensionComponent component, Type runtimeObjectType);
   }
+
+  /// <summary>
+  /// Marks a loader as the one for components of type TComponent; the runtime finds it among the
+  /// plug-in types.
+  /// </summary>
+  public interface IExtensionComponentLoader<TComponent> : IExtensionComponentLoader
+  {
+  }
 }

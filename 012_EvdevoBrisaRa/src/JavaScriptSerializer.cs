@@ -3,6 +3,14 @@ using System.Collections.Generic;
 
 namespace Evdevo.BrisaRa
 {
+	/// <summary>
+	/// The framework's serializer, shared: within this namespace it stands for the framework class.
+	/// </summary>
+	public class JavaScriptSerializer : System.Web.Script.Serialization.JavaScriptSerializer
+	{
+		public static readonly JavaScriptSerializer Instance = new JavaScriptSerializer();
+	}
+
 	public abstract class JavaScriptObject
 	{
 		protected JavaScriptObject()

@@ -21,17 +21,17 @@ namespace Evdevo.BrisaRa
         protected override List<KeyValuePair<string, object>> LoadResourcesFromFile(string filePath)
         {
             using (var resourceReader = new ResXResourceReader(filePath))
-                return resourceReader.OfType<DictionaryEntry>().Select(de => de.Key.CastTo<string>().CreateKeyValuePair(de.Value)).ToList2();
+                return resourceReader.OfType<DictionaryEntry>().Select(de => Extensions.CreateKeyValuePair(de.Key.CastTo<string>(), de.Value)).ToList2();
         }
 
         public void SaveResourceOverride(string key, IEnumerable<KeyValuePair<CultureInfo, object>> valuesByCulture)
         {
             foreach (var valueByCulture in valuesByCulture.SafeEnumerate())
             {
-                // The file name carries the Custom precedence and the culture name; the invariant
-                // culture has an empty name and gets no suffix, e.g. "Web.Custom.resx" next to
-                // "Web.Custom.fr.resx".
-                var resourceFileName = baseWriteFileName + "." + ResourcePackPrecedence.Custom + (valueByCulture.Key.Name.Length == 0 ? string.Empty : "." + valueByCulture.Key.Name) + ".resx";
+                // The file name carries the Override precedence and the culture name; the invariant
+                // culture has an empty name and gets no suffix, e.g. "Web.Override.resx" next to
+                // "Web.Override.fr.resx".
+                var resourceFileName = baseWriteFileName + "." + ResourcePackPrecedence.Override + (valueByCulture.Key.Name.Length == 0 ? string.Empty : "." + valueByCulture.Key.Name) + ".resx";
                 var resourceFilePath = Path.Combine(baseWriteDirectoryPath, resourceFileName);
 
                 SortedDictionary<string, object> resourcesByKey = null;

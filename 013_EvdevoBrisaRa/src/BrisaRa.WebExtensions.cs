@@ -14,6 +14,7 @@ namespace Evdevo.BrisaRa
     using System.Runtime.InteropServices;
     using System.Text;
     using System.Web;
+    using System.Web.Caching;
     using System.Web.Hosting;
     using System.Web.Security;
     using System.Web.UI;
@@ -413,6 +414,13 @@ namespace Evdevo.BrisaRa
             }
 
             return null;
+        }
+
+        public static CacheDependency CreateAggregateCacheDependency(params CacheDependency[] dependencies)
+        {
+            var aggregateCacheDependency = new AggregateCacheDependency();
+            aggregateCacheDependency.Add(dependencies);
+            return aggregateCacheDependency;
         }
 
         public static void WriteXmlComment(this HttpResponse response, string comment)

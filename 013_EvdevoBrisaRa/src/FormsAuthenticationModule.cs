@@ -233,6 +233,7 @@ namespace Evdevo.BrisaRa
 			}
 			FormsAuthentication.Initialize();
 			application.AuthenticateRequest += new EventHandler(this.OnAuthenticateRequest);
+			application.PostMapRequestHandler += new EventHandler(RequiresAuthenticationAttribute.OnPostMapRequestHandler);
 			application.EndRequest += new EventHandler(this.OnEndRequest);
 		}
 		private void OnAuthenticateRequest(object sender, EventArgs e)
@@ -315,7 +316,7 @@ namespace Evdevo.BrisaRa
 				{
 					// With no refusal recorded, the reason tells a missing sign-in apart from a
 					// signed-in user lacking permission.
-					loginReason = ((FormsAuthenticationModule.GetFormsIdentity(context.User) == null) ? LoginReason.Unauthenticated : LoginReason.AuthenticatedButForbidden);
+					loginReason = ((FormsAuthenticationModule.GetFormsIdentity(context.User) == null) ? LoginReason.NotAuthenticated : LoginReason.PermissionsInsufficient);
 				}
 				NameValueCollection nameValueCollection = (context.Request.UrlReferrer == null) ? null : context.Request.UrlReferrer.Query.DecodeQueryString();
 				NameValueCollection nameValueCollection2 = new NameValueCollection();

@@ -281,7 +281,7 @@ namespace Evdevo.BrisaRa
             var sessionOwnershipPermissionRequest = request as SessionOwnershipPermissionRequest;
 
             return base.IsDetailMatch(request)
-                && (OwnershipFilter == OwnershipFilter.All || (sessionOwnershipPermissionRequest != null && sessionOwnershipPermissionRequest.IsOwned == (OwnershipFilter == OwnershipFilter.OnlyOwned)));
+                && (OwnershipFilter == OwnershipFilter.OwnedAndUnowned || (sessionOwnershipPermissionRequest != null && sessionOwnershipPermissionRequest.IsOwned == (OwnershipFilter == OwnershipFilter.OnlyOwned)));
         }
 
         public override bool Equals(object obj)

@@ -296,7 +296,7 @@ namespace Evdevo.BrisaRa
             }
         }
 
-        private MembershipUserCollection FindUsers(Func<User, bool> predicate, int pageIndex, int pageSize, out int totalRecords)
+        private MembershipUserCollection FindUsers(System.Func<User, bool> predicate, int pageIndex, int pageSize, out int totalRecords)
         {
             lock (users)
             {

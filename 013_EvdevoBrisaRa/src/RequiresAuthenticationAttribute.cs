@@ -1,0 +1,27 @@
+using System;
+using System.Web;
+
+namespace Evdevo.BrisaRa
+{
+    /// <summary>
+    /// Marks a page or service that anonymous users may not reach. Once the request's handler is
+    /// known, an anonymous request for a marked handler ends with 401, which the forms module turns
+    /// into a login redirect or a basic challenge.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public sealed class RequiresAuthenticationAttribute : Attribute
+    {
+        public static void OnPostMapRequestHandler(object sender, EventArgs e)
+        {
+            var application = (HttpApplication)sender;
+            var context = application.Context;
+
+            if (context.Handler != null && context.Handler.GetType().IsDefined(typeof(RequiresAuthenticationAttribute), true)
+                && (context.User == null || !context.User.Identity.IsAuthenticated))
+            {
+                context.Response.StatusCode = 401;
+                application.CompleteRequest();
+            }
+        }
+    }
+}
