@@ -20,7 +20,7 @@ namespace Evdevo.BrisaRa
       base.Text = "Service";
 
       eventLogs = new List<EventLog>();
-      workerThread = Toolkit.Instance.CreateThread(nameof(ServiceForm), CorePriority.Low, StartServices);
+      workerThread = Toolkit.Instance.CreateThread(nameof(ServiceForm), CorePriority.BelowNormal, StartServices);
       workerThread.Start();
     }
 
