@@ -2,7 +2,7 @@ using System;
 namespace Evdevo.BrisaRa
 {
 	/// <summary>
-	/// Mutable holder for a locked pixel region; Data points at the first row and each row is
+	/// Mutable holder for a locked pixel region; Scan0 points at the first row and each row is
 	/// Stride bytes apart.
 	/// </summary>
 	public class BitmapDataImpl : IBitmapData
@@ -15,6 +15,6 @@ namespace Evdevo.BrisaRa
 
 		public int Stride { get; set; }
 
-		public IntPtr Data { get; set; }
+		public IntPtr Scan0 { get; set; }
 	}
 }

@@ -11,8 +11,8 @@ namespace Evdevo.BrisaRa
 			{
 				throw new InvalidOperationException("Bitmap sections must match.");
 			}
-			byte* ptr = (byte*)from.Data.ToPointer();
-			byte* ptr2 = (byte*)to.Data.ToPointer();
+			byte* ptr = (byte*)from.Scan0.ToPointer();
+			byte* ptr2 = (byte*)to.Scan0.ToPointer();
 			// Bytes actually used per row, rounded up; for example 10 pixels at 4 bits gives 40
 			// bits, which is 5 bytes. Padding up to Stride is never copied.
 			int count = (from.Width * from.PixelModel.BitsPerPixel).DivUp(8);

@@ -42,7 +42,7 @@ namespace Evdevo.BrisaRa
 			int rowLength = this.GetRowLength(bitmapData.Width);
 			fixed (byte* ptr = this.rowBuffer)
 			{
-				byte* ptr2 = (byte*)bitmapData.Data.ToPointer();
+				byte* ptr2 = (byte*)bitmapData.Scan0.ToPointer();
 				for (int k = 0; k < bitmapData.Height; k++)
 				{
 					byte* ptr3 = ptr;
@@ -84,7 +84,7 @@ namespace Evdevo.BrisaRa
 				throw new IOException();
 			}
 			int rowLength = this.GetRowLength(bitmapData.Width);
-			byte* ptr = (byte*)bitmapData.Data.ToPointer();
+			byte* ptr = (byte*)bitmapData.Scan0.ToPointer();
 			fixed (byte* ptr3 = this.rowBuffer)
 			{
 				for (int i = 0; i < bitmapData.Height; i++)
