@@ -172,7 +172,7 @@ namespace Evdevo.BrisaRa
                 var filter = string.Format("({0}={1})", filterAttributeName, EscapeFilterValue(filterAttributeValue));
 
                 if (!string.IsNullOrEmpty(additionalFilter))
-                    filter = string.Format("(&({0})({1}))", filter, additionalFilter);
+                    filter = string.Format("(&{0}({1}))", filter, additionalFilter);
 
                 var r = new SearchRequest(baseDN, filter, SearchScope.Subtree, attributes);
 
