@@ -33,9 +33,16 @@ namespace Evdevo.BrisaRa {
 		}
 
 		static string FindSectionPath(ConfigurationSectionGroupCollection sectionGroups, Type sectionType) {
-			foreach (ConfigurationSectionGroup sectionGroup in sectionGroups) {
-				foreach (ConfigurationSection section in sectionGroup.Sections)
-					if (section.GetType() == sectionType) return section.SectionInformation.SectionName;
+			// By index: Mono enumerates these collections' names, not their items.
+			for (int g = 0; g < sectionGroups.Count; g++) {
+				var sectionGroup = sectionGroups[g];
+				for (int i = 0; i < sectionGroup.Sections.Count; i++) {
+					// A section the runtime can't create (a type it lacks) is skipped.
+					var section = sectionGroup.Sections.TrySafeNav(s => s[i]);
+					// The path is made from the group's (Mono gives a section only its own name there,
+					// and the group a leading slash).
+					if (section != null && section.GetType() == sectionType) return sectionGroup.SectionGroupName.TrimStart('/') + "/" + section.SectionInformation.Name;
+				}
 				var sectionPath = FindSectionPath(sectionGroup.SectionGroups, sectionType);
 				if (sectionPath != null) return sectionPath;
 			}
