@@ -36,7 +36,8 @@ namespace Evdevo.BrisaRa
 
     public static IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam)
     {
-      object window = (object)Control.FromHandle(hWnd) ?? NativeWindow.FromHandle(hWnd);
+      // A control's window forwards to the control's WndProc.
+      NativeWindow window = NativeWindow.FromHandle(hWnd);
       if (window == null)
         return IntPtr.Zero;
       Message message = Message.Create(hWnd, msg, wParam, lParam);

@@ -48,7 +48,8 @@ namespace Evdevo.BrisaRa
 
         List<KeyValuePair<string, object>> LoadResourcesFromStream(Stream stream)
         {
-            using (ResourceReader reader = new ResourceReader(stream))
+            // Reads both plain and preserialized .resources (the build embeds images preserialized).
+            using (IResourceReader reader = new System.Resources.Extensions.DeserializingResourceReader(stream))
                 return reader.OfType<DictionaryEntry>().Select(de => Extensions.CreateKeyValuePair((string)de.Key, de.Value)).ToList();
         }
 

@@ -18,7 +18,7 @@ namespace Evdevo.BrisaRa
     protected FullScreenTopLayerWindow()
     {
       this.TransparentColor = Color.FromArgb(255, 0, 255);
-      this.CreateHandle(new CreateParams());
+      this.CreateHandle(new CreateParams { Caption = string.Empty });
       this.layerForm = new LayerForm(this);
     }
 
@@ -85,7 +85,12 @@ namespace Evdevo.BrisaRa
       this.layerForm.Dispose();
       if (this.surface != null)
         this.surface.Dispose();
-      this.DestroyHandle();
+      // Mono looks a destroyed handle up as a control's, which a plain window is not; there the
+      // handle is only let go.
+      if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+        this.DestroyHandle();
+      else
+        this.ReleaseHandle();
     }
 
     class LayerForm : Form
@@ -100,7 +105,7 @@ namespace Evdevo.BrisaRa
         this.TopMost = true;
         this.StartPosition = FormStartPosition.Manual;
         this.BackColor = this.TransparencyKey = owner.TransparentColor;
-        this.SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
+        this.SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
       }
 
       protected override bool ShowWithoutActivation

@@ -123,7 +123,7 @@ namespace Evdevo.BrisaRa
 
     public LabelPanel()
     {
-      this.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+      this.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw, true);
       this.Padding = Theme.LabelPanelPadding;
     }
 
@@ -151,11 +151,20 @@ namespace Evdevo.BrisaRa
       this.OnContentChanged();
     }
 
+    /// <summary>
+    /// A new size changes the preferred sizes up the tree, so the layout runs again from the
+    /// topmost layout panel.
+    /// </summary>
     void OnContentChanged()
     {
       this.Invalidate();
       if (this.Parent != null)
         this.Parent.PerformLayout(this, "Size");
+      LayoutPanel topLayoutPanel = null;
+      foreach (LayoutPanel layoutPanel in this.GetAncestors().OfType2<LayoutPanel>())
+        topLayoutPanel = layoutPanel;
+      if (topLayoutPanel != null)
+        topLayoutPanel.PerformLayout(null, "Immediate");
     }
 
     protected bool IsTextShown
