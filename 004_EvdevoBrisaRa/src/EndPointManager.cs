@@ -19,6 +19,7 @@ namespace Evdevo.BrisaRa
     {
         public const int DefaultRelayPort = 8041;
         const int BlockSize = 16;
+        const int RetryMilliseconds = 10000;
 
         readonly ClientLaunchParameters clientLaunchParameters;
         readonly Queue<object> outgoingMessages = new Queue<object>();
@@ -105,17 +106,22 @@ namespace Evdevo.BrisaRa
 
                 var encryptionKey = clientLaunchParameters.EncryptionKey ?? new byte[0];
 
-                MessageSerializer.Instance.Serialize(writer, new ConnectSessionMessage2
-                {
-                    SessionID = clientLaunchParameters.SessionID,
-                    ProcessType = clientLaunchParameters.ProcessType,
-                    MaxEncryptionKeyBitLength = encryptionKey.Length * 8
-                });
-                writer.Flush();
-
                 ConnectionReadyMessage connectionReadyMessage = null;
+                var sendConnectSessionMessage = true;
                 while (connectionReadyMessage == null)
                 {
+                    if (sendConnectSessionMessage)
+                    {
+                        MessageSerializer.Instance.Serialize(writer, new ConnectSessionMessage2
+                        {
+                            SessionID = clientLaunchParameters.SessionID,
+                            ProcessType = clientLaunchParameters.ProcessType,
+                            MaxEncryptionKeyBitLength = encryptionKey.Length * 8
+                        });
+                        writer.Flush();
+                        sendConnectSessionMessage = false;
+                    }
+
                     var message = MessageSerializer.Instance.Deserialize(reader);
 
                     if (message is SessionInvalidMessage)
@@ -125,8 +131,18 @@ namespace Evdevo.BrisaRa
                         return;
                     }
 
-                    if (message is SessionWaitingMessage)
+                    if (message is ConnectionWaitingMessage)
                         SetStatus(EndPointStatus.WaitingOnEndPoint);
+                    else if (message is SessionWaitingMessage)
+                    {
+                        // No licence or no free slot now: the relay keeps the connection for
+                        // another try after a while.
+                        SetStatus(message is SessionNotLicensedMessage ? EndPointStatus.SleepingForFreeLicense : EndPointStatus.SleepingForFreeSlot);
+                        if (!WaitUnlessStopping(RetryMilliseconds))
+                            return;
+                        sendConnectSessionMessage = true;
+                        SetStatus(EndPointStatus.Negotiating);
+                    }
 
                     connectionReadyMessage = message as ConnectionReadyMessage;
                 }
