@@ -33,6 +33,39 @@ namespace Evdevo.BrisaRa
         destination.Write(buffer, 0, read);
     }
 
+    /// <summary>
+    /// Splits at the first separator: "12 name" gives ("12", "name"); with none, the value is null.
+    /// </summary>
+    public static KeyValuePair<string, string> SplitFirst(this string value, char separator)
+    {
+      int index = value.IndexOf(separator);
+      return index < 0 ? new KeyValuePair<string, string>(value, null) : new KeyValuePair<string, string>(value.Substring(0, index), value.Substring(index + 1));
+    }
+
+    /// <summary>
+    /// Reads exactly count bytes.
+    /// </summary>
+    public static byte[] ReadBytes(this Stream stream, int count)
+    {
+      byte[] bytes = new byte[count];
+      stream.ReadFully(bytes, 0, count);
+      return bytes;
+    }
+
+    public static IEnumerable<string> ReadLines(this TextReader reader)
+    {
+      for (string line; (line = reader.ReadLine()) != null;)
+        yield return line;
+    }
+
+    public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> pairs)
+    {
+      Dictionary<TKey, TValue> dictionary = new Dictionary<TKey, TValue>();
+      foreach (KeyValuePair<TKey, TValue> pair in pairs)
+        dictionary[pair.Key] = pair.Value;
+      return dictionary;
+    }
+
     public static IEnumerable<T> SafeEnumerate<T>(this IEnumerable<T> items)
     {
       return items ?? new T[0];

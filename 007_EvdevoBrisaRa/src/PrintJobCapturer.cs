@@ -14,7 +14,7 @@ namespace Evdevo.BrisaRa
     private readonly VirtualStreamSender sender;
 
     public PrintJobCapturer(VirtualStreamSender sender)
-      : base(CorePriority.Low, true, false, true)
+      : base(CorePriority.BelowNormal, true, false, true)
     {
       this.sender = sender;
     }
