@@ -13,10 +13,10 @@ namespace Evdevo.BrisaRa
         [DllImport(WindowsDeflateBase.LibraryName, CallingConvention = CallingConvention.Cdecl)]
         private static unsafe extern int deflateEnd(NativeDeflateStream* strm);
 
-        DeflateCompressionLevel compressionLevel;
-        DeflateCompressionStrategy compressionStrategy;
+        DeflaterCompressionLevel compressionLevel;
+        DeflaterCompressionStrategy compressionStrategy;
 
-        public WindowsDeflater(DeflateCompressionLevel compressionLevel, DeflateCompressionStrategy compressionStrategy, bool includeZlibWrapper)
+        public WindowsDeflater(DeflaterCompressionLevel compressionLevel, DeflaterCompressionStrategy compressionStrategy, bool includeZlibWrapper)
             : base()
         {
             this.compressionLevel = compressionLevel;
@@ -36,7 +36,7 @@ namespace Evdevo.BrisaRa
             return deflateInit2_(nds, (int)this.compressionLevel, 8, 15 * (this.ZlibWrapperFlag ? 1 : -1), 9, (int)this.compressionStrategy, version, streamSize);
         }
 
-        protected override unsafe int Process(NativeDeflateStream* strm, DeflateFlushType flushType)
+        protected override unsafe int Process(NativeDeflateStream* strm, DeflaterFlushType flushType)
         {
             return deflate(strm, (int)flushType);
         }

@@ -8,7 +8,7 @@ namespace Evdevo.BrisaRa
         public static unsafe extern int inflateInit2_(NativeDeflateStream* strm, int windowBits, byte* version, int stream_size);
 
         [DllImport(WindowsDeflateBase.LibraryName, CallingConvention = CallingConvention.Cdecl)]
-        public static unsafe extern int inflate(NativeDeflateStream* strm, DeflateFlushType flush);
+        public static unsafe extern int inflate(NativeDeflateStream* strm, DeflaterFlushType flush);
 
         [DllImport(WindowsDeflateBase.LibraryName, CallingConvention = CallingConvention.Cdecl)]
         public static unsafe extern int inflateEnd(NativeDeflateStream* strm);
@@ -29,7 +29,7 @@ namespace Evdevo.BrisaRa
             return inflateInit2_(strm, 15 * (this.ZlibWrapperFlag ? 1 : -1), version, streamSize);
         }
 
-        protected override unsafe int Process(NativeDeflateStream* strm, DeflateFlushType flushType)
+        protected override unsafe int Process(NativeDeflateStream* strm, DeflaterFlushType flushType)
         {
             return inflate(strm, flushType);
         }
