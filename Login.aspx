@@ -44,8 +44,9 @@
       }
     }
 
-    Response.AppendCookie(FormsAuthenticationModule.CreateCookie(FormsAuthenticationModule.CreateTicket(user)));
-    Response.Redirect(FormsAuthentication.GetRedirectUrl(user.UserName, false));
+    Response.AppendCookie(Evdevo.BrisaRa.FormsAuthenticationModule.CreateCookie(Evdevo.BrisaRa.FormsAuthenticationModule.CreateTicket(user)));
+    // Mono's GetRedirectUrl gives its own default page when there is no ReturnUrl.
+    Response.Redirect(Request.QueryString[ServerConstants.LoginReturnUrlParameterName] == null ? FormsAuthentication.DefaultUrl : FormsAuthentication.GetRedirectUrl(user.UserName, false));
   }
 </script>
 <html>

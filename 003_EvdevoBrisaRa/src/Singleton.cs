@@ -30,7 +30,8 @@ namespace Evdevo.BrisaRa
     /// <summary>
     /// One instance per application domain, made on first use: the class itself when it can be
     /// made, else the class that its SingletonType attribute names for the running platform, taken
-    /// from the named assembly or, when that isn't there, from the assemblies already loaded.
+    /// from the named assembly or, when that isn't there, from the plug-in types of the assemblies
+    /// already loaded (PluginAttribute.GetPluginTypes, the toolkit's plug-in lookup).
     /// </summary>
     public abstract class Singleton<T> where T : class
     {
@@ -59,7 +60,7 @@ namespace Evdevo.BrisaRa
                 throw new NotSupportedException("No " + typeof(T).Name + " for platform " + CurrentPlatform);
 
             var type = Type.GetType(attribute.TypeName + ", " + attribute.AssemblyName, false)
-                ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(attribute.TypeName, false)).FirstOrDefault(t => t != null);
+                ?? PluginAttribute.GetPluginTypes(typeof(T)).FirstOrDefault(t => t.FullName == attribute.TypeName);
 
             if (type == null)
                 throw new TypeLoadException("Unable to find " + attribute.TypeName + " in " + attribute.AssemblyName);

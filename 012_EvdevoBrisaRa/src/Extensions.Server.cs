@@ -22,6 +22,14 @@ namespace Evdevo.BrisaRa
             return instance == null ? serviceName : string.Format("{0} ({1})", serviceName, instance);
         }
 
+        /// <summary>
+        /// One appSettings value of a configuration file outside this domain's own.
+        /// </summary>
+        public static string GetAppSettingValue(this string configurationFilePath, string key)
+        {
+            return Singleton<ServerToolkit>.Instance.LoadConfigurationFileAppSettings(configurationFilePath)[key];
+        }
+
         public static XPathNavigator LoadXPathNavigator(this string xmlFilePath)
         {
             return new XPathDocument(xmlFilePath).CreateNavigator();
