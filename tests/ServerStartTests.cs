@@ -158,6 +158,12 @@ namespace Evdevo.BrisaRa.Tests
 
             Assert.Equal(0, exitCode);
             Assert.Equal("http://127.0.0.1:8040/Host", output.Trim());
+
+            // Without an addressable URI, a wildcard listen address gives the default host name.
+            SetAppSetting("WebServerAddressableUri", "");
+            SetAppSetting("WebServerListenUri", "http://+:8040/");
+            output = RunServer(null, new Dictionary<string, string> { { "http_proxy", "http://127.0.0.1:9" } }, out exitCode, "launch", "guest");
+            Assert.Equal("http://localhost:8040/Guest", output.Trim());
         }
 
         [Fact]
