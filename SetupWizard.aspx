@@ -6,6 +6,12 @@
 <%-- First start: creates the administrator in the Administrator role, gives that role every
      permission and marks setup complete in web.config (which restarts the web server's domain). --%>
 <script runat="server">
+  // The wizard stays on a step whose validators fail.
+  protected void OnNextButtonClick(object sender, WizardNavigationEventArgs e)
+  {
+    e.Cancel = !Page.IsValid;
+  }
+
   protected void OnFinishButtonClick(object sender, WizardNavigationEventArgs e)
   {
     Membership.Provider.CreateUser(UserNameBox.Text, PasswordBox.Text);
@@ -30,7 +36,7 @@
 <body>
   <form runat="server">
     <h1>Setup</h1>
-    <brisa:UnskippableWizard ID="Wizard" runat="server" OnFinishButtonClick="OnFinishButtonClick">
+    <brisa:UnskippableWizard ID="Wizard" runat="server" OnNextButtonClick="OnNextButtonClick" OnFinishButtonClick="OnFinishButtonClick">
       <WizardSteps>
         <asp:WizardStep ID="AdministratorStep" runat="server" Title="Administrator">
           <p>User name: <asp:TextBox ID="UserNameBox" runat="server" />
