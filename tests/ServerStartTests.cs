@@ -226,7 +226,7 @@ namespace Evdevo.BrisaRa.Tests
                     Thread.Sleep(100);
 
                 int exitCode;
-                Run("kill", null, null, out exitCode, File.ReadAllText(lockFilePath).Trim());
+                Run("sh", null, null, out exitCode, "-c", "kill " + File.ReadAllText(lockFilePath).Trim());
                 Assert.True(service.WaitForExit(30000), "service did not stop");
             }
 
