@@ -167,20 +167,86 @@ namespace Evdevo.BrisaRa.Tests
         {
             Join();
             SetControlling(true);
-            Send(new DesktopInfoMessage { DesktopSize = new CoreSize(8, 4), MonitorBounds = new[] { new CoreRect(0, 0, 8, 4) } });
+            Send(new DesktopInfoMessage { DesktopSize = new CoreSize(128, 64), MonitorBounds = new[] { new CoreRect(0, 0, 128, 64) } });
             var panel = client.HostMainForm.ScreenPanel;
-            PumpUntil(() => panel.ScreenSize.Width == 8);
+            PumpUntil(() => panel.ScreenSize.Width == 128);
 
             // Left half: true color, a red and a blue column; right half: gray levels.
             var colors = new[] { Color.FromArgb(200, 10, 10), Color.FromArgb(10, 20, 250) };
-            Send(EncodeFrame(new TrueColorScreenCodec(8), 1, new CoreRect(0, 0, 4, 4), (x, y) => colors[x % 2]));
-            Send(EncodeFrame(new GrayscaleScreenCodec(8), 0, new CoreRect(4, 0, 4, 4), (x, y) => Color.FromArgb(255, 255, 255)));
+            Send(EncodeFrame(new TrueColorScreenCodec(128), 1, new CoreRect(0, 0, 64, 64), (x, y) => colors[x / 8 % 2]));
+            Send(EncodeFrame(new GrayscaleScreenCodec(128), 0, new CoreRect(64, 0, 64, 64), (x, y) => Color.FromArgb(255, 255, 255)));
 
-            PumpUntil(() => panel.CopyScreen().GetPixel(7, 3).R > 200);
+            PumpUntil(() => panel.CopyScreen().GetPixel(127, 63).R > 200);
             var screen = panel.CopyScreen();
             Assert.Equal(colors[0].ToArgb(), screen.GetPixel(0, 2).ToArgb());
-            Assert.Equal(colors[1].ToArgb(), screen.GetPixel(3, 1).ToArgb());
-            Assert.Equal(Color.FromArgb(255, 255, 255).ToArgb(), screen.GetPixel(5, 0).ToArgb());
+            Assert.Equal(colors[1].ToArgb(), screen.GetPixel(12, 40).ToArgb());
+            Assert.Equal(Color.FromArgb(255, 255, 255).ToArgb(), screen.GetPixel(70, 0).ToArgb());
+        }
+
+        ToolStripMenuItem MenuItem(params string[] path)
+        {
+            var items = client.HostMainForm.MainMenuStrip.Items;
+            ToolStripMenuItem item = null;
+            foreach (var text in path)
+            {
+                item = items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+                items = item.DropDownItems;
+            }
+            return item;
+        }
+
+        /// <summary>
+        /// What opening the drop-down does: its handlers build the items.
+        /// </summary>
+        static void Open(ToolStripDropDownItem item)
+        {
+            typeof(ToolStripDropDownItem).GetMethod("OnDropDownShow", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(item, new object[] { EventArgs.Empty });
+        }
+
+        [Fact]
+        public void FileViewAndToolsCommandsSendTheirMessagesOrChangeTheView()
+        {
+            Join();
+            Send(new SessionConnectionsChangedMessage
+            {
+                CurrentConnectionID = connectionID,
+                Connections = new[] { new SessionConnectionInfo { ConnectionID = connectionID, ProcessType = ProcessType.Host, Attributes = SessionConnectionAttributes.IsControlling | SessionConnectionAttributes.SupportsUserProcessManagement | SessionConnectionAttributes.SupportsFileTransfer } }
+            });
+            Send(new DesktopInfoMessage { DesktopSize = new CoreSize(64, 48), MonitorBounds = new[] { new CoreRect(0, 0, 32, 48), new CoreRect(32, 0, 32, 48) } });
+            PumpUntil(() => MenuItem("File", "Send Ctrl+Alt+Del").Enabled && client.HostMainForm.ScreenPanel.ScreenSize.Width == 64);
+
+            MenuItem("File", "Send Ctrl+Alt+Del").PerformClick();
+            Assert.IsType<SystemKeyCodeMessage>(Receive().Single());
+            MenuItem("File", "Reboot And Reconnect", "Safe Mode").PerformClick();
+            Assert.True(Assert.IsType<RebootReconnectMessage>(Receive().Single()).SafeMode);
+            MenuItem("File", "Reboot And Reconnect", "Normal Mode").PerformClick();
+            Assert.False(Assert.IsType<RebootReconnectMessage>(Receive().Single()).SafeMode);
+            MenuItem("File", "Blank Guest Monitor").PerformClick();
+            Assert.True(Assert.IsType<BlankMonitorMessage>(Receive().Single()).BlankOrUnblank);
+            MenuItem("File", "Disable Guest Control").PerformClick();
+            Assert.True(Assert.IsType<DisableInputMessage>(Receive().Single()).DisableOrEnable);
+            MenuItem("View", "Quality").DropDownItems[2].PerformClick();
+            Assert.Equal(2, Assert.IsType<QualitySchemeMessage>(Receive().Single()).SchemeIndex);
+            MenuItem("Tools", "Receive Sound").PerformClick();
+            Assert.True(Assert.IsType<SoundLevelMessage>(Receive().Single()).OnOrOff);
+            MenuItem("Tools", "Receive Files...").PerformClick();
+            Assert.IsType<ReceiveFilesMessage>(Receive().Single());
+
+            // View: the second monitor alone, zoom 200 %, top-most. (Full screen is the maximized window
+            // state, which needs a window manager: bare Xvfb has none.)
+            var monitorItem = MenuItem("View", "Monitor");
+            Open(monitorItem);
+            var panelHost = (ToolStripControlHost)monitorItem.DropDownItems[0];
+            panelHost.Control.Controls.OfType<Button>().Single(b => b.Text == "Monitor 2").PerformClick();
+            PumpUntil(() => client.HostMainForm.ScreenPanel.ScreenCropBounds == new Rectangle(32, 0, 32, 48));
+
+            var zoomItem = MenuItem("View", "Zoom");
+            Open(zoomItem);
+            zoomItem.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == string.Format("{0:0.##%}", 2f)).PerformClick();
+            Assert.Equal(2f, client.HostMainForm.ScreenPanel.ScreenScale);
+
+            MenuItem("View", "Always On Top").PerformClick();
+            PumpUntil(() => client.HostMainForm.TopMost);
         }
 
         /// <summary>
