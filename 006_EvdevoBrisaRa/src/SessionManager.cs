@@ -987,7 +987,7 @@ namespace Evdevo.BrisaRa
                                      (hostFilter == null || hostFilter.IsMatch(ss.Host ?? String.Empty)) && 
                                      (notesFilter == null || notesFilter.IsMatch(ss.Notes ?? String.Empty))).ToArray();
 
-                    var sessionGroupSummary = new SessionGroupSummary {Name = sessionGroup.Name, IncludeSelfInvitations = sessionGroup.IncludeSelfInvitations, SessionCount = sessionSummaries.Length};
+                    var sessionGroupSummary = new SessionGroupSummary {Name = sessionGroup.Name, SessionType = sessionGroup.SessionType, IncludeSelfInvitations = sessionGroup.IncludeSelfInvitations, SessionCount = sessionSummaries.Length};
 
                     // Variable groups are cached per variable set. A hash collision between
                     // different variable sets would share one cached result.

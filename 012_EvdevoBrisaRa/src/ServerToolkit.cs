@@ -42,6 +42,9 @@ namespace Evdevo.BrisaRa {
 		public virtual void FixupHttpListenerContext(HttpListenerContext context) { }
 		public virtual bool IsWindowsAuthenticationSupported() { return false; }
 		public virtual bool IsHttpRuntimeShuttingDown() { return false; }
+		public virtual void TryAddCacheDependency(HttpResponse response, System.Web.Caching.CacheDependency dependency) {
+			try { response.AddCacheDependency(dependency); } catch (Exception ex) { TypeTrace<Exception>.TraceException(ex); }
+		}
 		public virtual bool ShouldKickStartServicesBeforeStart() { return false; }
 		public virtual void SaveConfiguration(Configuration configuration) { configuration.Save(ConfigurationSaveMode.Minimal); }
 		public virtual object[] DeserializeToIntermediateObjects(JavaScriptSerializer serializer, string parametersString) { return (object[])serializer.DeserializeObject(parametersString); }

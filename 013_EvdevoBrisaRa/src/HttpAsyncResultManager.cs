@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
@@ -11,7 +12,7 @@ namespace Evdevo.BrisaRa
   public static class HttpAsyncResultManager
   {
     private static readonly object syncLock = new object();
-    private static Set<IAsyncResult> incompleteAbortableResults;
+    private static HashSet<IAsyncResult> incompleteAbortableResults;
 
     public static void EnlistResult(IAsyncResult result)
     {
@@ -22,7 +23,7 @@ namespace Evdevo.BrisaRa
       {
         if (incompleteAbortableResults == null)
         {
-          incompleteAbortableResults = new Set<IAsyncResult>();
+          incompleteAbortableResults = new HashSet<IAsyncResult>();
           // The polling thread starts only once, when the first result is enlisted, and never
           // exits.
           Singleton<Toolkit>.Instance.CreateThread("HttpAsyncResultManager", CorePriority.Normal, RunHttpRuntimeShutdownThread).Start();

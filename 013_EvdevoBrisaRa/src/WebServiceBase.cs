@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Security;
 using System.Text.RegularExpressions;
 using System.Web;
+using System.Web.Compilation;
 using System.Web.Script.Serialization;
 using Evdevo.BrisaRa;
 
@@ -40,6 +41,10 @@ namespace Evdevo.BrisaRa {
         var webMethod = methodMap.TryGetValue(pips[1]);
         if (webMethod == null)
           throw new ArgumentException(String.Format("Web method '{0}' does not exist", pips[1]));
+
+        // A permission the user lacks ends the call with a SecurityException, which answers 401.
+        foreach (var permissionName in webMethod.DemandedPermissionNames)
+          Permissions.AssertPermission(permissionName, true);
 
         IEnumerable<object> deserializedValues = null;
 
@@ -84,14 +89,29 @@ namespace Evdevo.BrisaRa {
 
     public static Dictionary<String, string[]> GetWebMethodParameterMap(Type type) { return GetWebMethods(type).ToDictionary((wm => wm.MethodName), (wm => wm.ParameterNames)); }
 
+    /// <summary>
+    /// The service compiled from the .ashx at the virtual path, with its URL relative to the
+    /// application and its web methods' parameter names.
+    /// </summary>
+    public static WebServiceInfo GetWebServiceInfo(string virtualPath) { return GetWebServiceInfo(virtualPath, BuildManager.GetCompiledType(virtualPath)); }
+
+    /// <summary>
+    /// The same for a service whose type is given: an .ashx naming a type of the program itself is
+    /// registered in web.config, as the build manager looks types up only in the bin folder's
+    /// libraries.
+    /// </summary>
+    public static WebServiceInfo GetWebServiceInfo(string virtualPath, Type type) { return new WebServiceInfo(VirtualPathUtility.ToAppRelative(virtualPath).TrimStart('~', '/'), GetWebMethods(type).Select(wm => Extensions.CreateKeyValuePair(wm.MethodName, (IList<string>)wm.ParameterNames)).ToList()); }
+
     public void EndProcessRequest(IAsyncResult result) {
       // Only results created by this handler are accepted.
       var wareResult = (result as WebAsyncResult).AssertNonNull();
 
       var requestOrigin = wareResult.Context.Request.Headers["Origin"];
-      // The origin is echoed, with credentials allowed, only when it and the configured filter are
-      // both set and the filter regex matches it.
-      if (!string.IsNullOrEmpty(requestOrigin) && !string.IsNullOrEmpty(AppSettingsCache.AccessControlOriginFilter) && Regex.IsMatch(requestOrigin, AppSettingsCache.AccessControlOriginFilter)) {
+      // The service's own [AccessControlOriginFilter] comes before the configured one.
+      var accessControlOriginFilter = GetType().GetCustomAttributes(typeof(AccessControlOriginFilterAttribute), true).Cast<AccessControlOriginFilterAttribute>().Select(a => a.Filter).FirstOrDefault() ?? AppSettingsCache.AccessControlOriginFilter;
+      // The origin is echoed, with credentials allowed, only when it and the filter are both set
+      // and the filter regex matches it.
+      if (!string.IsNullOrEmpty(requestOrigin) && !string.IsNullOrEmpty(accessControlOriginFilter) && Regex.IsMatch(requestOrigin, accessControlOriginFilter)) {
         wareResult.Context.Response.AppendHeader("Access-Control-Allow-Origin", requestOrigin);
         wareResult.Context.Response.AppendHeader("Access-Control-Allow-Credentials", "true");
       }
@@ -110,6 +130,9 @@ namespace Evdevo.BrisaRa {
         object value = null;
         try { value = wareResult.End(); }
         catch (Exception exception) {
+          // What the web method threw comes wrapped by the reflection call.
+          if (exception is TargetInvocationException && exception.InnerException != null)
+            exception = exception.InnerException;
           // SecurityException maps to 401 and anything else to 500; the stack trace is included
           // only when debugging is enabled.
           wareResult.Context.Response.StatusCode = exception is SecurityException ? 401 : 500;
@@ -160,6 +183,13 @@ namespace Evdevo.BrisaRa {
 
       public string MethodName { get; protected set; }
 
+      /// <summary>
+      /// The [DemandPermission] names on the method and on its service class.
+      /// </summary>
+      public string[] DemandedPermissionNames { get; protected set; }
+
+      protected static string[] GetDemandedPermissionNames(MethodInfo methodInfo) { return methodInfo.DeclaringType.GetCustomAttributes(typeof(DemandPermissionAttribute), true).Concat(methodInfo.GetCustomAttributes(typeof(DemandPermissionAttribute), true)).Cast<DemandPermissionAttribute>().Select(a => a.PermissionName).ToArray(); }
+
       public abstract WebAsyncResult CreateAsyncResult(WebServiceBase webService, HttpContext context, object[] parameters, AsyncCallback callback, object state);
 
       public string[] ParameterNames { get; private set; }
@@ -196,6 +226,7 @@ namespace Evdevo.BrisaRa {
         BeginMethodInfo = methodInfo.AssertArgumentNonNull();
         // BeginFoo is exposed as Foo.
         MethodName = methodInfo.Name.Substring("Begin".Length);
+        DemandedPermissionNames = GetDemandedPermissionNames(methodInfo);
         // EndFoo must exist on the same type, or construction fails.
         EndMethodInfo = methodInfo.DeclaringType.GetMethod("End" + MethodName).AssertNonNull();
 
@@ -225,7 +256,7 @@ namespace Evdevo.BrisaRa {
 
           // Appends the callback from ExecuteAsync and a null state, then finishes through EndFoo
           // with the returned result.
-          ExecuteAsync(callback => owner.BeginMethodInfo.Invoke(webService, parameters.AssertArgumentNonNull().Concat(new object[] {callback, null}).ToArray()), result => owner.EndMethodInfo.Invoke(webService, new object[] {result}));
+          ExecuteAsync(callback => (IAsyncResult)owner.BeginMethodInfo.Invoke(webService, parameters.AssertArgumentNonNull().Concat(new object[] {callback, null}).ToArray()), result => owner.EndMethodInfo.Invoke(webService, new object[] {result}));
         }
       }
     }
@@ -234,6 +265,7 @@ namespace Evdevo.BrisaRa {
       public SyncWebMethod(MethodInfo methodInfo) {
         MainMethodInfo = methodInfo.AssertArgumentNonNull();
         MethodName = methodInfo.Name;
+        DemandedPermissionNames = GetDemandedPermissionNames(methodInfo);
 
         var parameterInfos = methodInfo.GetParameters();
         InitializeParameters(parameterInfos);
