@@ -158,12 +158,13 @@ namespace Evdevo.BrisaRa
                 if (this.IsDisposed)
                     return;
 
-                this.listenerSocket.BeginAccept(this.OnAccept, null);
-
                 RelayNetworkConnection networkConnection = null;
 
                 try
                 {
+                    // inside the try: the listener may be closed by Dispose before IsDisposed is set
+                    this.listenerSocket.BeginAccept(this.OnAccept, null);
+
                     Socket clientSocket = this.listenerSocket.EndAccept(result);
 
                     Toolkit.Instance.SetSocketKeepAliveOptions(clientSocket, 60000, 500);
