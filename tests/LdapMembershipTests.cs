@@ -1,14 +1,20 @@
 extern alias Server;
 
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web;
+using System.Xml.Linq;
 using Server::Evdevo.BrisaRa;
+using S = Server::Evdevo.BrisaRa;
 using Xunit;
 
 namespace Evdevo.BrisaRa.Tests
@@ -19,7 +25,7 @@ namespace Evdevo.BrisaRa.Tests
     /// </summary>
     public sealed class SlapdFixture : IDisposable
     {
-        const string Suffix = "dc=example,dc=test";
+        public const string Suffix = "dc=example,dc=test";
         readonly string directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         readonly Process process;
 
@@ -57,7 +63,7 @@ namespace Evdevo.BrisaRa.Tests
                 User("bob", "people", "Bob Example", "bobpw", "contractor"),
                 User("carol", "people", "Carol Example", "carolpw", "staff"),
                 User("carol", "others", "Carol Other", "carolpw", "staff"),
-                Entry("cn=Administrators,ou=groups," + Suffix, "objectClass: groupOfNames", "cn: Administrators", "member: uid=alice,ou=people," + Suffix),
+                Entry("cn=Administrator,ou=groups," + Suffix, "objectClass: groupOfNames", "cn: Administrator", "member: uid=alice,ou=people," + Suffix),
                 Entry("cn=Support,ou=groups," + Suffix, "objectClass: groupOfNames", "cn: Support", "member: uid=alice,ou=people," + Suffix, "member: uid=bob,ou=people," + Suffix, "description: Support staff")) + "\n");
 
             Run("/usr/sbin/slapadd", "-f " + configPath + " -l " + dataPath).WaitForExit();
@@ -152,7 +158,7 @@ namespace Evdevo.BrisaRa.Tests
             Assert.False(provider.ValidateUser("alice", "wrong"));
             Assert.False(provider.ValidateUser("nobody", "alicepw"));
 
-            Assert.Equal(new[] { "Administrators", "Support" }, provider.GetRolesForUser("alice").OrderBy(r => r));
+            Assert.Equal(new[] { "Administrator", "Support" }, provider.GetRolesForUser("alice").OrderBy(r => r));
             Assert.Equal(new[] { "Support" }, provider.GetRolesForUser("bob"));
 
             var user = (DisplayNameMembershipUser)provider.GetUser("alice", false);
@@ -199,6 +205,122 @@ namespace Evdevo.BrisaRa.Tests
 
             Assert.Empty(provider.GetRolesForUser("alice"));
             Assert.Contains("InvalidOperationException", trace.ToString());
+        }
+    }
+    /// <summary>
+    /// The web server as the program starts it, with web.config's membership pointed at the
+    /// directory: its login page checks directory passwords, and the Administer permission comes
+    /// with the directory group named as the role that holds it.
+    /// </summary>
+    public class LdapWebLoginTests : IClassFixture<SlapdFixture>, IDisposable
+    {
+        readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "web-" + Path.GetRandomFileName())).FullName;
+        readonly string baseUri;
+        readonly S.WebServerAppDomainService service;
+        readonly CookieContainer cookies = new CookieContainer();
+
+        public LdapWebLoginTests(SlapdFixture slapd)
+        {
+            var repositoryRoot = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(repositoryRoot.FullName, "BrisaRa.slnx")))
+                repositoryRoot = repositoryRoot.Parent;
+
+            foreach (var folder in new[] { "Bin", "App_WebResources", "App_Data" })
+                Directory.CreateDirectory(Path.Combine(root, folder));
+            foreach (var file in Directory.GetFiles(Path.Combine(repositoryRoot.FullName, "Bin")))
+                File.Copy(file, Path.Combine(root, "Bin", Path.GetFileName(file)));
+            foreach (var file in Directory.GetFiles(repositoryRoot.FullName, "*.aspx").Concat(new[] { "web.config", "App_WebResources/Web.resx" }.Select(f => Path.Combine(repositoryRoot.FullName, f))))
+                File.Copy(file, Path.Combine(root, file.Substring(repositoryRoot.FullName.Length + 1)));
+            File.WriteAllText(Path.Combine(root, "App_Data", "Role.xml"), "<Roles><Role><Name>Administrator</Name><PermissionEntries><PermissionEntry Name=\"Administer\" AccessControlType=\"Allow\" /></PermissionEntries></Role></Roles>");
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            baseUri = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var configPath = Path.Combine(root, "web.config");
+            var document = XDocument.Load(configPath);
+            var appSettings = document.Root.Element("appSettings").Elements("add").ToDictionary(e => (string)e.Attribute("key"));
+            appSettings["WebServerListenUri"].SetAttributeValue("value", baseUri + "/");
+            appSettings["IsSetup"].SetAttributeValue("value", "true");
+            var membership = document.Root.Element("system.web").Element("membership");
+            membership.SetAttributeValue("defaultProvider", "LdapMembershipProvider");
+            var ldap = membership.Element("providers").Elements("add").Single(e => (string)e.Attribute("name") == "LdapMembershipProvider");
+            var config = slapd.CreateConfig();
+            foreach (string key in config)
+                ldap.SetAttributeValue(key, config[key]);
+            document.Save(configPath);
+
+            service = new S.WebServerAppDomainService("BrisaRa Web Server LDAP Test", null, root, null);
+            service.StartService();
+        }
+
+        public void Dispose()
+        {
+            service.StopService();
+            Directory.Delete(root, true);
+        }
+
+        HttpWebResponse Request(string path, IDictionary<string, string> form = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(baseUri + path);
+            request.AllowAutoRedirect = false;
+            request.CookieContainer = cookies;
+            request.Timeout = 120000;
+            if (form != null)
+            {
+                var body = Encoding.UTF8.GetBytes(string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                using (var stream = request.GetRequestStream())
+                    stream.Write(body, 0, body.Length);
+            }
+            try
+            {
+                return (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                return (HttpWebResponse)ex.Response;
+            }
+        }
+
+        /// <summary>Logs in on the login page's form, as posted back; returns the response.</summary>
+        HttpWebResponse LogIn(string userName, string password)
+        {
+            const string loginPath = "/Login.aspx?ReturnUrl=%2fHost";
+            string page;
+            using (var response = Request(loginPath))
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                page = reader.ReadToEnd();
+
+            var form = Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>()
+                .ToDictionary(m => m.Groups[1].Value, m => HttpUtility.HtmlDecode(m.Groups[2].Value));
+            form["UserNameBox"] = userName;
+            form["PasswordBox"] = password;
+            form["LoginButton"] = "Login";
+            return Request(loginPath, form);
+        }
+
+        [Fact]
+        public void LoginAcceptsDirectoryPasswordAndRolesComeFromGroups()
+        {
+            using (var response = LogIn("alice", "wrong"))
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                Assert.Contains("Login failed.", reader.ReadToEnd());
+
+            using (var response = LogIn("bob", "bobpw"))
+                Assert.Equal("/Host", response.Headers["Location"]);
+            using (var response = Request("/Administration"))
+                Assert.EndsWith("Reason=" + (int)S.LoginReason.PermissionsInsufficient, response.Headers["Location"]);
+
+            using (var response = LogIn("alice", "alicepw"))
+                Assert.Equal("/Host", response.Headers["Location"]);
+            using (var response = Request("/Host"))
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                Assert.Contains("Signed in as Alice Example.", reader.ReadToEnd());
+            using (var response = Request("/Administration"))
+                Assert.Null(response.Headers["Location"]);
         }
     }
 }

@@ -4,14 +4,15 @@
 // "host[:port]" that binds simply (a DN and password, or anonymously) on first use when AutoBind is
 // set, and subtree/one-level/base searches whose entries and string attribute values come back;
 // a failure is an LdapException with the server's result code and the entries received before it.
-// The protocol work is done by Novell.Directory.Ldap, which Mono ships.
+// The protocol work is done by OpenLDAP's client library (libldap), as .NET's own Linux build of
+// this assembly does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
-using NovellLdap = Novell.Directory.Ldap;
+using System.Runtime.InteropServices;
 
 namespace System.DirectoryServices.Protocols
 {
@@ -181,13 +182,10 @@ namespace System.DirectoryServices.Protocols
 
     public class LdapConnection : IDisposable
     {
-        // The port of ldap:// and of ldaps://.
-        const int DefaultPort = 389;
-        const int DefaultSslPort = 636;
         // LDAP result code: the server can't be reached.
         const int ServerDown = 81;
 
-        NovellLdap.LdapConnection connection;
+        IntPtr ld;
         bool isBound;
 
         public LdapConnection(string server) : this(new LdapDirectoryIdentifier(server))
@@ -209,18 +207,22 @@ namespace System.DirectoryServices.Protocols
 
         public void Bind()
         {
-            EnsureConnected();
+            EnsureInitialized();
+
+            var password = AuthType == AuthType.Anonymous || Credential == null ? "" : Credential.Password ?? "";
+            var passwordBytes = Encoding.UTF8.GetBytes(password);
+            var passwordHandle = GCHandle.Alloc(passwordBytes, GCHandleType.Pinned);
 
             try
             {
-                if (AuthType == AuthType.Anonymous || Credential == null)
-                    connection.Bind(3, null, (string)null);
-                else
-                    connection.Bind(3, Credential.UserName, Credential.Password);
+                var credentials = new Native.berval { bv_len = (IntPtr)passwordBytes.Length, bv_val = passwordHandle.AddrOfPinnedObject() };
+                var dn = AuthType == AuthType.Anonymous || Credential == null ? null : Credential.UserName;
+
+                ThrowIfError(Native.ldap_sasl_bind_s(ld, dn, null, ref credentials, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero), null);
             }
-            catch (NovellLdap.LdapException ex)
+            finally
             {
-                throw new LdapException(ex.ResultCode, ex.LdapErrorMessage ?? ex.Message);
+                passwordHandle.Free();
             }
 
             isBound = true;
@@ -232,73 +234,158 @@ namespace System.DirectoryServices.Protocols
             if (searchRequest == null)
                 throw new NotSupportedException("Only search requests are supported.");
 
-            EnsureConnected();
+            EnsureInitialized();
 
             if (AutoBind && !isBound)
                 Bind();
 
-            var entries = new List<SearchResultEntry>();
-
             // An empty list of attribute names asks for all of them, as a null name in the list does.
             var attributes = searchRequest.Attributes.Where(a => !string.IsNullOrEmpty(a)).ToArray();
+            IntPtr result;
+
+            var error = Native.ldap_search_ext_s(ld, searchRequest.DistinguishedName, (int)searchRequest.Scope, searchRequest.Filter, attributes.Length == 0 ? null : attributes.Concat(new string[] { null }).ToArray(), 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, out result);
+
+            // A lost connection is made again, and the search sent once more, when AutoReconnect is set.
+            if (error == Native.LDAP_SERVER_DOWN && SessionOptions.AutoReconnect)
+            {
+                if (result != IntPtr.Zero)
+                    Native.ldap_msgfree(result);
+                Dispose();
+                return SendRequest(request);
+            }
+
+            var entries = new List<SearchResultEntry>();
 
             try
             {
-                var results = connection.Search(searchRequest.DistinguishedName, (int)searchRequest.Scope, searchRequest.Filter, attributes.Length == 0 ? null : attributes, false);
-
-                while (results.hasMore())
-                {
-                    var entry = results.next();
-                    var entryAttributes = entry.getAttributeSet().Cast<NovellLdap.LdapAttribute>().Select(a => new DirectoryAttribute(a.Name, a.StringValueArray));
-
-                    entries.Add(new SearchResultEntry(entry.DN, new SearchResultAttributeCollection(entryAttributes)));
-                }
+                for (var entry = Native.ldap_first_entry(ld, result); entry != IntPtr.Zero; entry = Native.ldap_next_entry(ld, entry))
+                    entries.Add(new SearchResultEntry(TakeString(Native.ldap_get_dn(ld, entry)), new SearchResultAttributeCollection(GetAttributes(entry))));
             }
-            catch (NovellLdap.LdapException ex)
+            finally
             {
-                throw new LdapException(ex.ResultCode, ex.LdapErrorMessage ?? ex.Message, entries);
+                if (result != IntPtr.Zero)
+                    Native.ldap_msgfree(result);
             }
+
+            ThrowIfError(error, entries);
 
             return new SearchResponse(new SearchResultEntryCollection(entries));
         }
 
-        /// <summary>
-        /// Connects on first use, and again after the connection was lost when AutoReconnect is
-        /// set; a new connection must bind again.
-        /// </summary>
-        void EnsureConnected()
+        IEnumerable<DirectoryAttribute> GetAttributes(IntPtr entry)
         {
-            if (connection != null && connection.Connected)
+            var attributes = new List<DirectoryAttribute>();
+            IntPtr ber;
+
+            for (var namePointer = Native.ldap_first_attribute(ld, entry, out ber); namePointer != IntPtr.Zero; namePointer = Native.ldap_next_attribute(ld, entry, ber))
+            {
+                var name = TakeString(namePointer);
+                var values = new List<string>();
+                var valuesPointer = Native.ldap_get_values_len(ld, entry, name);
+
+                if (valuesPointer != IntPtr.Zero)
+                {
+                    for (var i = 0; ; i++)
+                    {
+                        var valuePointer = Marshal.ReadIntPtr(valuesPointer, i * IntPtr.Size);
+                        if (valuePointer == IntPtr.Zero)
+                            break;
+
+                        var value = (Native.berval)Marshal.PtrToStructure(valuePointer, typeof(Native.berval));
+                        var bytes = new byte[(int)value.bv_len];
+                        Marshal.Copy(value.bv_val, bytes, 0, bytes.Length);
+                        values.Add(Encoding.UTF8.GetString(bytes));
+                    }
+
+                    Native.ldap_value_free_len(valuesPointer);
+                }
+
+                attributes.Add(new DirectoryAttribute(name, values.ToArray()));
+            }
+
+            if (ber != IntPtr.Zero)
+                Native.ber_free(ber, 0);
+
+            return attributes;
+        }
+
+        static string TakeString(IntPtr pointer)
+        {
+            var text = Marshal.PtrToStringAnsi(pointer);
+            Native.ldap_memfree(pointer);
+            return text;
+        }
+
+        static void ThrowIfError(int error, IEnumerable<object> partialResults)
+        {
+            if (error == 0)
                 return;
 
-            if (connection != null && !SessionOptions.AutoReconnect)
-                throw new LdapException(ServerDown, "The LDAP server is unavailable.");
+            // libldap's codes below zero are its own (the server can't be reached, a bad filter ...).
+            var message = Marshal.PtrToStringAnsi(Native.ldap_err2string(error));
+            throw new LdapException(error == Native.LDAP_SERVER_DOWN ? ServerDown : error, message, partialResults ?? new object[0]);
+        }
+
+        /// <summary>
+        /// Opens the session on first use: ldap:// to host[:port], or ldaps:// with SecureSocketLayer;
+        /// LDAP version 3. The connection itself is made by the first operation; a new session must
+        /// bind again.
+        /// </summary>
+        void EnsureInitialized()
+        {
+            if (ld != IntPtr.Zero)
+                return;
 
             var server = ((LdapDirectoryIdentifier)Directory).Servers.FirstOrDefault() ?? "localhost";
-            var colonIndex = server.LastIndexOf(':');
-            var host = colonIndex < 0 ? server : server.Substring(0, colonIndex);
-            var port = colonIndex < 0 ? (SessionOptions.SecureSocketLayer ? DefaultSslPort : DefaultPort) : int.Parse(server.Substring(colonIndex + 1));
+            var uri = (SessionOptions.SecureSocketLayer ? "ldaps://" : "ldap://") + server;
 
-            var c = new NovellLdap.LdapConnection();
-            c.SecureSocketLayer = SessionOptions.SecureSocketLayer;
+            ThrowIfError(Native.ldap_initialize(out ld, uri), null);
 
-            try
-            {
-                c.Connect(host, port);
-            }
-            catch (NovellLdap.LdapException ex)
-            {
-                throw new LdapException(ex.ResultCode, ex.LdapErrorMessage ?? ex.Message);
-            }
-
-            connection = c;
+            var version = 3;
+            Native.ldap_set_option(ld, Native.LDAP_OPT_PROTOCOL_VERSION, ref version);
             isBound = false;
         }
 
         public void Dispose()
         {
-            if (connection != null && connection.Connected)
-                connection.Disconnect();
+            if (ld != IntPtr.Zero)
+                Native.ldap_unbind_ext_s(ld, IntPtr.Zero, IntPtr.Zero);
+
+            ld = IntPtr.Zero;
+        }
+
+        /// <summary>OpenLDAP's client library, the one slapd's package brings.</summary>
+        static class Native
+        {
+            const string Ldap = "libldap-2.5.so.0";
+            const string Lber = "liblber-2.5.so.0";
+
+            public const int LDAP_OPT_PROTOCOL_VERSION = 0x0011;
+            public const int LDAP_SERVER_DOWN = -1;
+
+            [StructLayout(LayoutKind.Sequential)]
+            public struct berval
+            {
+                public IntPtr bv_len;
+                public IntPtr bv_val;
+            }
+
+            [DllImport(Ldap)] public static extern int ldap_initialize(out IntPtr ld, string uri);
+            [DllImport(Ldap)] public static extern int ldap_set_option(IntPtr ld, int option, ref int invalue);
+            [DllImport(Ldap)] public static extern int ldap_sasl_bind_s(IntPtr ld, string dn, string mechanism, ref berval cred, IntPtr serverctrls, IntPtr clientctrls, IntPtr servercredp);
+            [DllImport(Ldap)] public static extern int ldap_search_ext_s(IntPtr ld, string @base, int scope, string filter, string[] attrs, int attrsonly, IntPtr serverctrls, IntPtr clientctrls, IntPtr timeout, int sizelimit, out IntPtr res);
+            [DllImport(Ldap)] public static extern IntPtr ldap_first_entry(IntPtr ld, IntPtr chain);
+            [DllImport(Ldap)] public static extern IntPtr ldap_next_entry(IntPtr ld, IntPtr entry);
+            [DllImport(Ldap)] public static extern IntPtr ldap_get_dn(IntPtr ld, IntPtr entry);
+            [DllImport(Ldap)] public static extern IntPtr ldap_first_attribute(IntPtr ld, IntPtr entry, out IntPtr ber);
+            [DllImport(Ldap)] public static extern IntPtr ldap_next_attribute(IntPtr ld, IntPtr entry, IntPtr ber);
+            [DllImport(Ldap)] public static extern IntPtr ldap_get_values_len(IntPtr ld, IntPtr entry, string target);
+            [DllImport(Ldap)] public static extern void ldap_value_free_len(IntPtr vals);
+            [DllImport(Ldap)] public static extern void ldap_memfree(IntPtr p);
+            [DllImport(Ldap)] public static extern int ldap_msgfree(IntPtr lm);
+            [DllImport(Ldap)] public static extern int ldap_unbind_ext_s(IntPtr ld, IntPtr serverctrls, IntPtr clientctrls);
+            [DllImport(Ldap)] public static extern IntPtr ldap_err2string(int err);
+            [DllImport(Lber)] public static extern void ber_free(IntPtr ber, int freebuf);
         }
     }
 }
