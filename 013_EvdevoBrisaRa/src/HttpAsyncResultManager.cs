@@ -26,7 +26,10 @@ namespace Evdevo.BrisaRa
           incompleteAbortableResults = new HashSet<IAsyncResult>();
           // The polling thread starts only once, when the first result is enlisted, and never
           // exits.
-          Singleton<Toolkit>.Instance.CreateThread("HttpAsyncResultManager", CorePriority.Normal, RunHttpRuntimeShutdownThread).Start();
+          var thread = Singleton<Toolkit>.Instance.CreateThread("HttpAsyncResultManager", CorePriority.Normal, RunHttpRuntimeShutdownThread);
+          // In the background, so that it keeps no process running.
+          thread.IsBackground = true;
+          thread.Start();
         }
         incompleteAbortableResults.Add(result);
       }
