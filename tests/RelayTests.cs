@@ -19,44 +19,61 @@ namespace Evdevo.BrisaRa.Tests
     /// <summary>
     /// RelayManager as Program runs it: in a domain of its own reading the repository's web.config
     /// (relay and session manager on free ports), driven over loopback with the handshake
-    /// messages. The session manager it asks is GrantingSessionManager below, which grants every
-    /// connection: the real one wants a licence for a host's connection (see SessionManagerTests).
+    /// messages. It asks either the real session manager, which wants a licence for a host's
+    /// connection, or GrantingSessionManager below, which grants every connection, so that host
+    /// and guest can be paired here.
     /// </summary>
     public class RelayTests : IDisposable
     {
         readonly string directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         readonly GrantingSessionManager sessionManager = new GrantingSessionManager();
-        readonly ServiceHost sessionManagerHost;
-        readonly AppDomain domain;
-        readonly AppDomainRoot relay;
+        readonly List<AppDomain> domains = new List<AppDomain>();
         readonly RSACryptoServiceProvider publicKey = new RSACryptoServiceProvider();
         readonly int relayPort = GetFreePort();
+        readonly int sessionManagerPort = GetFreePort();
         readonly List<RelayClient> clients = new List<RelayClient>();
+        ServiceHost sessionManagerHost;
+        AppDomainRoot sessionManagerService;
+        AppDomainRoot relay;
 
         public RelayTests()
         {
-            var sessionManagerPort = GetFreePort();
             var root = Path.GetDirectoryName(new Uri(typeof(RelayTests).Assembly.CodeBase).LocalPath);
             while (!File.Exists(Path.Combine(root, "web.config")))
                 root = Path.GetDirectoryName(root);
 
             var configuration = File.ReadAllText(Path.Combine(root, "web.config"))
+                .Replace("App_Data/", directory + "/")
                 .Replace("127.0.0.1:8041", "127.0.0.1:" + relayPort)
                 .Replace("127.0.0.1:8042", "127.0.0.1:" + sessionManagerPort);
             File.WriteAllText(Path.Combine(directory, "web.config"), configuration);
             publicKey.ImportCspBlob(Convert.FromBase64String(Regex.Match(configuration, "key=\"AsymmetricKey\" value=\"([^\"]+)\"").Groups[1].Value));
+        }
 
-            sessionManagerHost = new ServiceHost(sessionManager);
-            sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager");
-            sessionManagerHost.Open();
-
+        AppDomain CreateDomain(string name)
+        {
             var setup = new AppDomainSetup
             {
                 ApplicationBase = Path.GetDirectoryName(new Uri(typeof(RelayTests).Assembly.CodeBase).LocalPath),
                 ConfigurationFile = Path.Combine(directory, "web.config"),
             };
-            domain = AppDomain.CreateDomain("Relay", null, setup);
-            relay = (AppDomainRoot)domain.CreateInstanceAndUnwrap(typeof(RelayManager).Assembly.FullName, typeof(RelayManager).FullName);
+            var domain = AppDomain.CreateDomain(name, null, setup);
+            domains.Add(domain);
+            return domain;
+        }
+
+        void Start(bool grantingSessionManager)
+        {
+            if (grantingSessionManager)
+            {
+                sessionManagerHost = new ServiceHost(sessionManager);
+                sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager");
+                sessionManagerHost.Open();
+            }
+            else
+                sessionManagerService = (AppDomainRoot)CreateDomain("SessionManager").CreateInstanceAndUnwrap(typeof(SessionManagerServiceHost).Assembly.FullName, typeof(SessionManagerServiceHost).FullName);
+
+            relay = (AppDomainRoot)CreateDomain("Relay").CreateInstanceAndUnwrap(typeof(RelayManager).Assembly.FullName, typeof(RelayManager).FullName);
         }
 
         static int GetFreePort()
@@ -80,9 +97,10 @@ namespace Evdevo.BrisaRa.Tests
             try
             {
                 clients.ForEach(c => c.Dispose());
-                relay.Dispose();
-                AppDomain.Unload(domain);
-                sessionManagerHost.Close();
+                relay?.Dispose();
+                sessionManagerService?.Dispose();
+                domains.ForEach(AppDomain.Unload);
+                sessionManagerHost?.Close();
                 Directory.Delete(directory, true);
             }
             catch (Exception)
@@ -93,6 +111,7 @@ namespace Evdevo.BrisaRa.Tests
         [Fact]
         public void HostWaitsGuestJoinsBytesPassBothWaysAndEndingClosesBoth()
         {
+            Start(true);
             var sessionID = Guid.NewGuid();
             var key = new byte[16];
             new Random().NextBytes(key);
@@ -137,6 +156,8 @@ namespace Evdevo.BrisaRa.Tests
         [Fact]
         public void UnknownSessionIsNotFoundAndInstanceTestAnswersOnSameConnection()
         {
+            Start(true);
+            var domain = relay.GetAppDomain();
             domain.DoCallBack(StoreInstanceHashCode);
             var instanceCode = (int)domain.GetData("InstanceHashCode");
 
@@ -155,6 +176,27 @@ namespace Evdevo.BrisaRa.Tests
             // Bytes before any session are not relayed: the connection is closed.
             client.SendBytes("x");
             Assert.True(client.IsClosed());
+        }
+
+        [Fact]
+        public void WithTheSessionManagerGuestWaitsSameMachineIsAlreadyCreatedAndHostNeedsLicence()
+        {
+            Start(false);
+            var sessionID = Guid.NewGuid();
+
+            var guest = Connect();
+            guest.Send(new CreateSessionMessage2 { SessionID = sessionID, ProcessType = ProcessType.Guest, Tag = "PC-01", Host = "pc01", EncryptedEncryptionKey = publicKey.Encrypt(new byte[16], false) });
+            guest.Receive<ConnectionWaitingMessage>();
+
+            // The session manager finds the machine's session again and the relay names it.
+            var again = Connect();
+            again.Send(new CreateSessionMessage2 { SessionID = Guid.NewGuid(), ProcessType = ProcessType.Guest, Tag = "PC-01", Host = "pc01", EncryptedEncryptionKey = publicKey.Encrypt(new byte[16], false) });
+            Assert.Equal(sessionID, again.Receive<SessionAlreadyCreatedMessage>().SessionID);
+
+            // No licence is installed, so a host's connection is refused and the guest still waits.
+            var host = Connect();
+            host.Send(new ConnectSessionMessage2 { SessionID = sessionID, ProcessType = ProcessType.Host, MaxEncryptionKeyBitLength = 256 });
+            host.Receive<SessionNotLicensedMessage>();
         }
 
         static void StoreInstanceHashCode()
