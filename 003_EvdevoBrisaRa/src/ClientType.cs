@@ -9,6 +9,12 @@ namespace Evdevo.BrisaRa
         DotNetWinForms,
         JavaSwing,
         JavaAndroid,
-        MonoTouchIos
+        MonoTouchIos,
+        // The categories whose client configuration the server's download handlers hand out:
+        // Support and ClickOnce for the Windows (.NET) client, Guest and JavaDirect for the Java one.
+        Support,
+        Guest,
+        ClickOnce,
+        JavaDirect
     }
 }

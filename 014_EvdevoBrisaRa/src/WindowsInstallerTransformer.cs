@@ -16,7 +16,11 @@ namespace Evdevo.BrisaRa
             Type typeFromProgID;
             try
             {
-                typeFromProgID = Type.GetTypeFromProgID("WindowsInstaller.Installer");
+                // Where there is no COM (Mono), the automation object's stand-in
+                // (stubs/WindowsInstallerAutomation) takes its place.
+                typeFromProgID = Environment.OSVersion.Platform == PlatformID.Win32NT
+                    ? Type.GetTypeFromProgID("WindowsInstaller.Installer")
+                    : Type.GetType("WindowsInstaller.Installer, WindowsInstallerAutomation", true);
                 this.installer = Activator.CreateInstance(typeFromProgID);
                 // Mode 1 opens the database for transacted writing, which is why changes need the
                 // Commit in Dispose.
@@ -43,16 +47,22 @@ namespace Evdevo.BrisaRa
                 // Summary property 9 holds the package code.
                 summaryInformation.SetPropertyValue("Property", guidString, new object[] { 9 });
                 summaryInformation.InvokeMethod("Persist", new object[0]);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(summaryInformation);
+                ReleaseComObject(summaryInformation);
                 // The summary stream is persisted before the database commit, so both land in the
                 // same save.
                 this.database.InvokeMethod("Commit", new object[0]);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(this.database);
+                ReleaseComObject(this.database);
             }
             if (this.installer != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(this.installer);
+                ReleaseComObject(this.installer);
             }
+        }
+
+        static void ReleaseComObject(object o)
+        {
+            if (System.Runtime.InteropServices.Marshal.IsComObject(o))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(o);
         }
 
         public void Transform(InstallerTransformStatement transformStatement)
@@ -86,15 +96,15 @@ namespace Evdevo.BrisaRa
             {
                 if (view != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(view);
+                    ReleaseComObject(view);
                 }
                 if (primaryKeys != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(primaryKeys);
+                    ReleaseComObject(primaryKeys);
                 }
                 if (record != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(record);
+                    ReleaseComObject(record);
                 }
             }
         }
