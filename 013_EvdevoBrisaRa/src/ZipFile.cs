@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 
 namespace Evdevo.BrisaRa
 {
@@ -24,10 +23,6 @@ namespace Evdevo.BrisaRa
 
         readonly List<Entry> entries = new List<Entry>();
 
-        public ZipFile()
-        {
-        }
-
         public ZipFile(Stream stream)
         {
             using (var archive = new ZipArchive(stream, ZipArchiveMode.Read, true))
@@ -38,11 +33,6 @@ namespace Evdevo.BrisaRa
                         entryStream.WriteTo(data, 65536L);
                         entries.Add(new Entry { Name = archiveEntry.FullName, Data = data.ToArray(), CompressionLevel = CompressionLevel.Optimal, LastWriteTime = archiveEntry.LastWriteTime, ExternalAttributes = archiveEntry.ExternalAttributes });
                     }
-        }
-
-        public IEnumerable<string> FileNames
-        {
-            get { return entries.Select(e => e.Name).ToList(); }
         }
 
         public void AddFile(string name, byte[] data)
