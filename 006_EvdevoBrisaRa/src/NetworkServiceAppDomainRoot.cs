@@ -15,6 +15,20 @@ namespace Evdevo.BrisaRa
             windowsFirewallPort = NetworkConfiguration.TryTemporarilyOpenWindowsFirewallPort(listenUri.Port, "BrisaRa Relay");
         }
 
+        /// <summary>
+        /// Starts the service's listening; a derived service overrides it.
+        /// </summary>
+        public virtual void Startup()
+        {
+        }
+
+        /// <summary>
+        /// Stops what Startup started; a derived service overrides it and calls the base.
+        /// </summary>
+        public virtual void Shutdown()
+        {
+        }
+
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);

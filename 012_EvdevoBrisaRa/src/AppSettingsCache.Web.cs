@@ -15,5 +15,7 @@ namespace Evdevo.BrisaRa {
 		public static string RoleFilePath { get { return AppSettings["RoleFilePath"]; } }
 		public static string WebResourcesDirectoryPath { get { return AppSettings["WebResourcesDirectoryPath"]; } }
 		public static bool SmtpEnableSsl { get { return AppSettings["SmtpEnableSsl"].TryParseBool(); } }
+		/// <summary>Where a session event trigger's mail goes when it names no recipient.</summary>
+		public static string DefaultMailToAddress { get { return AppSettings["DefaultMailToAddress"]; } }
 	}
 }

@@ -105,6 +105,19 @@ namespace Evdevo.BrisaRa
 		}
 
 		/// <summary>
+		/// The value of each setting the manifest declares by name: the installation's configured
+		/// value, else the manifest's default. Server-only settings come only when asked for.
+		/// </summary>
+		public Dictionary<string, string> GetSettingValues(bool includeServerOnly)
+		{
+			var configurationSettings = Configuration == null || Configuration.Settings == null ? new ExtensionConfigurationSetting[0] : Configuration.Settings;
+
+			return (Manifest.Settings ?? new ExtensionSetting[0])
+				.Where(s => includeServerOnly || !s.IsServerOnly)
+				.ToDictionary(s => s.Name, s => configurationSettings.Where(cs => cs.Name == s.Name).Select(cs => cs.Value).FirstOrDefault() ?? s.DefaultValue);
+		}
+
+		/// <summary>
 		/// A component that fails to load takes its extension out of service; only the first
 		/// message is kept.
 		/// </summary>

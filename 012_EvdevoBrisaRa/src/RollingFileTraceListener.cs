@@ -61,7 +61,7 @@ namespace Evdevo.BrisaRa
 
 		private string GetFilePath(int fileIndex)
 		{
-			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, this.filePathFormat.Format(fileIndex, AppDomain.CurrentDomain.Id));
+			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, this.filePathFormat.FormatV(fileIndex, AppDomain.CurrentDomain.Id));
 		}
 
 		private void EnsureFile()

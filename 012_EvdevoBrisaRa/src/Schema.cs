@@ -172,6 +172,16 @@ namespace Evdevo.BrisaRa
         }
     }
 
+    public class DbTableDrop : DbSchemaOperation
+    {
+        public DbTableDrop(DbSchemaManager schemaManager, string tableName) : base(schemaManager, tableName) { }
+
+        public override string GenerateSql()
+        {
+            return "DROP TABLE " + this.TableName;
+        }
+    }
+
     public class DbColumnAdd : DbSchemaOperation
     {
         public DbColumnAdd(DbSchemaManager schemaManager, string tableName, ColumnDefinition columnDefinition) : base(schemaManager, tableName) { this.ColumnDefinition = columnDefinition.AssertArgumentNonNull(); }

@@ -65,6 +65,12 @@ namespace Evdevo.BrisaRa
     [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
     public static extern bool UpdateResource(IntPtr hUpdate, string lpType, string lpName, Int16 wLanguage, Byte[] data, Int32 cbData);
 
+    /// <summary>
+    /// A predefined resource type is passed as its number in place of the type's name.
+    /// </summary>
+    [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
+    public static extern bool UpdateResource(IntPtr hUpdate, IntPtr lpType, string lpName, Int16 wLanguage, Byte[] data, Int32 cbData);
+
     [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
     public static extern bool EndUpdateResource(IntPtr hUpdate, bool fDiscard);
 
@@ -74,6 +80,15 @@ namespace Evdevo.BrisaRa
     /// </summary>
     [DllImport("secur32", CharSet = CharSet.Auto, SetLastError = true)]
     public static extern byte GetUserNameEx(int nameFormat, StringBuilder userName, ref uint userNameSize);
+
+    /// <summary>
+    /// On success the token is written to token and must be released with CloseHandle.
+    /// </summary>
+    [DllImport("advapi32", CharSet = CharSet.Auto, SetLastError = true)]
+    public static extern bool LogonUser(string userName, string domain, string password, int logonType, int logonProvider, out IntPtr token);
+
+    [DllImport("kernel32", SetLastError = true)]
+    public static extern bool CloseHandle(IntPtr handle);
 
     [DllImport("kernel32", CharSet = CharSet.Auto, SetLastError = true)]
     public static extern void CancelIo(System.Runtime.InteropServices.CriticalHandle handle);

@@ -109,6 +109,17 @@ namespace Evdevo.BrisaRa
         }
 
         /// <summary>
+        /// Readies the executor for its next borrower: no socket, no error, its whole slice.
+        /// </summary>
+        public void Reset()
+        {
+            TryResetSocket();
+            eventArgs.SocketError = SocketError.Success;
+            eventArgs.AcceptSocket = null;
+            TransferByteCount = MaxTransferByteCount;
+        }
+
+        /// <summary>
         /// Returns true when completion will come through the callback; false means it finished
         /// synchronously, and the callback is not invoked.
         /// </summary>
@@ -131,6 +142,11 @@ namespace Evdevo.BrisaRa
                 eventArgs.SocketError = SocketError.Fault;
                 return false;
             }
+        }
+
+        public bool InvokeSocketAsync(Socket socket, SocketAsyncOperation operation, Proc completedCallback)
+        {
+            return InvokeSocketAsync(socket, operation, executor => completedCallback());
         }
     }
 }

@@ -6,7 +6,7 @@ using System.Net.Sockets;
 
 namespace Evdevo.BrisaRa
 {
-	public abstract class SocketServer : NetworkAppDomainServiceRoot
+	public abstract class SocketServer : NetworkServiceAppDomainRoot
 	{
 		private List<Socket> listenerSockets;
 		private SocketAsyncExecutorPool[] executorPools;

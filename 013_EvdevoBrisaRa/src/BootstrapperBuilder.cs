@@ -119,7 +119,7 @@ namespace Evdevo.BrisaRa
 
         // The caller's stream is written from its current position and is left open.
         using (FileStream fileSystemStream = File.OpenRead(uberBootstrapperOutputPath))
-          fileSystemStream.WriteTo(stream);
+          fileSystemStream.WriteTo(stream, fileSystemStream.Length);
       }
       finally
       {
@@ -163,7 +163,7 @@ namespace Evdevo.BrisaRa
     /// The name includes the assembly version, so a new version extracts into a new directory
     /// instead of reusing older files.
     /// </summary>
-    private static readonly string bootstrapperDirectoryName = string.Format("Bootstrapper_{0}", typeof(ClickOnceBootstrapperHandler).Assembly.GetName().Version);
+    private static readonly string bootstrapperDirectoryName = string.Format("Bootstrapper_{0}", typeof(ClickOnceBootstrapHandler).Assembly.GetName().Version);
     private const string ExecutorFileName = "executor.exe";
     private const string UberBootstrapperFileName = "UberSetup.exe";
     private const string MicrosoftBootstrapperFileName = "setup.exe";

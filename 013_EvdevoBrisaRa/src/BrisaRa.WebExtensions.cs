@@ -21,7 +21,7 @@ namespace Evdevo.BrisaRa
     using System.Web.UI.HtmlControls;
     using System.Web.UI.WebControls;
 
-    public static class WebExtensions
+    public static partial class WebExtensions
     {
         /// <summary>
         /// Returns a JavaScript expression. A null control yields the literal null, so the result

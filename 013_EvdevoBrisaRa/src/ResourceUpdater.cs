@@ -15,14 +15,14 @@ namespace Evdevo.BrisaRa
       // replaced.
       updateHandle = ServerNativeMethods.BeginUpdateResource(fileName, false);
       if (updateHandle == IntPtr.Zero)
-        WindowsExtensions.ThrowIfLastError();
+        WindowsExtensions.ThrowLastError();
     }
 
     protected override void Dispose(bool disposing)
     {
       // This also runs from the finalizer. A failed commit throws.
       if (!ServerNativeMethods.EndUpdateResource(updateHandle, false))
-        WindowsExtensions.ThrowIfLastError();
+        WindowsExtensions.ThrowLastError();
     }
 
     public void AddFileResource(string resourceName, string filePath)
@@ -30,7 +30,7 @@ namespace Evdevo.BrisaRa
       var fileBytes = File.ReadAllBytes(filePath);
       // Language 0 is language-neutral.
       if (!ServerNativeMethods.UpdateResource(updateHandle, FileResourceName, resourceName, 0, fileBytes, fileBytes.Length))
-        WindowsExtensions.ThrowIfLastError();
+        WindowsExtensions.ThrowLastError();
     }
 
     public void AddPropertyResource(string propertyName, string propertyValue)
@@ -38,7 +38,7 @@ namespace Evdevo.BrisaRa
       // Stored as UTF-16 with no terminator, so "1" becomes two bytes, 31 00.
       var propertyBytes = System.Text.Encoding.Unicode.GetBytes(propertyValue);
       if (!ServerNativeMethods.UpdateResource(updateHandle, PropertyResourceName, propertyName, 0, propertyBytes, propertyBytes.Length))
-        WindowsExtensions.ThrowIfLastError();
+        WindowsExtensions.ThrowLastError();
     }
 
     private IntPtr updateHandle;

@@ -328,6 +328,14 @@ namespace Evdevo.BrisaRa
             }
         }
 
+        /// <summary>
+        /// The role's users whose name is the one to match, as FindUsersByName matches names.
+        /// </summary>
+        public string[] FindUsersInRole(string roleName, string userNameToMatch)
+        {
+            return GetUsersInRole(roleName).Where(n => string.Equals(n, userNameToMatch, StringComparison.InvariantCultureIgnoreCase)).ToArray();
+        }
+
         public string[] GetUsersInRole(string roleName)
         {
             lock (users)

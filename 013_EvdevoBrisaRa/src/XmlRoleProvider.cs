@@ -26,7 +26,7 @@ namespace Evdevo.BrisaRa
 
     public override string[] GetRolesForUser(string userName)
     {
-      return ((XmlMembershipProvider)Membership.Provider).GetRolesForUser(userName);
+      return ((XmlMembershipProvider)Membership.Provider).GetRolesForUser(userName, true);
     }
 
     public override string[] GetUsersInRole(string roleName)
