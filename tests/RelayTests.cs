@@ -19,9 +19,8 @@ namespace Evdevo.BrisaRa.Tests
     /// <summary>
     /// RelayManager as Program runs it: in a domain of its own reading the repository's web.config
     /// (relay and session manager on free ports), driven over loopback with the handshake
-    /// messages. It asks either the real session manager, which wants a licence for a host's
-    /// connection, or GrantingSessionManager below, which grants every connection, so that host
-    /// and guest can be paired here.
+    /// messages. The session manager it asks is GrantingSessionManager below, which grants every
+    /// connection: the real one wants a licence for a host's connection (see SessionManagerTests).
     /// </summary>
     public class RelayTests : IDisposable
     {
@@ -33,7 +32,6 @@ namespace Evdevo.BrisaRa.Tests
         readonly int sessionManagerPort = GetFreePort();
         readonly List<RelayClient> clients = new List<RelayClient>();
         ServiceHost sessionManagerHost;
-        AppDomainRoot sessionManagerService;
         AppDomainRoot relay;
 
         public RelayTests()
@@ -43,7 +41,6 @@ namespace Evdevo.BrisaRa.Tests
                 root = Path.GetDirectoryName(root);
 
             var configuration = File.ReadAllText(Path.Combine(root, "web.config"))
-                .Replace("App_Data/", directory + "/")
                 .Replace("127.0.0.1:8041", "127.0.0.1:" + relayPort)
                 .Replace("127.0.0.1:8042", "127.0.0.1:" + sessionManagerPort);
             File.WriteAllText(Path.Combine(directory, "web.config"), configuration);
@@ -62,16 +59,11 @@ namespace Evdevo.BrisaRa.Tests
             return domain;
         }
 
-        void Start(bool grantingSessionManager)
+        void Start()
         {
-            if (grantingSessionManager)
-            {
-                sessionManagerHost = new ServiceHost(sessionManager);
-                sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager");
-                sessionManagerHost.Open();
-            }
-            else
-                sessionManagerService = (AppDomainRoot)CreateDomain("SessionManager").CreateInstanceAndUnwrap(typeof(SessionManagerServiceHost).Assembly.FullName, typeof(SessionManagerServiceHost).FullName);
+            sessionManagerHost = new ServiceHost(sessionManager);
+            sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager");
+            sessionManagerHost.Open();
 
             relay = (AppDomainRoot)CreateDomain("Relay").CreateInstanceAndUnwrap(typeof(RelayManager).Assembly.FullName, typeof(RelayManager).FullName);
         }
@@ -94,24 +86,22 @@ namespace Evdevo.BrisaRa.Tests
 
         public void Dispose()
         {
-            try
+            // Bounded: Mono's net.tcp listener now and then never answers a channel's opening,
+            // which leaves a relay thread waiting, with the relay's lock, for good.
+            System.Threading.Tasks.Task.Run(() =>
             {
                 clients.ForEach(c => c.Dispose());
                 relay?.Dispose();
-                sessionManagerService?.Dispose();
                 domains.ForEach(AppDomain.Unload);
                 sessionManagerHost?.Close();
                 Directory.Delete(directory, true);
-            }
-            catch (Exception)
-            {
-            }
+            }).ContinueWith(t => t.Exception).Wait(20000);
         }
 
         [Fact]
         public void HostWaitsGuestJoinsBytesPassBothWaysAndEndingClosesBoth()
         {
-            Start(true);
+            Start();
             var sessionID = Guid.NewGuid();
             var key = new byte[16];
             new Random().NextBytes(key);
@@ -156,7 +146,7 @@ namespace Evdevo.BrisaRa.Tests
         [Fact]
         public void UnknownSessionIsNotFoundAndInstanceTestAnswersOnSameConnection()
         {
-            Start(true);
+            Start();
             var domain = relay.GetAppDomain();
             domain.DoCallBack(StoreInstanceHashCode);
             var instanceCode = (int)domain.GetData("InstanceHashCode");
@@ -176,27 +166,6 @@ namespace Evdevo.BrisaRa.Tests
             // Bytes before any session are not relayed: the connection is closed.
             client.SendBytes("x");
             Assert.True(client.IsClosed());
-        }
-
-        [Fact]
-        public void WithTheSessionManagerGuestWaitsSameMachineIsAlreadyCreatedAndHostNeedsLicence()
-        {
-            Start(false);
-            var sessionID = Guid.NewGuid();
-
-            var guest = Connect();
-            guest.Send(new CreateSessionMessage2 { SessionID = sessionID, ProcessType = ProcessType.Guest, Tag = "PC-01", Host = "pc01", EncryptedEncryptionKey = publicKey.Encrypt(new byte[16], false) });
-            guest.Receive<ConnectionWaitingMessage>();
-
-            // The session manager finds the machine's session again and the relay names it.
-            var again = Connect();
-            again.Send(new CreateSessionMessage2 { SessionID = Guid.NewGuid(), ProcessType = ProcessType.Guest, Tag = "PC-01", Host = "pc01", EncryptedEncryptionKey = publicKey.Encrypt(new byte[16], false) });
-            Assert.Equal(sessionID, again.Receive<SessionAlreadyCreatedMessage>().SessionID);
-
-            // No licence is installed, so a host's connection is refused and the guest still waits.
-            var host = Connect();
-            host.Send(new ConnectSessionMessage2 { SessionID = sessionID, ProcessType = ProcessType.Host, MaxEncryptionKeyBitLength = 256 });
-            host.Receive<SessionNotLicensedMessage>();
         }
 
         static void StoreInstanceHashCode()
