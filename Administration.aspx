@@ -8,6 +8,8 @@
   {
     Permissions.AssertPermission(PermissionInfo.AdministerPermission, false);
 
+    // A read-only provider (a directory) can't list its users.
+    if (Membership.Provider is IReadOnlyMembershipProvider) return;
     Users.DataSource = Membership.Provider.GetAllMembershipUsers().Select(u => u.UserName + " (" + string.Join(", ", Roles.GetRolesForUser(u.UserName)) + ")");
     Users.DataBind();
   }
