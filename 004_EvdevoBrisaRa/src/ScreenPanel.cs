@@ -28,6 +28,10 @@ namespace Evdevo.BrisaRa
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.Selectable | ControlStyles.ResizeRedraw, true);
             TabStop = true;
+            // Until the remote desktop is known the panel shows a black screen of the local one's
+            // size, so the form measures its frame around a panel that isn't empty.
+            screenSize = Screen.PrimaryScreen.Bounds.Size;
+            screenCropBounds = new Rectangle(Point.Empty, screenSize);
         }
 
         public event EventHandler ViewportChanged;
