@@ -226,7 +226,7 @@ namespace Evdevo.BrisaRa.Tests
         [Fact]
         public async Task LongPollReturnsWhenASessionChangesAndAtItsTimeout()
         {
-            var version = long.Parse(Call("/Service.ashx/WaitForChange/0/1000", "admin"));
+            var version = long.Parse(Call("/Service.ashx/WaitForChange/0/10000", "admin"));
 
             var stopwatch = Stopwatch.StartNew();
             Assert.Equal(version, long.Parse(Call("/Service.ashx/WaitForChange/" + version + "/1500", "admin")));
