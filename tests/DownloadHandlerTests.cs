@@ -91,9 +91,7 @@ namespace Evdevo.BrisaRa.Tests
 
         public DownloadServerFixture()
         {
-            var repositoryRoot = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(repositoryRoot.FullName, "BrisaRa.slnx")))
-                repositoryRoot = repositoryRoot.Parent;
+            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
 
             Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "downloads-" + Path.GetRandomFileName())).FullName;
             var bin = Directory.CreateDirectory(Path.Combine(Root, "Bin")).FullName;

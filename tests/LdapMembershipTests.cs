@@ -221,9 +221,7 @@ namespace Evdevo.BrisaRa.Tests
 
         public LdapWebLoginTests(SlapdFixture slapd)
         {
-            var repositoryRoot = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(repositoryRoot.FullName, "BrisaRa.slnx")))
-                repositoryRoot = repositoryRoot.Parent;
+            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
 
             foreach (var folder in new[] { "Bin", "App_WebResources", "App_Data" })
                 Directory.CreateDirectory(Path.Combine(root, folder));

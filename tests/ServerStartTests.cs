@@ -21,9 +21,7 @@ namespace Evdevo.BrisaRa.Tests
 
         public ServerStartTests()
         {
-            var repositoryRoot = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(repositoryRoot.FullName, "BrisaRa.slnx")))
-                repositoryRoot = repositoryRoot.Parent;
+            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
 
             root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "server-" + Path.GetRandomFileName())).FullName;
             var bin = Directory.CreateDirectory(Path.Combine(root, "Bin")).FullName;

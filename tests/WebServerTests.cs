@@ -65,9 +65,7 @@ namespace Evdevo.BrisaRa.Tests
 
         public WebServerTests()
         {
-            var repositoryRoot = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(repositoryRoot.FullName, "BrisaRa.slnx")))
-                repositoryRoot = repositoryRoot.Parent;
+            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
 
             root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "web-" + Path.GetRandomFileName())).FullName;
             var bin = Directory.CreateDirectory(Path.Combine(root, "Bin")).FullName;

@@ -25,9 +25,7 @@ namespace Evdevo.BrisaRa.Tests
 
         public WebServiceServer()
         {
-            var repositoryRoot = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(repositoryRoot.FullName, "BrisaRa.slnx")))
-                repositoryRoot = repositoryRoot.Parent;
+            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
 
             Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "webservice-" + Path.GetRandomFileName())).FullName;
             foreach (var directory in new[] { "Bin", "App_WebResources" })
