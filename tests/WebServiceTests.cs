@@ -69,7 +69,8 @@ namespace Evdevo.BrisaRa.Tests
             {
                 try
                 {
-                    using (var response = Request("GET", "/Script.ashx", null, null))
+                    // Ready once the web server answers through the Session Manager.
+                    using (var response = Request("GET", "/Service.ashx/GetSessionGroups", "admin", null))
                         if (response.StatusCode == HttpStatusCode.OK)
                             break;
                 }

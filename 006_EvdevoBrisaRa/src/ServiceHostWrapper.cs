@@ -13,6 +13,8 @@ namespace Evdevo.BrisaRa
         public ServiceHostWrapper()
         {
             serviceHost = new ServiceHost(typeof(T));
+            foreach (var endpoint in serviceHost.Description.Endpoints)
+                endpoint.Behaviors.FixupServiceBehaviors();
             serviceHost.Open();
         }
 

@@ -73,11 +73,13 @@ namespace Evdevo.BrisaRa
         }
 
         /// <summary>
-        /// The endpoint behaviors from the configuration need no change for the channels the pool
-        /// makes; this is where a platform would adjust them.
+        /// Adds the formatter lock that Mono's WCF needs (see ServiceFixupBehavior) to the
+        /// behaviors of a session manager endpoint, once.
         /// </summary>
         public static void FixupServiceBehaviors(this KeyedByTypeCollection<IEndpointBehavior> behaviors)
         {
+            if (!behaviors.Contains(typeof(ServiceFixupBehavior)))
+                behaviors.Add(new ServiceFixupBehavior());
         }
 
         /// <summary>
