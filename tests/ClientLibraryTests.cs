@@ -200,6 +200,27 @@ namespace Evdevo.BrisaRa.Tests
         }
 
         [Fact]
+        public void VirtualFileDataThatComesBeforeTheStreamIsReturnedIsKept()
+        {
+            // Here the sender answers on the asking thread, so the first block comes while
+            // OpenReadStream runs.
+            var content = CreateContent(150000);
+            var sender = new VirtualFileSender();
+            var receiver = new VirtualFileReceiver();
+            sender.MessageReady += (s, e) => receiver.ProcessMessage((VirtualFileDataMessage)e.Message);
+            receiver.MessageReady += (s, e) => sender.ProcessMessage((VirtualFileControlMessage)e.Message);
+            var file = sender.RegisterVirtualFiles(new[] { new FileData("a.bin", content.Length, false, () => new MemoryStream(content)) })[0];
+
+            using (var stream = receiver.OpenReadStream(file.ID))
+            {
+                var buffer = new byte[content.Length];
+                for (var read = 0; read < buffer.Length;)
+                    read += stream.Read(buffer, read, buffer.Length - read);
+                Assert.Equal(content, buffer);
+            }
+        }
+
+        [Fact]
         public void ToolboxListsAndTransfersItsFiles()
         {
             string directory = Path.Combine(Path.GetTempPath(), "toolbox-" + Guid.NewGuid().ToString("N"));

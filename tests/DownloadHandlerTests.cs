@@ -91,15 +91,8 @@ namespace Evdevo.BrisaRa.Tests
 
         public DownloadServerFixture()
         {
-            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
-
-            Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "downloads-" + Path.GetRandomFileName())).FullName;
-            var bin = Directory.CreateDirectory(Path.Combine(Root, "Bin")).FullName;
-            foreach (var file in Directory.GetFiles(Path.Combine(repositoryRoot.FullName, "Bin")))
-                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-            File.Copy(Path.Combine(repositoryRoot.FullName, "web.config"), Path.Combine(Root, "web.config"));
-            Directory.CreateDirectory(Path.Combine(Root, "App_WebResources"));
-            File.Copy(Path.Combine(repositoryRoot.FullName, "App_WebResources", "Web.resx"), Path.Combine(Root, "App_WebResources", "Web.resx"));
+            Root = TestPaths.CreateInstallRoot("downloads-");
+            var bin = Path.Combine(Root, "Bin");
 
             File.WriteAllText(Path.Combine(bin, "Evdevo.BrisaRa.Client.application"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><assembly xmlns=\"urn:schemas-microsoft-com:asm.v1\" manifestVersion=\"1.0\"><assemblyIdentity name=\"Evdevo.BrisaRa.Client.application\" version=\"1.0.0.0\" /></assembly>");
             File.WriteAllBytes(Path.Combine(bin, "Evdevo.BrisaRa.Client.exe"), ClientFiles.CreateExe());

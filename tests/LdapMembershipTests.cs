@@ -214,21 +214,14 @@ namespace Evdevo.BrisaRa.Tests
     /// </summary>
     public class LdapWebLoginTests : IClassFixture<SlapdFixture>, IDisposable
     {
-        readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "web-" + Path.GetRandomFileName())).FullName;
+        readonly string root = TestPaths.CreateInstallRoot("web-");
         readonly string baseUri;
         readonly S.WebServerAppDomainService service;
         readonly CookieContainer cookies = new CookieContainer();
 
         public LdapWebLoginTests(SlapdFixture slapd)
         {
-            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
-
-            foreach (var folder in new[] { "Bin", "App_WebResources", "App_Data" })
-                Directory.CreateDirectory(Path.Combine(root, folder));
-            foreach (var file in Directory.GetFiles(Path.Combine(repositoryRoot.FullName, "Bin")))
-                File.Copy(file, Path.Combine(root, "Bin", Path.GetFileName(file)));
-            foreach (var file in Directory.GetFiles(repositoryRoot.FullName, "*.aspx").Concat(new[] { "web.config", "App_WebResources/Web.resx" }.Select(f => Path.Combine(repositoryRoot.FullName, f))))
-                File.Copy(file, Path.Combine(root, file.Substring(repositoryRoot.FullName.Length + 1)));
+            Directory.CreateDirectory(Path.Combine(root, "App_Data"));
             File.WriteAllText(Path.Combine(root, "App_Data", "Role.xml"), "<Roles><Role><Name>Administrator</Name><PermissionEntries><PermissionEntry Name=\"Administer\" AccessControlType=\"Allow\" /></PermissionEntries></Role></Roles>");
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -261,26 +254,7 @@ namespace Evdevo.BrisaRa.Tests
 
         HttpWebResponse Request(string path, IDictionary<string, string> form = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(baseUri + path);
-            request.AllowAutoRedirect = false;
-            request.CookieContainer = cookies;
-            request.Timeout = 120000;
-            if (form != null)
-            {
-                var body = Encoding.UTF8.GetBytes(string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
-                request.Method = "POST";
-                request.ContentType = "application/x-www-form-urlencoded";
-                using (var stream = request.GetRequestStream())
-                    stream.Write(body, 0, body.Length);
-            }
-            try
-            {
-                return (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                return (HttpWebResponse)ex.Response;
-            }
+            return TestPaths.Send(baseUri + path, cookies, form);
         }
 
         /// <summary>Logs in on the login page's form, as posted back; returns the response.</summary>

@@ -21,14 +21,8 @@ namespace Evdevo.BrisaRa.Tests
 
         public ServerStartTests()
         {
-            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
-
-            root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "server-" + Path.GetRandomFileName())).FullName;
-            var bin = Directory.CreateDirectory(Path.Combine(root, "Bin")).FullName;
-            foreach (var file in Directory.GetFiles(Path.Combine(repositoryRoot.FullName, "Bin")))
-                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-            File.Copy(Path.Combine(repositoryRoot.FullName, "web.config"), Path.Combine(root, "web.config"));
-            RepositoryRoot = repositoryRoot.FullName;
+            root = TestPaths.CreateInstallRoot("server-");
+            RepositoryRoot = TestPaths.RepositoryRoot;
         }
 
         string RepositoryRoot { get; set; }

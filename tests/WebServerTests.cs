@@ -65,16 +65,7 @@ namespace Evdevo.BrisaRa.Tests
 
         public WebServerTests()
         {
-            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
-
-            root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "web-" + Path.GetRandomFileName())).FullName;
-            var bin = Directory.CreateDirectory(Path.Combine(root, "Bin")).FullName;
-            foreach (var file in Directory.GetFiles(Path.Combine(repositoryRoot.FullName, "Bin")))
-                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-            foreach (var file in Directory.GetFiles(repositoryRoot.FullName, "*.aspx").Concat(new[] { "web.config" }.Select(f => Path.Combine(repositoryRoot.FullName, f))))
-                File.Copy(file, Path.Combine(root, Path.GetFileName(file)));
-            Directory.CreateDirectory(Path.Combine(root, "App_WebResources"));
-            File.Copy(Path.Combine(repositoryRoot.FullName, "App_WebResources", "Web.resx"), Path.Combine(root, "App_WebResources", "Web.resx"));
+            root = TestPaths.CreateInstallRoot("web-");
 
             var port = GetFreeLoopbackPort();
             baseUri = "http://127.0.0.1:" + port;
@@ -131,30 +122,13 @@ namespace Evdevo.BrisaRa.Tests
 
         HttpWebResponse Request(string path, IDictionary<string, string> form = null, string authorization = null, string oneTimePassword = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(baseUri + path);
-            request.AllowAutoRedirect = false;
-            request.CookieContainer = cookies;
-            request.Timeout = 120000;
-            if (authorization != null)
-                request.Headers["Authorization"] = authorization;
-            if (oneTimePassword != null)
-                request.Headers["X-One-Time-Password"] = oneTimePassword;
-            if (form != null)
+            return TestPaths.Send(baseUri + path, cookies, form, request =>
             {
-                var body = Encoding.UTF8.GetBytes(string.Join("&", form.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value))));
-                request.Method = "POST";
-                request.ContentType = "application/x-www-form-urlencoded";
-                using (var stream = request.GetRequestStream())
-                    stream.Write(body, 0, body.Length);
-            }
-            try
-            {
-                return (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                return (HttpWebResponse)ex.Response;
-            }
+                if (authorization != null)
+                    request.Headers["Authorization"] = authorization;
+                if (oneTimePassword != null)
+                    request.Headers["X-One-Time-Password"] = oneTimePassword;
+            });
         }
 
         static string ReadBody(HttpWebResponse response)

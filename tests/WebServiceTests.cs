@@ -25,22 +25,12 @@ namespace Evdevo.BrisaRa.Tests
 
         public WebServiceServer()
         {
-            var repositoryRoot = new DirectoryInfo(TestPaths.RepositoryRoot);
-
-            Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "webservice-" + Path.GetRandomFileName())).FullName;
-            foreach (var directory in new[] { "Bin", "App_WebResources" })
-            {
-                Directory.CreateDirectory(Path.Combine(Root, directory));
-                foreach (var file in Directory.GetFiles(Path.Combine(repositoryRoot.FullName, directory)))
-                    File.Copy(file, Path.Combine(Root, directory, Path.GetFileName(file)));
-            }
-            foreach (var file in Directory.GetFiles(repositoryRoot.FullName, "*.as?x"))
-                File.Copy(file, Path.Combine(Root, Path.GetFileName(file)));
+            Root = TestPaths.CreateInstallRoot("webservice-");
 
             // The repository's web.config on free ports, with setup done.
             var ports = Enumerable.Range(0, 3).Select(i => new TcpListener(IPAddress.Loopback, 0)).ToList();
             ports.ForEach(l => l.Start());
-            var configuration = File.ReadAllText(Path.Combine(repositoryRoot.FullName, "web.config"))
+            var configuration = File.ReadAllText(Path.Combine(Root, "web.config"))
                 .Replace("key=\"IsSetup\" value=\"false\"", "key=\"IsSetup\" value=\"true\"");
             for (var i = 0; i < 3; i++)
                 configuration = configuration.Replace("127.0.0.1:804" + i, "127.0.0.1:" + ((IPEndPoint)ports[i].LocalEndpoint).Port);

@@ -38,6 +38,10 @@ namespace Evdevo.BrisaRa
 
       streams.Add(id, stream);
 
+      // Asks for the first 100000 bytes before any Read is made, once the stream is there to take
+      // them: data that comes for an ID with no stream is dropped.
+      RequestPosition(id, stream.NewPositionToRequest);
+
       return stream;
     }
 
@@ -101,9 +105,6 @@ namespace Evdevo.BrisaRa
         ID = id;
 
         queue = new Queue<Entry>();
-
-        // Asks for the first 100000 bytes before any Read is made.
-        this.receiver.RequestPosition(ID, NewPositionToRequest);
       }
 
       protected override void Dispose(Boolean disposing)
