@@ -210,6 +210,12 @@ namespace Evdevo.BrisaRa.Tests
             }
             using (var response = server.Request("GET", "/Service.ashx/GetSessionGroups", "admin", null, "http://www.example.com"))
                 Assert.Null(response.Headers["Access-Control-Allow-Origin"]);
+            // The browser's preflight comes without credentials.
+            using (var response = server.Request("OPTIONS", "/Service.ashx/GetSessionGroups", null, null, "http://localhost:3000"))
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("http://localhost:3000", response.Headers["Access-Control-Allow-Origin"]);
+            }
         }
 
         [Fact]
