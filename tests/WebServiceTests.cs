@@ -79,29 +79,22 @@ namespace Evdevo.BrisaRa.Tests
 
         public HttpWebResponse Request(string method, string path, string user, string body, string origin = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(BaseUri + path);
-            request.Method = method;
-            request.Timeout = 60000;
-            request.AllowAutoRedirect = false;
-            if (user != null)
-                request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":Secret1!"));
-            if (origin != null)
-                request.Headers["Origin"] = origin;
-            if (body != null)
+            return TestPaths.Send(BaseUri + path, null, null, request =>
             {
-                var bytes = Encoding.UTF8.GetBytes(body);
-                request.ContentType = "application/json";
-                using (var stream = request.GetRequestStream())
-                    stream.Write(bytes, 0, bytes.Length);
-            }
-            try
-            {
-                return (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                return (HttpWebResponse)ex.Response;
-            }
+                request.Method = method;
+                request.Timeout = 60000;
+                if (user != null)
+                    request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":Secret1!"));
+                if (origin != null)
+                    request.Headers["Origin"] = origin;
+                if (body != null)
+                {
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    request.ContentType = "application/json";
+                    using (var stream = request.GetRequestStream())
+                        stream.Write(bytes, 0, bytes.Length);
+                }
+            });
         }
 
         public void Dispose()
