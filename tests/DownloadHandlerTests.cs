@@ -119,10 +119,7 @@ namespace Evdevo.BrisaRa.Tests
                 writer.AddResource("ShareNobodyText", "Nobody=none");
             }
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            BaseUri = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-            listener.Stop();
+            BaseUri = "http://127.0.0.1:" + TestPaths.GetFreeLoopbackPort() + "/";
             var configurationPath = Path.Combine(Root, "web.config");
             var configuration = XDocument.Load(configurationPath);
             foreach (var key in new[] { "WebServerListenUri", "WebServerAddressableUri" })

@@ -31,10 +31,7 @@ namespace Evdevo.BrisaRa.Tests
 
         public SlapdFixture()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = TestPaths.GetFreeLoopbackPort();
 
             Directory.CreateDirectory(Path.Combine(directory, "db"));
             var configPath = Path.Combine(directory, "slapd.conf");
@@ -224,10 +221,7 @@ namespace Evdevo.BrisaRa.Tests
             Directory.CreateDirectory(Path.Combine(root, "App_Data"));
             File.WriteAllText(Path.Combine(root, "App_Data", "Role.xml"), "<Roles><Role><Name>Administrator</Name><PermissionEntries><PermissionEntry Name=\"Administer\" AccessControlType=\"Allow\" /></PermissionEntries></Role></Roles>");
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            baseUri = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            baseUri = "http://127.0.0.1:" + TestPaths.GetFreeLoopbackPort();
 
             var configPath = Path.Combine(root, "web.config");
             var document = XDocument.Load(configPath);

@@ -28,8 +28,8 @@ namespace Evdevo.BrisaRa.Tests
         readonly GrantingSessionManager sessionManager = new GrantingSessionManager();
         readonly List<AppDomain> domains = new List<AppDomain>();
         readonly RSACryptoServiceProvider publicKey = new RSACryptoServiceProvider();
-        readonly int relayPort = GetFreePort();
-        readonly int sessionManagerPort = GetFreePort();
+        readonly int relayPort = TestPaths.GetFreeLoopbackPort();
+        readonly int sessionManagerPort = TestPaths.GetFreeLoopbackPort();
         readonly List<RelayClient> clients = new List<RelayClient>();
         ServiceHost sessionManagerHost;
         AppDomainRoot relay;
@@ -69,15 +69,6 @@ namespace Evdevo.BrisaRa.Tests
             sessionManagerHost.Open();
 
             relay = (AppDomainRoot)CreateDomain("Relay").CreateInstanceAndUnwrap(typeof(RelayManager).Assembly.FullName, typeof(RelayManager).FullName);
-        }
-
-        static int GetFreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         RelayClient Connect()

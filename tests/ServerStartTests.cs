@@ -69,7 +69,7 @@ namespace Evdevo.BrisaRa.Tests
         void MoveSessionManagerToFreePort()
         {
             var path = Path.Combine(root, "web.config");
-            File.WriteAllText(path, File.ReadAllText(path).Replace("127.0.0.1:8042", "127.0.0.1:" + GetFreeLoopbackPort()));
+            File.WriteAllText(path, File.ReadAllText(path).Replace("127.0.0.1:8042", "127.0.0.1:" + TestPaths.GetFreeLoopbackPort()));
         }
 
         void SetAppSetting(string key, string value)
@@ -78,15 +78,6 @@ namespace Evdevo.BrisaRa.Tests
             var document = System.Xml.Linq.XDocument.Load(path);
             document.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == key).SetAttributeValue("value", value);
             document.Save(path);
-        }
-
-        static int GetFreeLoopbackPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         string ReadEventLog(string eventLogDirectory)
@@ -161,7 +152,7 @@ namespace Evdevo.BrisaRa.Tests
         [Fact]
         public void NetworkForwardingTestAsksRouterForForward()
         {
-            var port = GetFreeLoopbackPort();
+            var port = TestPaths.GetFreeLoopbackPort();
             var logFilePath = Path.Combine(root, "router.log");
             SetAppSetting("RouterDescriptionUri", "http://127.0.0.1:" + port + "/rootDesc.xml");
 

@@ -27,10 +27,7 @@ namespace Evdevo.BrisaRa.Tests
 
         public SessionManagerTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = TestPaths.GetFreeLoopbackPort();
 
             // The repository's web.config with the paths moved into the test's folder and the
             // service on a free port.

@@ -30,10 +30,7 @@ namespace Evdevo.BrisaRa.Tests
         [Fact]
         public void SocketServerAcceptsUntilShutdown()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var endPoint = (IPEndPoint)probe.LocalEndpoint;
-            probe.Stop();
+            var endPoint = new IPEndPoint(IPAddress.Loopback, TestPaths.GetFreeLoopbackPort());
 
             var server = new AcceptingServer();
             server.Start(endPoint);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Web;
 
@@ -60,6 +61,16 @@ namespace Evdevo.BrisaRa.Tests
             {
                 return (HttpWebResponse)ex.Response;
             }
+        }
+
+        /// <summary>A loopback port that was free a moment ago.</summary>
+        public static int GetFreeLoopbackPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         static string FindRepositoryRoot()

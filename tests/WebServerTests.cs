@@ -67,7 +67,7 @@ namespace Evdevo.BrisaRa.Tests
         {
             root = TestPaths.CreateInstallRoot("web-");
 
-            var port = GetFreeLoopbackPort();
+            var port = TestPaths.GetFreeLoopbackPort();
             baseUri = "http://127.0.0.1:" + port;
             SetAppSetting("WebServerListenUri", baseUri + "/");
         }
@@ -77,15 +77,6 @@ namespace Evdevo.BrisaRa.Tests
             if (service != null)
                 service.StopService();
             Directory.Delete(root, true);
-        }
-
-        static int GetFreeLoopbackPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         void SetAppSetting(string key, string value)
