@@ -36,16 +36,9 @@ namespace Evdevo.BrisaRa.Tests
 
         public RelayTests()
         {
-            var root = Path.GetDirectoryName(new Uri(typeof(RelayTests).Assembly.CodeBase).LocalPath);
-            while (!File.Exists(Path.Combine(root, "web.config")))
-                root = Path.GetDirectoryName(root);
-
-            var configuration = File.ReadAllText(Path.Combine(root, "web.config"))
+            var configuration = File.ReadAllText(Path.Combine(TestPaths.RepositoryRoot, "web.config"))
                 .Replace("127.0.0.1:8041", "127.0.0.1:" + relayPort)
-                .Replace("127.0.0.1:8042", "127.0.0.1:" + sessionManagerPort)
-                // The stand-in session manager answers over HTTP: Mono's net.tcp listener now and
-                // then loses an accepted connection when it runs in the test's own domain.
-                .Replace("address=\"net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager\" binding=\"netTcpBinding\" bindingConfiguration=\"SessionManager\"", "address=\"http://127.0.0.1:" + sessionManagerPort + "/SessionManager\" binding=\"basicHttpBinding\"");
+                .Replace("127.0.0.1:8042", "127.0.0.1:" + sessionManagerPort);
             File.WriteAllText(Path.Combine(directory, "web.config"), configuration);
             publicKey.ImportCspBlob(Convert.FromBase64String(Regex.Match(configuration, "key=\"AsymmetricKey\" value=\"([^\"]+)\"").Groups[1].Value));
         }
@@ -65,7 +58,7 @@ namespace Evdevo.BrisaRa.Tests
         void Start()
         {
             sessionManagerHost = new ServiceHost(sessionManager);
-            sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new BasicHttpBinding(), "http://127.0.0.1:" + sessionManagerPort + "/SessionManager");
+            sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager").Behaviors.FixupServiceBehaviors();
             sessionManagerHost.Open();
 
             relay = (AppDomainRoot)CreateDomain("Relay").CreateInstanceAndUnwrap(typeof(RelayManager).Assembly.FullName, typeof(RelayManager).FullName);
@@ -80,8 +73,8 @@ namespace Evdevo.BrisaRa.Tests
 
         public void Dispose()
         {
-            // Bounded: Mono's net.tcp listener now and then never answers a channel's opening,
-            // which leaves a relay thread waiting, with the relay's lock, for good.
+            // Bounded, so that a relay thread left waiting on the session manager cannot hold the
+            // test run.
             System.Threading.Tasks.Task.Run(() =>
             {
                 clients.ForEach(c => c.Dispose());
