@@ -38,7 +38,10 @@ namespace Evdevo.BrisaRa.Tests
         {
             var configuration = File.ReadAllText(Path.Combine(TestPaths.RepositoryRoot, "web.config"))
                 .Replace("127.0.0.1:8041", "127.0.0.1:" + relayPort)
-                .Replace("127.0.0.1:8042", "127.0.0.1:" + sessionManagerPort);
+                .Replace("127.0.0.1:8042", "127.0.0.1:" + sessionManagerPort)
+                // The stand-in session manager answers over HTTP: over net.tcp, hosted in the test's
+                // own domain, about one run in seven loses the relay's call (the read times out).
+                .Replace("address=\"net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager\" binding=\"netTcpBinding\" bindingConfiguration=\"SessionManager\"", "address=\"http://127.0.0.1:" + sessionManagerPort + "/SessionManager\" binding=\"basicHttpBinding\"");
             File.WriteAllText(Path.Combine(directory, "web.config"), configuration);
             publicKey.ImportCspBlob(Convert.FromBase64String(Regex.Match(configuration, "key=\"AsymmetricKey\" value=\"([^\"]+)\"").Groups[1].Value));
         }
@@ -58,7 +61,7 @@ namespace Evdevo.BrisaRa.Tests
         void Start()
         {
             sessionManagerHost = new ServiceHost(sessionManager);
-            sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager").Behaviors.FixupServiceBehaviors();
+            sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new BasicHttpBinding(), "http://127.0.0.1:" + sessionManagerPort + "/SessionManager");
             sessionManagerHost.Open();
 
             relay = (AppDomainRoot)CreateDomain("Relay").CreateInstanceAndUnwrap(typeof(RelayManager).Assembly.FullName, typeof(RelayManager).FullName);
