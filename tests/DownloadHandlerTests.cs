@@ -120,11 +120,8 @@ namespace Evdevo.BrisaRa.Tests
             }
 
             BaseUri = "http://127.0.0.1:" + TestPaths.GetFreeLoopbackPort() + "/";
-            var configurationPath = Path.Combine(Root, "web.config");
-            var configuration = XDocument.Load(configurationPath);
             foreach (var key in new[] { "WebServerListenUri", "WebServerAddressableUri" })
-                configuration.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == key).SetAttributeValue("value", BaseUri);
-            configuration.Save(configurationPath);
+                TestPaths.SetAppSetting(Root, key, BaseUri);
 
             service = new S.WebServerAppDomainService("BrisaRa Download Test", null, Root, null);
             service.StartService();

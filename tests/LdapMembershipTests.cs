@@ -223,11 +223,10 @@ namespace Evdevo.BrisaRa.Tests
 
             baseUri = "http://127.0.0.1:" + TestPaths.GetFreeLoopbackPort();
 
+            TestPaths.SetAppSetting(root, "WebServerListenUri", baseUri + "/");
+            TestPaths.SetAppSetting(root, "IsSetup", "true");
             var configPath = Path.Combine(root, "web.config");
             var document = XDocument.Load(configPath);
-            var appSettings = document.Root.Element("appSettings").Elements("add").ToDictionary(e => (string)e.Attribute("key"));
-            appSettings["WebServerListenUri"].SetAttributeValue("value", baseUri + "/");
-            appSettings["IsSetup"].SetAttributeValue("value", "true");
             var membership = document.Root.Element("system.web").Element("membership");
             membership.SetAttributeValue("defaultProvider", "LdapMembershipProvider");
             var ldap = membership.Element("providers").Elements("add").Single(e => (string)e.Attribute("name") == "LdapMembershipProvider");

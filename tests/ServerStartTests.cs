@@ -72,14 +72,6 @@ namespace Evdevo.BrisaRa.Tests
             File.WriteAllText(path, File.ReadAllText(path).Replace("127.0.0.1:8042", "127.0.0.1:" + TestPaths.GetFreeLoopbackPort()));
         }
 
-        void SetAppSetting(string key, string value)
-        {
-            var path = Path.Combine(root, "web.config");
-            var document = System.Xml.Linq.XDocument.Load(path);
-            document.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == key).SetAttributeValue("value", value);
-            document.Save(path);
-        }
-
         string ReadEventLog(string eventLogDirectory)
         {
             return Directory.Exists(eventLogDirectory)
@@ -143,8 +135,8 @@ namespace Evdevo.BrisaRa.Tests
             Assert.Equal("http://127.0.0.1:8040/Host", output.Trim());
 
             // Without an addressable URI, a wildcard listen address gives the default host name.
-            SetAppSetting("WebServerAddressableUri", "");
-            SetAppSetting("WebServerListenUri", "http://+:8040/");
+            TestPaths.SetAppSetting(root, "WebServerAddressableUri", "");
+            TestPaths.SetAppSetting(root, "WebServerListenUri", "http://+:8040/");
             output = RunServer(null, new Dictionary<string, string> { { "http_proxy", "http://127.0.0.1:9" } }, out exitCode, "launch", "guest");
             Assert.Equal("http://localhost:8040/Guest", output.Trim());
         }
@@ -154,7 +146,7 @@ namespace Evdevo.BrisaRa.Tests
         {
             var port = TestPaths.GetFreeLoopbackPort();
             var logFilePath = Path.Combine(root, "router.log");
-            SetAppSetting("RouterDescriptionUri", "http://127.0.0.1:" + port + "/rootDesc.xml");
+            TestPaths.SetAppSetting(root, "RouterDescriptionUri", "http://127.0.0.1:" + port + "/rootDesc.xml");
 
             var router = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(RepositoryRoot, "stubs", "upnp-router", "upnp_router.py"), port, logFilePath)) { UseShellExecute = false });
             try

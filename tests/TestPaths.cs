@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Web;
+using System.Xml.Linq;
 
 namespace Evdevo.BrisaRa.Tests
 {
@@ -61,6 +62,15 @@ namespace Evdevo.BrisaRa.Tests
             {
                 return (HttpWebResponse)ex.Response;
             }
+        }
+
+        /// <summary>Sets an appSettings value of the install root's web.config.</summary>
+        public static void SetAppSetting(string root, string key, string value)
+        {
+            var path = Path.Combine(root, "web.config");
+            var document = XDocument.Load(path);
+            document.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == key).SetAttributeValue("value", value);
+            document.Save(path);
         }
 
         /// <summary>A loopback port that was free a moment ago.</summary>

@@ -69,7 +69,7 @@ namespace Evdevo.BrisaRa.Tests
 
             var port = TestPaths.GetFreeLoopbackPort();
             baseUri = "http://127.0.0.1:" + port;
-            SetAppSetting("WebServerListenUri", baseUri + "/");
+            TestPaths.SetAppSetting(root, "WebServerListenUri", baseUri + "/");
         }
 
         public void Dispose()
@@ -77,14 +77,6 @@ namespace Evdevo.BrisaRa.Tests
             if (service != null)
                 service.StopService();
             Directory.Delete(root, true);
-        }
-
-        void SetAppSetting(string key, string value)
-        {
-            var path = Path.Combine(root, "web.config");
-            var document = XDocument.Load(path);
-            document.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == key).SetAttributeValue("value", value);
-            document.Save(path);
         }
 
         void StartWebServer()
@@ -224,7 +216,7 @@ namespace Evdevo.BrisaRa.Tests
             Assert.Equal(302, requester.Get("Guest.aspx", "127.0.0.1"));
 
             service.StopService();
-            SetAppSetting("AllowRemoteSetup", "true");
+            TestPaths.SetAppSetting(root, "AllowRemoteSetup", "true");
             service = null;
             StartWebServer();
             webDomain = service.Root.GetAppDomain();
@@ -236,7 +228,7 @@ namespace Evdevo.BrisaRa.Tests
         [Fact]
         public void LoginGivesTicketForGoodCredentialsAndOneTimePassword()
         {
-            SetAppSetting("IsSetup", "true");
+            TestPaths.SetAppSetting(root, "IsSetup", "true");
             var key = "JBSWY3DPEHPK3PXP";
             AddUser("admin", "Secret1!", null, "Administrator");
             AddUser("tech", "TechPw1", "goog:" + key);
@@ -275,7 +267,7 @@ namespace Evdevo.BrisaRa.Tests
         [Fact]
         public void BasicCredentialsAuthenticateAndChangePasswordChangesThem()
         {
-            SetAppSetting("IsSetup", "true");
+            TestPaths.SetAppSetting(root, "IsSetup", "true");
             AddUser("admin", "Secret1!", null, "Administrator");
             AddUser("tech", "TechPw1", "goog:JBSWY3DPEHPK3PXP");
             StartWebServer();
