@@ -18,9 +18,10 @@ namespace Evdevo.BrisaRa.Tests
 {
     /// <summary>
     /// RelayManager as Program runs it: in a domain of its own reading the repository's web.config
-    /// (relay and session manager on free ports), driven over loopback with the handshake
-    /// messages. The session manager it asks is GrantingSessionManager below, which grants every
-    /// connection: the real one wants a licence for a host's connection (see SessionManagerTests).
+    /// (relay and session manager on free ports, data in the test's folder), driven over loopback
+    /// with the handshake messages. The session manager it asks is the real one in a domain of its
+    /// own, or GrantingSessionManager below, which grants every connection: the real one wants a
+    /// licence for a host's connection (see SessionManagerTests).
     /// </summary>
     public class RelayTests : IDisposable
     {
@@ -32,16 +33,14 @@ namespace Evdevo.BrisaRa.Tests
         readonly int sessionManagerPort = TestPaths.GetFreeLoopbackPort();
         readonly List<RelayClient> clients = new List<RelayClient>();
         ServiceHost sessionManagerHost;
-        AppDomainRoot relay;
+        AppDomainRoot realSessionManager, relay;
 
         public RelayTests()
         {
             var configuration = File.ReadAllText(Path.Combine(TestPaths.RepositoryRoot, "web.config"))
                 .Replace("127.0.0.1:8041", "127.0.0.1:" + relayPort)
                 .Replace("127.0.0.1:8042", "127.0.0.1:" + sessionManagerPort)
-                // The stand-in session manager answers over HTTP: over net.tcp, hosted in the test's
-                // own domain, about one run in seven loses the relay's call (the read times out).
-                .Replace("address=\"net.tcp://127.0.0.1:" + sessionManagerPort + "/SessionManager\" binding=\"netTcpBinding\" bindingConfiguration=\"SessionManager\"", "address=\"http://127.0.0.1:" + sessionManagerPort + "/SessionManager\" binding=\"basicHttpBinding\"");
+                .Replace("App_Data/", directory + "/");
             File.WriteAllText(Path.Combine(directory, "web.config"), configuration);
             publicKey.ImportCspBlob(Convert.FromBase64String(Regex.Match(configuration, "key=\"AsymmetricKey\" value=\"([^\"]+)\"").Groups[1].Value));
         }
@@ -64,6 +63,11 @@ namespace Evdevo.BrisaRa.Tests
             sessionManagerHost.AddServiceEndpoint(typeof(ISessionManager), new BasicHttpBinding(), "http://127.0.0.1:" + sessionManagerPort + "/SessionManager");
             sessionManagerHost.Open();
 
+            StartRelay();
+        }
+
+        void StartRelay()
+        {
             relay = (AppDomainRoot)CreateDomain("Relay").CreateInstanceAndUnwrap(typeof(RelayManager).Assembly.FullName, typeof(RelayManager).FullName);
         }
 
@@ -82,6 +86,7 @@ namespace Evdevo.BrisaRa.Tests
             {
                 clients.ForEach(c => c.Dispose());
                 relay?.Dispose();
+                realSessionManager?.Dispose();
                 domains.ForEach(AppDomain.Unload);
                 sessionManagerHost?.Close();
                 Directory.Delete(directory, true);
@@ -131,6 +136,37 @@ namespace Evdevo.BrisaRa.Tests
             host.Dispose();
             Assert.True(guest.IsClosed());
             Assert.Contains(sessionManager.Sessions[sessionID].Events, e => e.ProcessType == ProcessType.Guest && e.EventType == SessionEventType.Disconnected);
+        }
+
+        [Fact]
+        public void WithTheRealSessionManagerEachSessionOneAfterAnotherIsAnswered()
+        {
+            // Its domain stays loaded: Mono can crash unloading a domain whose host was open.
+            var domain = CreateDomain("SessionManager");
+            domains.Remove(domain);
+            realSessionManager = (AppDomainRoot)domain.CreateInstanceAndUnwrap(typeof(SessionManagerServiceHost).Assembly.FullName, typeof(SessionManagerServiceHost).FullName);
+            StartRelay();
+
+            for (var i = 0; i < 5; i++)
+            {
+                var sessionID = Guid.NewGuid();
+                var guest = Connect();
+                guest.Send(new CreateSessionMessage2 { SessionID = sessionID, ProcessType = ProcessType.Guest, Tag = "PC-0" + i, Host = "pc0" + i, EncryptedEncryptionKey = publicKey.Encrypt(new byte[16], false) });
+                guest.Receive<ConnectionWaitingMessage>();
+
+                // There is no licence.
+                var host = Connect();
+                host.Send(new ConnectSessionMessage2 { SessionID = sessionID, ProcessType = ProcessType.Host, MaxEncryptionKeyBitLength = 128 });
+                host.Receive<SessionNotLicensedMessage>();
+
+                var secondGuest = Connect();
+                secondGuest.Send(new ConnectSessionMessage2 { SessionID = sessionID, ProcessType = ProcessType.Guest, MaxEncryptionKeyBitLength = 128 });
+                secondGuest.Receive<SessionAlreadyConnectedMessage>();
+
+                var unknown = Connect();
+                unknown.Send(new ConnectSessionMessage2 { SessionID = Guid.NewGuid(), ProcessType = ProcessType.Guest, MaxEncryptionKeyBitLength = 128 });
+                unknown.Receive<SessionNotFoundMessage>();
+            }
         }
 
         [Fact]

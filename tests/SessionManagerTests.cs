@@ -307,7 +307,8 @@ namespace Evdevo.BrisaRa.Tests
 
         public static void WaitForChange()
         {
-            using (var sessionManager = Borrow())
+            // The waits go through the endpoint of their own, as the web server's do.
+            using (var sessionManager = new ServiceChannelPool<ISessionManagerChannel>("WaitForChange").Borrow())
             {
                 var version = sessionManager.WaitForChange(0, 0);
 

@@ -73,8 +73,8 @@ namespace Evdevo.BrisaRa
         }
 
         /// <summary>
-        /// Adds ServiceFixupBehavior, which Mono's WCF needs for first calls that come at once, to
-        /// the behaviors of a session manager endpoint, once.
+        /// Adds ServiceFixupBehavior, which Mono's WCF needs (see there), to the behaviors of a
+        /// session manager endpoint, once.
         /// </summary>
         public static void FixupServiceBehaviors(this KeyedByTypeCollection<IEndpointBehavior> behaviors)
         {

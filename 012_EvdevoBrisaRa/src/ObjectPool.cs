@@ -278,10 +278,13 @@ namespace Evdevo.BrisaRa
 
     ChannelFactory<T> channelFactory;
 
-    public ServiceChannelPool()
+    /// <summary>
+    /// Channels to the configuration's client endpoint of that name; the unnamed one by default.
+    /// </summary>
+    public ServiceChannelPool(string endpointConfigurationName = "")
       : base(60000, 5000, 10)
     {
-      this.channelFactory = new ChannelFactory<T>(string.Empty);
+      this.channelFactory = new ChannelFactory<T>(endpointConfigurationName);
 
       this.channelFactory.Endpoint.Behaviors.FixupServiceBehaviors();
       this.channelFactory.Endpoint.Binding.FixupServiceBinding(this.channelFactory.Endpoint.Address.Uri.Scheme);

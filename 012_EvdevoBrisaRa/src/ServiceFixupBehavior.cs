@@ -1,7 +1,10 @@
+using System;
+using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
+using System.Threading;
 
 namespace Evdevo.BrisaRa
 {
@@ -12,12 +15,20 @@ namespace Evdevo.BrisaRa
     /// one. Either way a reply is then never sent and the caller waits out its timeout. So one
     /// message at a time goes through each operation's formatter (its body, written lazily, is
     /// buffered under the lock too), and the singleton's instance context is opened before any
-    /// call.
+    /// call. Mono also makes a singleton for each endpoint, so the host's endpoints share one, and
+    /// its HTTP client needs a free pool thread for each request, so the pool keeps enough.
     /// </summary>
     public class ServiceFixupBehavior : IEndpointBehavior, IOperationBehavior
     {
         public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
         {
+            // Mono's HTTP client sends each request through a pool thread that the caller waits
+            // for; callers holding pool threads while they call (the relay's connections) would
+            // otherwise wait until the pool grew.
+            int workerThreads, completionPortThreads;
+            ThreadPool.GetMinThreads(out workerThreads, out completionPortThreads);
+            ThreadPool.SetMinThreads(Math.Max(workerThreads, 100), Math.Max(completionPortThreads, 100));
+
             // Mono sets the client operations' formatters before the endpoint's behaviors run.
             foreach (var operation in clientRuntime.Operations)
                 operation.Formatter = new LockedFormatter { ClientFormatter = operation.Formatter };
@@ -25,7 +36,14 @@ namespace Evdevo.BrisaRa
 
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
         {
-            var instanceContext = endpointDispatcher.DispatchRuntime.SingletonInstanceContext;
+            // Mono gives each endpoint a singleton of its own, so every endpoint of the host
+            // serves the first one's.
+            var dispatchRuntime = endpointDispatcher.DispatchRuntime;
+            var firstDispatchRuntime = endpointDispatcher.ChannelDispatcher.Host.ChannelDispatchers.OfType<ChannelDispatcher>().First().Endpoints[0].DispatchRuntime;
+            dispatchRuntime.SingletonInstanceContext = firstDispatchRuntime.SingletonInstanceContext;
+            dispatchRuntime.InstanceContextProvider = firstDispatchRuntime.InstanceContextProvider;
+
+            var instanceContext = dispatchRuntime.SingletonInstanceContext;
             if (instanceContext != null && instanceContext.State == CommunicationState.Created)
                 instanceContext.Open();
 

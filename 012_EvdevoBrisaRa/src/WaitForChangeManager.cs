@@ -96,7 +96,7 @@ namespace Evdevo.BrisaRa
           {
             try
             {
-              waitingSessionManager = ServiceChannelPool<ISessionManagerChannel>.Instance.Borrow();
+              waitingSessionManager = waitingChannelPool.Borrow();
               // The lock is released during the remote wait so new waiters and Abort can proceed.
               using (syncLock.MonitorUnlock())
               {
@@ -180,6 +180,11 @@ namespace Evdevo.BrisaRa
     private static object syncLock = new object();
     private static IList<WaitForChangeAsyncResult> waitingResults;
     private static ISessionManagerChannel waitingSessionManager;
+    /// <summary>
+    /// The Session Manager's endpoint over HTTP answers one call at a time on Mono, so the long
+    /// wait goes through an endpoint of its own.
+    /// </summary>
+    private static readonly ServiceChannelPool<ISessionManagerChannel> waitingChannelPool = new ServiceChannelPool<ISessionManagerChannel>("WaitForChange");
     private static long version;
   }
 }
