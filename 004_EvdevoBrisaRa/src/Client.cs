@@ -136,7 +136,7 @@ namespace Evdevo.BrisaRa
         }
 
         /// <summary>
-        /// A refusal by the relay is shown and ends the client; a lost connection ends it too.
+        /// A refusal by the relay is shown and ends the client; so does a connection lost after Connected.
         /// </summary>
         protected virtual void OnEndPointManagerStatusChanged(EndPointStatus oldEndPointStatus)
         {

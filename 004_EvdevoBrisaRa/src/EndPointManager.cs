@@ -55,6 +55,11 @@ namespace Evdevo.BrisaRa
         /// </summary>
         public SessionInvalidMessage SessionInvalidMessage { get; private set; }
 
+        /// <summary>
+        /// When the next try starts, while the status is SleepingForRetry.
+        /// </summary>
+        public DateTime RetryTime { get; private set; }
+
         public void EnqueueOutgoingMessage(object message)
         {
             lock (outgoingMessages)
@@ -83,9 +88,30 @@ namespace Evdevo.BrisaRa
             base.Dispose();
         }
 
+        /// <summary>
+        /// A connection that fails before the session is ready is tried again after a while.
+        /// </summary>
         protected override void Run()
         {
+            while (RunConnection())
+            {
+                RetryTime = DateTime.Now.AddMilliseconds(RetryMilliseconds);
+                SetStatus(EndPointStatus.SleepingForRetry);
+                if (!WaitUnlessStopping(RetryMilliseconds))
+                {
+                    SetStatus(EndPointStatus.Stopped);
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// One connection; true when it failed before the session was ready.
+        /// </summary>
+        bool RunConnection()
+        {
             Thread senderThread = null;
+            var retry = false;
 
             try
             {
@@ -128,7 +154,7 @@ namespace Evdevo.BrisaRa
                     {
                         SessionInvalidMessage = (SessionInvalidMessage)message;
                         SetStatus(EndPointStatus.ConnectionFailed);
-                        return;
+                        return false;
                     }
 
                     if (message is ConnectionWaitingMessage)
@@ -139,7 +165,7 @@ namespace Evdevo.BrisaRa
                         // another try after a while.
                         SetStatus(message is SessionNotLicensedMessage ? EndPointStatus.SleepingForFreeLicense : EndPointStatus.SleepingForFreeSlot);
                         if (!WaitUnlessStopping(RetryMilliseconds))
-                            return;
+                            return false;
                         sendConnectSessionMessage = true;
                         SetStatus(EndPointStatus.Negotiating);
                     }
@@ -175,6 +201,7 @@ namespace Evdevo.BrisaRa
                 if (!IsStopping)
                 {
                     Toolkit.Instance.TraceHandledException(ex);
+                    retry = status != EndPointStatus.Connected;
                     SetStatus(EndPointStatus.ConnectionFailed);
                 }
             }
@@ -187,6 +214,8 @@ namespace Evdevo.BrisaRa
                 if (IsStopping)
                     SetStatus(EndPointStatus.Stopped);
             }
+
+            return retry;
         }
 
         object OnMessageReceived(object message)
