@@ -60,6 +60,7 @@ namespace Evdevo.BrisaRa.Examples
 
       // The status panel follows what it is given.
       host.Services[typeof(EndPointStatus)] = EndPointStatus.SleepingForRetry;
+      host.Services[typeof(DateTime)] = DateTime.Now.AddSeconds(10);
       host.UpdateVisibleControlsUserInterfaces(true);
       Console.WriteLine("Status panel: " + string.Join(" / ", host.StatusPanel.GetAllControls(true).OfType<LabelPanel>().Select(l => l.Text).Where(t => !string.IsNullOrEmpty(t))));
       host.FitToPanels();

@@ -271,9 +271,18 @@ namespace Evdevo.BrisaRa
             }
         }
 
+        /// <summary>
+        /// The status text with its value: the time of the next try, or the session's kind.
+        /// </summary>
+        public string GetEndPointStatusString()
+        {
+            var status = EndPointManager.Status;
+            return string.Format(WindowsClientResources.ResourceManager.GetString("EndPointStatus." + status), status == EndPointStatus.SleepingForRetry ? (object)EndPointManager.RetryTime : ClientLaunchParameters.SessionType.ToString().ToLower());
+        }
+
         public void ActivateStatusForm()
         {
-            MessageBox.Show(ChildFormOwner, WindowsClientResources.ResourceManager.GetString("EndPointStatus." + EndPointManager.Status), string.Format(WindowsClientResources.Client_StatusTitleFormat, ClientLaunchParameters.ApplicationTitle, EndPointManager.SessionTitle));
+            MessageBox.Show(ChildFormOwner, GetEndPointStatusString(), string.Format(WindowsClientResources.Client_StatusTitleFormat, ClientLaunchParameters.ApplicationTitle, EndPointManager.SessionTitle));
         }
 
         public void ActivateChatForm()

@@ -804,7 +804,7 @@ namespace Evdevo.BrisaRa {
 		}
 
 		protected override void OnEndPointManagerStatusChanged(EndPointStatus oldEndPointStatus) {
-			var statusString = WindowsClientResources.ResourceManager.GetString("EndPointStatus." + EndPointManager.Status);
+			var statusString = GetEndPointStatusString();
 			HostMainForm.Text =
 				string.Format(
 					WindowsClientResources.Client_TitleFormat,

@@ -195,14 +195,14 @@ namespace Evdevo.BrisaRa
 
     /// <summary>
     /// The short status line (true) or its detail line (false) for the EndPointStatus held in the
-    /// services.
+    /// services, with its value: the time of the next try (the DateTime held) or the session's kind.
     /// </summary>
     public static string GetEndPointStatusString(this IDictionary<Type, object> services, bool titleOrDescription)
     {
       object status;
       if (services == null || !services.TryGetValue(typeof(EndPointStatus), out status))
         return null;
-      return ClientResources.GetString((titleOrDescription ? "EndPointStatus." : "EndPointStatusDescription.") + status);
+      return ClientResources.TryFormatString((titleOrDescription ? "EndPointStatus." : "EndPointStatusDescription.") + status, EndPointStatus.SleepingForRetry.Equals(status) ? (object)services.Select<DateTime, DateTime>(t => t) : services.Select<EndPointConfigurationMessage, string>(m => ((ClientLaunchParameters)m).SessionType.ToString().ToLower()));
     }
 
     public static string TryFormatString(this ClientResourceManager resourceManager, string name, params object[] parameters)

@@ -166,6 +166,15 @@ namespace Evdevo.BrisaRa.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Connection failed.
+        /// </summary>
+        public static string EndPointStatus_ConnectionFailed {
+            get {
+                return ResourceManager.GetString("EndPointStatus.ConnectionFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Negotiating.
         /// </summary>
         public static string EndPointStatus_Negotiating {
