@@ -24,7 +24,7 @@ namespace Evdevo.BrisaRa.Tests
     /// </summary>
     public class ViewerTests : IDisposable
     {
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, TestPaths.GetFreeLoopbackPort());
         readonly byte[] key = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
         readonly byte[] iv = Enumerable.Range(100, 16).Select(i => (byte)i).ToArray();
         readonly Guid connectionID = Guid.NewGuid();
@@ -42,11 +42,15 @@ namespace Evdevo.BrisaRa.Tests
             listener.Stop();
         }
 
-        void Join()
+        /// <summary>
+        /// With untilListening the relay's port starts listening only after it has run.
+        /// </summary>
+        void Join(System.Action untilListening = null)
         {
             // The pointer stays off the window, so only the test's input reaches the panel.
             Cursor.Position = Point.Empty;
-            listener.Start();
+            if (untilListening == null)
+                listener.Start();
             client = new HostClient(new ClientLaunchParameters
             {
                 Host = "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port,
@@ -54,6 +58,11 @@ namespace Evdevo.BrisaRa.Tests
                 ProcessType = ProcessType.Host,
                 EncryptionKey = key
             });
+            if (untilListening != null)
+            {
+                untilListening();
+                listener.Start();
+            }
 
             socket = listener.AcceptSocket();
             stream = new NetworkStream(socket) { ReadTimeout = 10000 };
@@ -115,6 +124,16 @@ namespace Evdevo.BrisaRa.Tests
         static void Raise(Control control, string method, EventArgs e)
         {
             typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+        }
+
+        [Fact]
+        public void ViewerSleepsAfterAFailedTryAndJoinsTheRelayWhenItListens()
+        {
+            Join(() =>
+            {
+                PumpUntil(() => client.EndPointManager.Status == EndPointStatus.SleepingForRetry);
+                Assert.Equal("Sleeping (waiting until " + client.EndPointManager.RetryTime.ToString("h:mm:ss tt") + ")", client.GetEndPointStatusString());
+            });
         }
 
         [Fact]
