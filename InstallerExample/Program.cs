@@ -15,10 +15,8 @@ static class Program
 {
     static int Main(string[] args)
     {
-        var workPath = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "InstallerExample"));
-        if (Directory.Exists(workPath))
-            Directory.Delete(workPath, true);
-        Directory.CreateDirectory(workPath);
+        // The example works in a new folder of its own under the one given (or the temp folder).
+        var workPath = Directory.CreateDirectory(Path.Combine(Path.GetFullPath(args.Length > 0 ? args[0] : Path.GetTempPath()), "InstallerExample-" + Path.GetRandomFileName())).FullName;
 
         // The machine's registry is the example's own.
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(workPath, "Registry"));
