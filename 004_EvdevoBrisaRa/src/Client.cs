@@ -136,7 +136,7 @@ namespace Evdevo.BrisaRa
         }
 
         /// <summary>
-        /// A refusal by the relay is shown and ends the client; a lost connection ends it too.
+        /// A refusal by the relay is shown and ends the client; so does a connection lost after Connected.
         /// </summary>
         protected virtual void OnEndPointManagerStatusChanged(EndPointStatus oldEndPointStatus)
         {
@@ -271,9 +271,18 @@ namespace Evdevo.BrisaRa
             }
         }
 
+        /// <summary>
+        /// The status text with its value: the time of the next try, or the session's kind.
+        /// </summary>
+        public string GetEndPointStatusString()
+        {
+            var status = EndPointManager.Status;
+            return string.Format(WindowsClientResources.ResourceManager.GetString("EndPointStatus." + status), status == EndPointStatus.SleepingForRetry ? (object)EndPointManager.RetryTime : ClientLaunchParameters.SessionType.ToString().ToLower());
+        }
+
         public void ActivateStatusForm()
         {
-            MessageBox.Show(ChildFormOwner, WindowsClientResources.ResourceManager.GetString("EndPointStatus." + EndPointManager.Status), string.Format(WindowsClientResources.Client_StatusTitleFormat, ClientLaunchParameters.ApplicationTitle, EndPointManager.SessionTitle));
+            MessageBox.Show(ChildFormOwner, GetEndPointStatusString(), string.Format(WindowsClientResources.Client_StatusTitleFormat, ClientLaunchParameters.ApplicationTitle, EndPointManager.SessionTitle));
         }
 
         public void ActivateChatForm()
