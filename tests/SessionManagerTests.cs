@@ -31,18 +31,10 @@ namespace Evdevo.BrisaRa.Tests
 
             // The repository's web.config with the paths moved into the test's folder and the
             // service on a free port.
-            var configuration = File.ReadAllText(Path.Combine(FindRepositoryRoot(), "web.config"))
+            var configuration = File.ReadAllText(Path.Combine(TestPaths.RepositoryRoot, "web.config"))
                 .Replace("App_Data/", directory + "/")
                 .Replace("127.0.0.1:8042", "127.0.0.1:" + port);
             File.WriteAllText(Path.Combine(directory, "web.config"), configuration);
-        }
-
-        static string FindRepositoryRoot()
-        {
-            var path = Path.GetDirectoryName(new Uri(typeof(SessionManagerTests).Assembly.CodeBase).LocalPath);
-            while (!File.Exists(Path.Combine(path, "web.config")))
-                path = Path.GetDirectoryName(path);
-            return path;
         }
 
         AppDomain CreateDomain(string name)
