@@ -1,3 +1,5 @@
+extern alias Server;
+
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -5,8 +7,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using Server::Evdevo.BrisaRa;
 using Xunit;
 
 namespace Evdevo.BrisaRa.Tests
@@ -184,6 +189,37 @@ namespace Evdevo.BrisaRa.Tests
             Assert.Contains("Source: BrisaRa Session Manager\n", eventLog);
             Assert.Contains("Successfully started service.", eventLog);
             Assert.DoesNotContain("BrisaRa Relay", eventLog);
+        }
+
+        [Fact]
+        public void InteractiveEndsAfterItsLineOnceTheRelayHadASession()
+        {
+            MoveSessionManagerToFreePort();
+            var relayPort = TestPaths.GetFreeLoopbackPort();
+            TestPaths.SetAppSetting(root, "RelayListenUri", "tcp://127.0.0.1:" + relayPort + "/");
+            var publicKey = new RSACryptoServiceProvider();
+            publicKey.ImportCspBlob(Convert.FromBase64String(Regex.Match(File.ReadAllText(Path.Combine(root, "web.config")), "key=\"AsymmetricKey\" value=\"([^\"]+)\"").Groups[1].Value));
+
+            using (var server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(root, "Bin", "Server.exe") + "\" interactive 3") { UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = root }))
+                try
+                {
+                    for (int attempt = 0; attempt < 600 && !IsListening(relayPort); attempt++)
+                        Thread.Sleep(100);
+                    using (var guest = new RelayClient(relayPort))
+                    {
+                        guest.Send(new CreateSessionMessage2 { SessionID = Guid.NewGuid(), ProcessType = ProcessType.Guest, Tag = "PC-01", Host = "pc01", EncryptedEncryptionKey = publicKey.Encrypt(new byte[16], false) });
+                        guest.Receive<ConnectionWaitingMessage>();
+                    }
+
+                    server.StandardInput.WriteLine();
+                    Assert.True(server.WaitForExit(15000), "server did not exit");
+                    Assert.Equal(0, server.ExitCode);
+                }
+                finally
+                {
+                    if (!server.HasExited)
+                        server.Kill();
+                }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using System.Xml.XPath;
 using System.Collections.Specialized;
@@ -90,6 +91,11 @@ namespace Evdevo.BrisaRa
 
       // Blocks until a line is read on the console so the services keep running.
       Console.ReadLine();
+
+      // Stopped last started first, as the service control manager does: a relay call left waiting
+      // on a Session Manager that is gone would keep the process from ending.
+      foreach (ServiceBaseEx service in services.Reverse())
+        service.StopService();
     }
 
     public override void RunTracingInteractively(params ITraceSource[] sources)
