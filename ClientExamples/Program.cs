@@ -111,6 +111,7 @@ namespace Evdevo.BrisaRa.Examples
       }
 
       host.Close();
+      host.Dispose();
       return 0;
     }
 

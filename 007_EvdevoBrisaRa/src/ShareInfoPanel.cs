@@ -257,6 +257,17 @@ namespace Evdevo.BrisaRa
         this.dropDown.Hide();
       }
 
+      /// <summary>
+      /// The drop-down is not in Controls, so it goes with the picker that made it; left to its
+      /// finalizer, it lays out the hosted panel with fonts that are already gone.
+      /// </summary>
+      protected override void Dispose(bool disposing)
+      {
+        if (disposing && this.dropDown != null)
+          this.dropDown.Dispose();
+        base.Dispose(disposing);
+      }
+
       object IServiceProvider.GetService(Type serviceType)
       {
         if (serviceType == typeof (ICommandHandler))
