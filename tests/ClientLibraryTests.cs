@@ -89,6 +89,15 @@ namespace Evdevo.BrisaRa.Tests
         }
 
         [Fact]
+        public unsafe void MaskedPixelModelUnpacksFullChannelsToFullBytes()
+        {
+            var model = new MaskedPixelModel16(new ushort[] { 0x001F, 0x07E0, 0xF800 });
+            ushort white = 0xFFFF;
+            for (int c = 0; c < 3; c++)
+                Assert.Equal(255, model.Unpack(&white, c));
+        }
+
+        [Fact]
         public void CodecsRejectRowsWiderThanTheirMaximum()
         {
             using (var bitmap = new Bitmap(20, 1))

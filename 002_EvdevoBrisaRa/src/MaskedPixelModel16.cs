@@ -47,7 +47,7 @@ namespace Evdevo.BrisaRa
 					this.unpackRightShifts[i] = 0;
 				}
 				// Shifts the top bits down to fill the low bits, so a 5-bit 31 unpacks to 255.
-				this.extraUnpackRightShifts[i] = this.unpackRightShifts[i] + array[i];
+				this.extraUnpackRightShifts[i] = this.unpackRightShifts[i] - this.unpackLeftShifts[i] + array[i];
 			}
 		}
 
