@@ -25,6 +25,44 @@ namespace Evdevo.BrisaRa.Tests
             protected override void StopServiceInternal() { }
         }
 
+        // Each start makes a change that asks for a restart, as a configuration saved while the
+        // service starts does; it stops asking after its third start.
+        class ChangedWhileStartingService : ServiceBaseEx
+        {
+            public int StartCount;
+            DateTime changeTime;
+
+            public ChangedWhileStartingService() : base("Changed While Starting Test", null) { }
+
+            protected override void StartServiceInternal()
+            {
+                StartCount++;
+                System.Threading.Thread.Sleep(50);
+                changeTime = DateTime.Now;
+                System.Threading.Thread.Sleep(50);
+            }
+
+            protected override void StopServiceInternal() { }
+
+            protected override bool CheckNeedsRestart(DateTime since)
+            {
+                return StartCount < 3 && changeTime > since;
+            }
+        }
+
+        [Fact]
+        public void ChangeMadeWhileTheServiceStartsRestartsIt()
+        {
+            var service = new ChangedWhileStartingService();
+            service.StartService();
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (service.StartCount < 3 && DateTime.Now < deadline)
+                System.Threading.Thread.Sleep(100);
+            service.StopService();
+
+            Assert.Equal(3, service.StartCount);
+        }
+
         [Fact]
         public void StartsServicesShowsTheirLogLinesAndStopsThemOnClose()
         {

@@ -47,8 +47,16 @@ namespace Evdevo.BrisaRa
             string friendlyName = string.Format("{0}-{1:0000}", rootType.Name, domainID);
             AppDomain appDomain = AppDomain.CreateDomain(friendlyName, evidence, setup);
             // The root type must derive from AppDomainRoot and be creatable by name in the new
-            // domain.
-            return (AppDomainRoot)appDomain.CreateInstance(rootType.Assembly.FullName, rootType.FullName).Unwrap();
+            // domain; when it can't be created, the domain is unloaded again.
+            try
+            {
+                return (AppDomainRoot)appDomain.CreateInstance(rootType.Assembly.FullName, rootType.FullName).Unwrap();
+            }
+            catch
+            {
+                AppDomain.Unload(appDomain);
+                throw;
+            }
         }
 
         protected override string GetConfigurationFilePath()

@@ -232,6 +232,8 @@ namespace Evdevo.BrisaRa
                                 {
                                     if (ex.Detail.Type == SessionManagerFaultType.SessionAlreadyExists)
                                         existingSessionID = ex.Detail.SessionID;
+                                    else
+                                        throw;
                                 }
                             }
                                 // otherwise, if it's a connect session message

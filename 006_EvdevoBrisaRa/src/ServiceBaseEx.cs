@@ -50,8 +50,9 @@ namespace Evdevo.BrisaRa
                     throw new InvalidOperationException("Already started.");
                 try
                 {
-                    StartServiceInternal();
+                    // Taken before the start, so changes made during it are seen on the first tick.
                     lastRestartCheck = DateTime.Now;
+                    StartServiceInternal();
                     TryWriteEventLogEntry("Successfully started service.", EventLogEntryType.Information);
                 }
                 catch (Exception ex)
@@ -94,12 +95,13 @@ namespace Evdevo.BrisaRa
                         if (CheckNeedsRestart(lastRestartCheck))
                             try
                             {
+                                // Taken before the restart and kept once it succeeds, so changes
+                                // made during the restart are seen on the next tick.
+                                DateTime restartTime = DateTime.Now;
                                 StopServiceInternal();
                                 StartServiceInternal();
                                 TryWriteEventLogEntry("Successfully restarted service.", EventLogEntryType.Information);
-                                // Set after the restart succeeds, so changes made during the
-                                // restart are seen on the next tick.
-                                lastRestartCheck = DateTime.Now;
+                                lastRestartCheck = restartTime;
                             }
                             catch (Exception ex)
                             {
