@@ -26,7 +26,7 @@ namespace Evdevo.BrisaRa
             properties["name"] = name;
             properties["portName"] = name;
             properties["authorizedGroup"] = worldNTAccount.ToString();
-            properties["typeFilterLevel"] = "Full";
+            properties["typeFilterLevel"] = "Low";
 
             IpcChannel channel = new IpcChannel(properties, new BinaryClientFormatterSinkProvider(properties, null), new BinaryServerFormatterSinkProvider(properties, null));
 

@@ -55,7 +55,7 @@ namespace Evdevo.BrisaRa
       // one per 100 ticks. The Max calls keep the divisor and interval at least 1 when there are
       // no events or the run was very short.
       int lineCount = eventList.Count * 10;
-      long tickInterval = Math.Max(1L, stopwatch.ElapsedTicks / Math.Max(1, lineCount));
+      long tickInterval = Math.Max(1L, stopwatch.Elapsed.Ticks / Math.Max(1, lineCount));
 
       TimeSpan previousElapsed = TimeSpan.Zero;
       writer.WriteLine("| {0} - Start", previousElapsed);
