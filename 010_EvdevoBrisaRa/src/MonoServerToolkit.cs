@@ -126,8 +126,8 @@ namespace Evdevo.BrisaRa
         {
         }
 
-        // GetBuffer can return trailing unused bytes beyond the written length.
-        byte[] buffer = memoryStream.GetBuffer();
+        // Only the written bytes: GetBuffer would also return the unused bytes past them.
+        byte[] buffer = memoryStream.ToArray();
 
         // The current file sits under "old" and the freshly saved output under "new", so the
         // transform can merge the two.
@@ -255,6 +255,7 @@ namespace Evdevo.BrisaRa
           randomNameServer = randomNameServer.Substring(0, randomNameServer.Length - 1);
 
         randomNameServers.Add(randomNameServer);
+        i++;
       }
 
       return randomNameServers;
