@@ -345,6 +345,21 @@ namespace Evdevo.BrisaRa.Tests
         }
 
         [Fact]
+        public void InstallerTransformerRefusesAFileThatIsNoPackage()
+        {
+            var path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, "no package");
+                Assert.ThrowsAny<Exception>(() => new S.WindowsInstallerTransformer(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void ZipAddReplacesSameNameAndRenameReachesEveryEntry()
         {
             var zipFile = new S.ZipFile(new MemoryStream(ClientFiles.CreateZip(

@@ -57,7 +57,8 @@ namespace Evdevo.BrisaRa
           service.EventLog.EntryWritten += OnEventLogEntryWritten;
         }
 
-        eventLogs.Add(service.EventLog);
+        lock (eventLogs)
+          eventLogs.Add(service.EventLog);
 
         p = () => service.StartService();
 
@@ -68,12 +69,13 @@ namespace Evdevo.BrisaRa
     void OnEventLogEntryWritten(object sender, EntryWrittenEventArgs e)
     {
       // Only entries from the sources of these services' event logs are shown; others written to
-      // the same log are ignored.
-      if (eventLogs.Any(el => el.Source == e.Entry.Source))
-      {
-        var message = string.Format("{0} {1}: {2}{3}", e.Entry.Source, e.Entry.EntryType, e.Entry.Message, Environment.NewLine);
-        Write(message);
-      }
+      // the same log are ignored. The list is locked, as the worker thread may still be adding to it.
+      lock (eventLogs)
+        if (eventLogs.Any(el => el.Source == e.Entry.Source))
+        {
+          var message = string.Format("{0} {1}: {2}{3}", e.Entry.Source, e.Entry.EntryType, e.Entry.Message, Environment.NewLine);
+          Write(message);
+        }
     }
   }
 }

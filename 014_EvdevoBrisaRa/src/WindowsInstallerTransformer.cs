@@ -29,9 +29,10 @@ namespace Evdevo.BrisaRa
             catch
             {
                 // Dispose only acts on fields already set, so a failure partway through
-                // construction releases whatever COM objects were created, and the error is not
+                // construction releases whatever COM objects were created before the error is
                 // rethrown.
                 this.Dispose();
+                throw;
             }
         }
     
@@ -87,8 +88,8 @@ namespace Evdevo.BrisaRa
                 if (record != null)
                 {
                     record.SetPropertyValue("StringData", transformStatement.SetColumnValue, new object[] { 1 });
-                    // Modify mode 4 writes the changed field back to the fetched row.
-                    view.InvokeMethod("Modify", new object[] { 4, record });
+                    // Modify mode 2 (update) writes the changed field back to the fetched row.
+                    view.InvokeMethod("Modify", new object[] { 2, record });
                 }
                 view.InvokeMethod("Close", new object[0]);
             }

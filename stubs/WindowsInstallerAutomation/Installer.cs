@@ -106,9 +106,12 @@ namespace WindowsInstaller
             return new Record(new[] { (string)row.Element(columnName) }) { Row = row };
         }
 
-        /// <summary>Writes the fetched record's field back to its row (update, assign and replace alike).</summary>
+        /// <summary>Writes the fetched record's field back to its row: mode 2, update. A replace or
+        /// any other mode needs the row's keys in the record, which a one-column view lacks.</summary>
         public void Modify(int mode, Record record)
         {
+            if (mode != 2)
+                throw new NotSupportedException("The stand-in updates fetched records only (mode 2)");
             if (record.Row == null)
                 throw new InvalidOperationException("The record was not fetched from this view");
             record.Row.SetElementValue(columnName, record[1]);
