@@ -2,7 +2,9 @@ extern alias Server;
 
 using System;
 using System.Collections.Concurrent;
+using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -84,6 +86,28 @@ namespace Evdevo.BrisaRa.Tests
             finally
             {
                 Directory.Delete(directory, true);
+            }
+        }
+
+        /// <summary>
+        /// Over SQLite: stored names that differ in case from the declared ones, and the system table
+        /// that AUTOINCREMENT adds, need no schema operation; a scalar of no row is the default; a
+        /// temporary table is made in SQLite's syntax.
+        /// </summary>
+        [Fact]
+        public void DatabaseHelpersKeepStoredTablesAndSpeakSqlite()
+        {
+            using (var connection = DbProviderFactories.GetFactory("Mono.Data.Sqlite").CreateConnection())
+            {
+                connection.ConnectionString = "Data Source=:memory:";
+                connection.Open();
+                S.DbExtensions.ExecuteNonQuery(connection, "CREATE TABLE session (SessionID INTEGER PRIMARY KEY AUTOINCREMENT); CREATE TABLE Event (eventid INTEGER)");
+                var tables = new[] { "Session", "Event" }.Select(n => new S.TableDefinition(n, new[] { new S.ColumnDefinition(n + "ID", typeof(long)) }, new string[0], new S.ForeignKeyDefinition[0]));
+
+                Assert.Equal(new string[0], new S.DbSchemaManager(connection).GetSchemaOperations(tables).Select(o => ((S.DbTextOperation)o).GenerateSql()));
+                Assert.Equal(0L, S.DbExtensions.ExecuteScalar<long>(connection, "SELECT SessionID FROM Session"));
+                var tempTableName = S.DbExtensions.ExecuteCreateSingleColumnTempTableFromSelect(connection, "Event", "EventID", "");
+                Assert.Equal(0L, S.DbExtensions.ExecuteScalar<long>(connection, "SELECT COUNT(*) FROM " + tempTableName));
             }
         }
     }

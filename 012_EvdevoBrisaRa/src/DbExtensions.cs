@@ -234,9 +234,9 @@ namespace Evdevo.BrisaRa
                     long startTickCount = Singleton<Toolkit>.Instance.GetMillisecondCount();
                     Object objT = command.ExecuteScalar();
                     TraceCommand("ExecuteScalar", startTickCount, sql);
-                    // A database NULL maps to default(T); any other value must already be exactly
-                    // T or its boxed form, since the cast does no conversion.
-                    return objT == DBNull.Value ? default(T) : (T)objT;
+                    // No row (null) or a database NULL maps to default(T); any other value must
+                    // already be exactly T or its boxed form, since the cast does no conversion.
+                    return objT == null || objT == DBNull.Value ? default(T) : (T)objT;
                 }
                 catch (Exception ex)
                 {
@@ -421,12 +421,13 @@ namespace Evdevo.BrisaRa
         }
 
         /// <summary>
-        /// Detection is by provider class name prefix; anything not starting with SQLite or Oracle
-        /// is treated as SQL Server.
+        /// Detection is by provider class name prefix, SQLite in any case (SQLiteConnection,
+        /// Mono's SqliteConnection); anything not starting with SQLite or Oracle is treated as SQL
+        /// Server.
         /// </summary>
         private static DatabaseType GetDatabaseType(this DbConnection connection)
         {
-            if (connection.GetType().Name.StartsWith("SQLite"))
+            if (connection.GetType().Name.StartsWith("SQLite", StringComparison.OrdinalIgnoreCase))
                 return DatabaseType.Sqlite;
 
             if (connection.GetType().Name.StartsWith("Oracle"))

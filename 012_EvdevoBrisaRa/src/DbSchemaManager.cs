@@ -51,11 +51,12 @@ namespace Evdevo.BrisaRa
 
         /// <summary>
         /// Lazily yields column adds and drops for existing tables and creates for missing ones,
-        /// then drops every table in the schema that was not declared and already present.
+        /// then drops every stored table, views and system tables aside, that was not declared and
+        /// already present. Names match ignoring case, as the schema filters do.
         /// </summary>
         public IEnumerable<DbOperation> GetSchemaOperations(IEnumerable<TableDefinition> tableDefinitions)
         {
-            HashSet<String> explicitlyManagedTableNames = new HashSet<string>();
+            HashSet<String> explicitlyManagedTableNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (TableDefinition tableDefinition in tableDefinitions)
             {
                 // Names are placed in the filter expression as they are, so a quote in a table or
@@ -63,7 +64,7 @@ namespace Evdevo.BrisaRa
                 DataRow tableRow = TableSchema.Select("TABLE_NAME = '" + tableDefinition.TableName + "'").FirstOrDefault();
                 if (tableRow != null)
                 {
-                    HashSet<String> currentColumnNames = new HashSet<string>();
+                    HashSet<String> currentColumnNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (ColumnDefinition columnDefinition in tableDefinition.ColumnDefinitions)
                     {
                         DataRow existingDefinition = ColumnSchema.Select("TABLE_NAME = '" + tableDefinition.TableName + "' AND COLUMN_NAME = '" + columnDefinition.ColumnName + "'").FirstOrDefault();
@@ -73,7 +74,7 @@ namespace Evdevo.BrisaRa
                     }
 
                     foreach (DataRow columnRow in ColumnSchema.Rows)
-                        if (columnRow["TABLE_NAME"].Equals(tableDefinition.TableName))
+                        if (string.Equals((string)columnRow["TABLE_NAME"], tableDefinition.TableName, StringComparison.OrdinalIgnoreCase))
                         {
                             string name = (string)columnRow["COLUMN_NAME"];
                             if (!currentColumnNames.Contains(name))
@@ -88,11 +89,12 @@ namespace Evdevo.BrisaRa
             }
 
             // Every stored table not declared is dropped, including tables this code never
-            // created.
+            // created; views (SQL Server's VIEW) and system tables (SQLite's SYSTEM_TABLE) are kept.
             foreach (DataRow tableRow in TableSchema.Rows)
             {
                 string name = (string)tableRow["TABLE_NAME"];
-                if (!explicitlyManagedTableNames.Contains(name))
+                object tableType = TableSchema.Columns.Contains("TABLE_TYPE") ? tableRow["TABLE_TYPE"] : null;
+                if (!explicitlyManagedTableNames.Contains(name) && !"VIEW".Equals(tableType) && !"SYSTEM_TABLE".Equals(tableType))
                     yield return new DbTableDrop(this, name);
             }
         }
