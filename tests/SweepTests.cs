@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using S = Server::Evdevo.BrisaRa;
 using Xunit;
 
@@ -108,6 +109,24 @@ namespace Evdevo.BrisaRa.Tests
                 Assert.Equal(0L, S.DbExtensions.ExecuteScalar<long>(connection, "SELECT SessionID FROM Session"));
                 var tempTableName = S.DbExtensions.ExecuteCreateSingleColumnTempTableFromSelect(connection, "Event", "EventID", "");
                 Assert.Equal(0L, S.DbExtensions.ExecuteScalar<long>(connection, "SELECT COUNT(*) FROM " + tempTableName));
+            }
+        }
+
+        [Fact]
+        public void HttpTriggerWithoutMethodSendsAGet()
+        {
+            var uri = "http://127.0.0.1:" + TestPaths.GetFreeLoopbackPort() + "/hook/";
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(uri);
+                listener.Start();
+                var context = listener.GetContextAsync();
+                var run = Task.Run(() => new S.HttpTriggerAction { Uri = uri, Body = "unused" }.Run(s => s));
+
+                Assert.True(Task.WaitAny(new Task[] { context, run }, 10000) == 0, run.IsFaulted ? run.Exception.InnerException.Message : "no request");
+                Assert.Equal("GET", context.Result.Request.HttpMethod);
+                context.Result.Response.Close();
+                Assert.True(run.Wait(10000));
             }
         }
     }

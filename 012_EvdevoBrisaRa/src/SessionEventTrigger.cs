@@ -93,8 +93,10 @@ namespace Evdevo.BrisaRa
         message.Headers.Add(header.Name, formatter(header.ValueFormat));
 
       // The SmtpClient is built with no arguments, so host and port come from application
-      // configuration; send failures propagate to the caller.
-      new SmtpClient().Send(message);
+      // configuration; send failures propagate to the caller. Client and message are disposed after.
+      using (message)
+      using (SmtpClient smtpClient = new SmtpClient())
+        smtpClient.Send(message);
     }
   }
 
@@ -124,11 +126,12 @@ namespace Evdevo.BrisaRa
       foreach (WebHeader header in this.ExtraHeaders.SafeEnumerate())
         request.Headers.Add(header.Name, formatter(header.ValueFormat));
 
-      // A request stream is always opened and the expanded body written, whatever HttpMethod is
-      // set to.
-      using (Stream stream = request.GetRequestStream())
-      using (StreamWriter writer = new StreamWriter(stream))
-        writer.Write(formatter(Body));
+      // The expanded body is written for every method but GET and HEAD (the default GET when
+      // HttpMethod is empty), which carry none.
+      if (request.Method != WebRequestMethods.Http.Get && request.Method != WebRequestMethods.Http.Head)
+        using (Stream stream = request.GetRequestStream())
+        using (StreamWriter writer = new StreamWriter(stream))
+          writer.Write(formatter(Body));
 
       // The response is closed at once and its content ignored; the call serves only to complete
       // the request.
