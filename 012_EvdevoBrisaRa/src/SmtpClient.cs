@@ -25,9 +25,8 @@ namespace Evdevo.BrisaRa
             }
             set
             {
-                // An empty host is stored as a single space, so Send's empty-host check never
-                // matches on a value set through this setter; direct delivery depends on base.Host
-                // being empty.
+                // An empty host is stored as a single space, which the base setter takes (Mono keeps
+                // it as it is); Send's blank-host check then picks direct delivery.
                 base.Host = string.IsNullOrEmpty(value) ? " " : value;
             }
         }
@@ -36,7 +35,7 @@ namespace Evdevo.BrisaRa
         {
             message.AssertArgumentNonNull();
 
-            if (DeliveryMethod == SmtpDeliveryMethod.Network && string.IsNullOrEmpty(Host))
+            if (DeliveryMethod == SmtpDeliveryMethod.Network && string.IsNullOrWhiteSpace(Host))
             {
                 // Direct delivery targets one domain's exchangers, so exactly one To recipient and
                 // no CC or BCC are allowed.
@@ -54,6 +53,8 @@ namespace Evdevo.BrisaRa
                 try
                 {
                     mailExchangeRecords = Singleton<ServerToolkit>.Instance.LookupMailExchangeRecords(message.To[0].Host);
+                    if (mailExchangeRecords.Count == 0)
+                        throw new InvalidOperationException("No mail exchange records found.");
                 }
                 catch (Exception ex)
                 {
@@ -64,7 +65,7 @@ namespace Evdevo.BrisaRa
                 try
                 {
                     // Exchangers are tried in list order; the first success stops the loop. An
-                    // empty list sends nothing and throws nothing.
+                    // empty list was refused above.
                     for (int i = 0; i < mailExchangeRecords.Count; i++)
                     {
                         Host = mailExchangeRecords[i];
