@@ -66,9 +66,16 @@ namespace Evdevo.BrisaRa
             switch (actionType)
             {
                 case RoutingActionType.HttpCallback:
+                    // No action data or no valid URI leaves nothing to call back.
+                    if (uri == null)
+                    {
+                        proc(RoutingActionType.None, null);
+                        break;
+                    }
                     WebClient callbackWebClient = new WebClient();
                     callbackWebClient.DownloadStringCompleted += (sender, e) =>
                     {
+                        callbackWebClient.Dispose();
                         if (e.Error != null)
                         {
                             TypeTrace<Router>.TraceException(e.Error);

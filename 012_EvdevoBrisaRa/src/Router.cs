@@ -125,8 +125,8 @@ namespace Evdevo.BrisaRa
                     );
 
                 // The scheme "ssl" with Port -1 lets routing rules tell TLS connections apart by
-                // scheme; null when no server name was found.
-                return hostName.SafeNav(hn => (new UriBuilder("ssl", hostName) { Port = -1 }).Uri);
+                // scheme; null when no server name was found or it is no valid URI host.
+                return hostName.TrySafeNav(hn => (new UriBuilder("ssl", hostName) { Port = -1 }).Uri);
             }
 
             /// <summary>
@@ -169,9 +169,10 @@ namespace Evdevo.BrisaRa
                 // no URI.
                 string requestLine = streamReader.ReadLine();
 
-                // Only a GET request line counts. The request target becomes the URI path, and any
-                // port in the Host header is dropped.
-                Match requestMatch = Regex.Match(requestLine, "^GET ([^\\s]+) HTTP/[0-9]\\.[0-9]$");
+                // Only a GET request line counts. The request target becomes the URI path and query,
+                // and any port in the Host header is dropped; a Host that is no valid URI host gives
+                // no URI.
+                Match requestMatch = Regex.Match(requestLine, "^GET ([^\\s?]+)(\\?[^\\s]*)? HTTP/[0-9]\\.[0-9]$");
                 if (requestMatch.Success)
                     while (streamReader.Peek() != -1)
                     {
@@ -181,11 +182,12 @@ namespace Evdevo.BrisaRa
 
                         Match uriMatch = Regex.Match(headerLine, "^Host: ([^:]+)(:[0-9]+)?$");
                         if (uriMatch.Success)
-                            return (new UriBuilder(
+                            return uriMatch.TrySafeNav(um => (new UriBuilder(
                                 Uri.UriSchemeHttp,
-                                uriMatch.Groups[1].Value,
+                                um.Groups[1].Value,
                                 -1,
-                                requestMatch.Groups[1].Value)).Uri;
+                                requestMatch.Groups[1].Value,
+                                requestMatch.Groups[2].Value)).Uri);
                     }
 
                 return null;
@@ -202,7 +204,7 @@ namespace Evdevo.BrisaRa
                     .SafeNav(s => new BinaryReader(s))
                     .TrySafeNav(r => MessageSerializer.Instance.Deserialize(r, typeof(ClientHelloMessage)))
                     .As<ClientHelloMessage>()
-                    .SafeNav(m => (new UriBuilder("relay", m.HostName) { Port = -1 }).Uri);
+                    .TrySafeNav(m => (new UriBuilder("relay", m.HostName) { Port = -1 }).Uri);
             }
         }
 
@@ -321,12 +323,12 @@ namespace Evdevo.BrisaRa
                                 InvokeSocketAsyncOrSync(echoSocket, SocketAsyncOperation.Connect, executor,
                                     delegate
                                     {
-                                        // The executor is returned before SocketError is read.
-                                        // This order must stay as it is unless ReturnExecutor is
-                                        // known to leave that field alone.
+                                        // SocketError is read before the executor is returned, as
+                                        // another connection may borrow it at once.
+                                        SocketError socketError = executor.SocketError;
                                         ReturnExecutor(executor, 0);
 
-                                        if (executor.SocketError != SocketError.Success)
+                                        if (socketError != SocketError.Success)
                                         {
                                             acceptedSocket.ShutdownAndDisposeQuietly();
                                             echoSocket.ShutdownAndDisposeQuietly();
@@ -375,28 +377,30 @@ namespace Evdevo.BrisaRa
                         return false;
                     }
 
-                    executor.TransferByteCount = executor.TransferredByteCount;
+                    // Kept apart, as the executor may be returned and borrowed again before the
+                    // send's completion and the count below read it.
+                    int transferByteCount = executor.TransferByteCount = executor.TransferredByteCount;
 
                     InvokeSocketAsyncOrSync(sendSocket, SocketAsyncOperation.Send, executor,
                         delegate
                         {
                             ReturnExecutor(executor, 0);
 
-                            int newPendingByteCount = Interlocked.Add(ref pendingByteCount, -executor.TransferByteCount);
+                            int newPendingByteCount = Interlocked.Add(ref pendingByteCount, -transferByteCount);
 
                             // Resumes receiving only on the send that brings the pending count
                             // back from above the limit to at or below it. Example with limit
                             // 100000: pending 100500, a 600-byte send lands at 99900, so a new
                             // loop starts; later sends below the limit start none, which keeps at
                             // most one loop per direction.
-                            if (newPendingByteCount <= PendingByteCountLimit && newPendingByteCount + executor.TransferByteCount > PendingByteCountLimit)
+                            if (newPendingByteCount <= PendingByteCountLimit && newPendingByteCount + transferByteCount > PendingByteCountLimit)
                                 StartAsyncReceiveLoop(receiveSocket, sendSocket);
                         });
 
                     // Counts bytes queued to the peer and stops this receive loop once more than
                     // PendingByteCountLimit are unsent. The completion above restarts it, so a
                     // slow receiver cannot make memory grow without bound.
-                    return Interlocked.Add(ref pendingByteCount, executor.TransferByteCount) <= PendingByteCountLimit;
+                    return Interlocked.Add(ref pendingByteCount, transferByteCount) <= PendingByteCountLimit;
                 });
         }
     }
