@@ -38,9 +38,11 @@ namespace Evdevo.BrisaRa
 
         protected override void Dispose(bool disposing)
         {
-            // Runs before the inner stream and encoder are disposed; nothing here writes a final
-            // block at disposal, so data held by the encoder reaches the inner stream only through
-            // Flush.
+            // Before the inner stream and encoder are disposed, a finishing pass writes what the
+            // encoder holds and the final block, repeated until a pass produces no output.
+            if (disposing)
+                while (this.Deflate(new BufferSegment(0), CoderFlushType.Finish)) { }
+
             base.Dispose(disposing);
 
             if (disposing)

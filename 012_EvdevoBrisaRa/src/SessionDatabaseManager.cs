@@ -153,9 +153,8 @@ namespace Evdevo.BrisaRa
 		public void FixupData(DateTime time)
 		{
 			// For each connection with no ClientConnectionDisconnected event, this adds one,
-			// stamped with the latest event time of the whole session, not of that connection. The
-			// time argument is passed as @B, which the SQL never uses.
-			string commandText = string.Format("INSERT INTO SessionConnectionEvent\r\n\t\t\t\t(SessionID, ConnectionID, EventID, EventType, Time, Data)\r\n\t\t\t\tSELECT SessionID, ConnectionID, {0}, @A, (SELECT MAX(Time) FROM SessionConnectionEvent WHERE SessionID = SessionConnection.SessionID), '' FROM SessionConnection\r\n\t\t\t\tWHERE NOT EXISTS (SELECT * FROM SessionConnectionEvent WHERE SessionID = SessionConnection.SessionID AND ConnectionID = SessionConnection.ConnectionID AND EventType = @A)", this.connection.GetGenerateGuidSql());
+			// stamped with the given time (@B).
+			string commandText = string.Format("INSERT INTO SessionConnectionEvent\r\n\t\t\t\t(SessionID, ConnectionID, EventID, EventType, Time, Data)\r\n\t\t\t\tSELECT SessionID, ConnectionID, {0}, @A, @B, '' FROM SessionConnection\r\n\t\t\t\tWHERE NOT EXISTS (SELECT * FROM SessionConnectionEvent WHERE SessionID = SessionConnection.SessionID AND ConnectionID = SessionConnection.ConnectionID AND EventType = @A)", this.connection.GetGenerateGuidSql());
 			this.connection.ExecuteNonQuery(commandText, new object[]
 			{
 				SessionEventType.ClientConnectionDisconnected,

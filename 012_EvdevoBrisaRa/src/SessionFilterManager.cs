@@ -248,12 +248,11 @@ namespace Evdevo.BrisaRa
     public string ReplaceVariablesInFilter(string filter, int baseOffset, Func<string, int, string> replacer)
     {
       int characterCountDifference = 0;
-      // The offset passed to the replacer is shifted by the length change of the previous
-      // replacement only; the difference is overwritten, not accumulated. A null result keeps the
-      // original "$NAME" text.
+      // The offset passed to the replacer is shifted by the length changes of all previous
+      // replacements. A null result keeps the original "$NAME" text.
       return this.variableExpression.Replace(filter, m => {
         var result = replacer(m.Groups[1].Value, baseOffset + m.Index + characterCountDifference) ?? m.Groups[0].Value;
-        characterCountDifference = result.Length - m.Length;
+        characterCountDifference += result.Length - m.Length;
         return result;
       });
     }
