@@ -2,10 +2,13 @@ extern alias Server;
 
 using System;
 using System.Collections.Concurrent;
+using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using S = Server::Evdevo.BrisaRa;
 using Xunit;
 
@@ -84,6 +87,46 @@ namespace Evdevo.BrisaRa.Tests
             finally
             {
                 Directory.Delete(directory, true);
+            }
+        }
+
+        /// <summary>
+        /// Over SQLite: stored names that differ in case from the declared ones, and the system table
+        /// that AUTOINCREMENT adds, need no schema operation; a scalar of no row is the default; a
+        /// temporary table is made in SQLite's syntax.
+        /// </summary>
+        [Fact]
+        public void DatabaseHelpersKeepStoredTablesAndSpeakSqlite()
+        {
+            using (var connection = DbProviderFactories.GetFactory("Mono.Data.Sqlite").CreateConnection())
+            {
+                connection.ConnectionString = "Data Source=:memory:";
+                connection.Open();
+                S.DbExtensions.ExecuteNonQuery(connection, "CREATE TABLE session (SessionID INTEGER PRIMARY KEY AUTOINCREMENT); CREATE TABLE Event (eventid INTEGER)");
+                var tables = new[] { "Session", "Event" }.Select(n => new S.TableDefinition(n, new[] { new S.ColumnDefinition(n + "ID", typeof(long)) }, new string[0], new S.ForeignKeyDefinition[0]));
+
+                Assert.Equal(new string[0], new S.DbSchemaManager(connection).GetSchemaOperations(tables).Select(o => ((S.DbTextOperation)o).GenerateSql()));
+                Assert.Equal(0L, S.DbExtensions.ExecuteScalar<long>(connection, "SELECT SessionID FROM Session"));
+                var tempTableName = S.DbExtensions.ExecuteCreateSingleColumnTempTableFromSelect(connection, "Event", "EventID", "");
+                Assert.Equal(0L, S.DbExtensions.ExecuteScalar<long>(connection, "SELECT COUNT(*) FROM " + tempTableName));
+            }
+        }
+
+        [Fact]
+        public void HttpTriggerWithoutMethodSendsAGet()
+        {
+            var uri = "http://127.0.0.1:" + TestPaths.GetFreeLoopbackPort() + "/hook/";
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(uri);
+                listener.Start();
+                var context = listener.GetContextAsync();
+                var run = Task.Run(() => new S.HttpTriggerAction { Uri = uri, Body = "unused" }.Run(s => s));
+
+                Assert.True(Task.WaitAny(new Task[] { context, run }, 10000) == 0, run.IsFaulted ? run.Exception.InnerException.Message : "no request");
+                Assert.Equal("GET", context.Result.Request.HttpMethod);
+                context.Result.Response.Close();
+                Assert.True(run.Wait(10000));
             }
         }
     }
