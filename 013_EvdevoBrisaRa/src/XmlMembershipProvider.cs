@@ -393,16 +393,11 @@ namespace Evdevo.BrisaRa
 
         private static bool ValidatePasswordForChange(User user, string password)
         {
-            if (!string.IsNullOrEmpty(password))
-            {
-                if (user.IsLockedOut)
-                    return false;
+            if (user.IsLockedOut)
+                return false;
 
-                if (!IsPasswordValid(password, user.CreationDate, user.PasswordHash))
-                    return false;
-            }
-            else
-                user.IsLockedOut = false;
+            if (!IsPasswordValid(password, user.CreationDate, user.PasswordHash))
+                return false;
 
             return true;
         }
@@ -417,8 +412,8 @@ namespace Evdevo.BrisaRa
         private static byte[] DeriveBytes(string password, DateTime creationDateAsSalt, int byteCount, int iterationCount)
         {
             byte[] salt = BitConverter.GetBytes(creationDateAsSalt.Ticks);
-            var deriveBytes = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt, iterationCount);
-            return deriveBytes.GetBytes(byteCount);
+            using (var deriveBytes = new System.Security.Cryptography.Rfc2898DeriveBytes(password, salt, iterationCount))
+                return deriveBytes.GetBytes(byteCount);
         }
 
         private static bool IsPasswordValid(string password, DateTime creationDateAsSalt, byte[] passwordHash)
