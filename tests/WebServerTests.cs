@@ -254,6 +254,9 @@ namespace Evdevo.BrisaRa.Tests
             page = ReadBody(Request(loginPath));
             var asked = PostBack(loginPath, page, new Dictionary<string, string> { { "UserNameBox", "tech" }, { "PasswordBox", "TechPw1" }, { "LoginButton", "Login" } }, out response2);
             Assert.Contains("Enter your one-time password.", asked);
+            // The password stays for the code's step, but is neither in the page nor readable in its view state.
+            var viewState = Regex.Match(asked, "id=\"__VIEWSTATE\" value=\"([^\"]+)\"").Groups[1].Value;
+            Assert.DoesNotContain("TechPw1", asked + Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
             var wrong = PostBack(loginPath, asked, new Dictionary<string, string> { { "OneTimePasswordBox", "000000" }, { "LoginButton", "Login" } }, out response2);
             Assert.Contains("Wrong one-time password.", wrong);
             PostBack(loginPath, wrong, new Dictionary<string, string> { { "OneTimePasswordBox", GetTimeBasedCode(S.Extensions.ParseBase32String(key)) }, { "LoginButton", "Login" } }, out response2);

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Specialized;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
@@ -8,6 +10,13 @@ namespace Evdevo.BrisaRa
         public PasswordTextBox()
         {
             TextMode = TextBoxMode.Password;
+        }
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+            // The password is kept in view state, so the page encrypts it.
+            Page.RegisterRequiresViewStateEncryption();
         }
 
         protected override void LoadViewState(object savedState)
@@ -23,11 +32,11 @@ namespace Evdevo.BrisaRa
             return new Pair(baseState, Text);
         }
 
-        protected override void AddAttributesToRender(HtmlTextWriter writer)
+        protected override bool LoadPostData(string postDataKey, NameValueCollection postCollection)
         {
-            base.AddAttributesToRender(writer);
-
-            writer.AddAttribute(HtmlTextWriterAttribute.Value, Text);
+            // The box is rendered without its value, so it comes back empty; the password kept in
+            // view state stands then.
+            return !string.IsNullOrEmpty(postCollection[postDataKey]) && base.LoadPostData(postDataKey, postCollection);
         }
     }
 }
