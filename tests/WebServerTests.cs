@@ -232,6 +232,7 @@ namespace Evdevo.BrisaRa.Tests
             var key = "JBSWY3DPEHPK3PXP";
             AddUser("admin", "Secret1!", null, "Administrator");
             AddUser("tech", "TechPw1", "goog:" + key);
+            AddUser("yubi", "YubiPw1", "yubi:cccccccccccb");
             StartWebServer();
 
             // Anonymous: sent to the login page with where it came from and why.
@@ -265,6 +266,11 @@ namespace Evdevo.BrisaRa.Tests
             // Signed in without the Administer permission: sent to log in as someone else.
             using (var response = Request("/Administration"))
                 Assert.EndsWith("Reason=" + (int)S.LoginReason.PermissionsInsufficient, response.Headers["Location"]);
+
+            // A code shorter than a hardware key's prefix is wrong, not an error.
+            cookies = new CookieContainer();
+            asked = PostBack(loginPath, ReadBody(Request(loginPath)), new Dictionary<string, string> { { "UserNameBox", "yubi" }, { "PasswordBox", "YubiPw1" }, { "LoginButton", "Login" } }, out response2);
+            Assert.Contains("Wrong one-time password.", PostBack(loginPath, asked, new Dictionary<string, string> { { "OneTimePasswordBox", "123456" }, { "LoginButton", "Login" } }, out response2));
         }
 
         [Fact]

@@ -32,9 +32,8 @@ namespace Evdevo.BrisaRa
 
             foreach (var possibleUserKey in userKeys)
             {
-                // Substring throws if a stored key or the submitted code is shorter than 12
-                // characters.
-                if (possibleUserKey.Substring(0, PrefixIDLength) == oneTimePassword.Substring(0, PrefixIDLength))
+                // A stored key or a submitted code shorter than 12 characters matches nothing.
+                if (possibleUserKey.Length >= PrefixIDLength && oneTimePassword.Length >= PrefixIDLength && possibleUserKey.Substring(0, PrefixIDLength) == oneTimePassword.Substring(0, PrefixIDLength))
                 {
                     var nonceBytes = new byte[NonceLength];
                     // A fresh random nonce per request; the reply must echo it, tying the answer
@@ -61,9 +60,9 @@ namespace Evdevo.BrisaRa
                             // unknown names are ignored.
                             string status = null, echoedOtp = null, echoedNonce = null;
 
-                            while (reader.Peek() != -1)
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
                             {
-                                var line = reader.ReadLine();
                                 var equalsIndex = line.IndexOf('=');
 
                                 if (equalsIndex == -1)
