@@ -199,6 +199,7 @@ namespace Evdevo.BrisaRa.Tests
             Assert.Equal("Administrator", (string)user.Element("Roles").Element("string"));
             var role = XDocument.Load(Path.Combine(root, "App_Data", "Role.xml")).Root.Elements("Role").Single();
             Assert.Contains(role.Element("PermissionEntries").Elements(), e => (string)e.Attribute("Name") == "Administer");
+            Assert.Contains(role.Element("PermissionEntries").Elements(), e => (string)e.Attribute("Name") == "ViewSessionWithoutConsent");
             Assert.Contains("<add key=\"IsSetup\" value=\"true\" />", File.ReadAllText(Path.Combine(root, "web.config")));
 
             // The saved web.config restarts the domain; then the setup page is refused.

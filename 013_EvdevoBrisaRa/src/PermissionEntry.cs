@@ -75,7 +75,8 @@ namespace Evdevo.BrisaRa
                     UninstallSessionPermission,
                     TransferFilesInSessionPermission,
                     RunSharedToolInSessionPermission,
-                    HostSessionWithoutConsentPermission
+                    HostSessionWithoutConsentPermission,
+                    ViewSessionWithoutConsentPermission
                 };
         }
 
