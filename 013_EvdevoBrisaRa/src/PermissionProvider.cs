@@ -61,7 +61,7 @@ namespace Evdevo.BrisaRa
         {
             lock(this.roles)
             {
-                this.roles = new RoleCollection();
+                this.roles.Clear();
 
                 if(roles != null)
                 {

@@ -5,12 +5,7 @@ namespace Evdevo.BrisaRa
 {
     public class SingletonHandlerFactory : IHttpHandlerFactory
     {
-        static ConcurrentTypeInstanceMap<IHttpHandler> map;
-
-        public SingletonHandlerFactory()
-        {
-            map = new ConcurrentTypeInstanceMap<IHttpHandler>();
-        }
+        static readonly ConcurrentTypeInstanceMap<IHttpHandler> map = new ConcurrentTypeInstanceMap<IHttpHandler>();
 
         public IHttpHandler GetHandler(HttpContext context, string requestType, string url, string pathTranslated)
         {
