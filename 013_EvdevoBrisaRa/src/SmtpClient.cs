@@ -24,7 +24,7 @@ namespace Evdevo.BrisaRa
     new public void Send(MailMessage message)
     {
       message.AssertArgumentNonNull();
-      if (DeliveryMethod == SmtpDeliveryMethod.Network && string.IsNullOrEmpty(Host))
+      if (DeliveryMethod == SmtpDeliveryMethod.Network && string.IsNullOrWhiteSpace(Host))
       {
         // MX records are looked up for one domain only, so exactly one To address and no CC or BCC
         // are allowed.
