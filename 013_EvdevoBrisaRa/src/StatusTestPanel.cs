@@ -75,12 +75,12 @@ namespace Evdevo.BrisaRa
 
         void MergeStyles(Style dest, Style source)
         {
-            dest.MergeWith(source);
-
             if(source != null && !string.IsNullOrEmpty(source.CssClass) && !string.IsNullOrEmpty(dest.CssClass))
             {
                 dest.CssClass = dest.CssClass + " " + source.CssClass;
             }
+
+            dest.MergeWith(source);
         }
 
         void RebuildContentPanelIfNeeded()
@@ -140,7 +140,7 @@ namespace Evdevo.BrisaRa
                     }
                     else
                     {
-                        CreateChildControls();
+                        EnsureChildControls();
                     }
 
                     contentPanel.Visible = false;
