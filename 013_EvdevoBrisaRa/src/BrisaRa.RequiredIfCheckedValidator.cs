@@ -65,6 +65,8 @@ namespace Evdevo.BrisaRa
                     // Reuses the built-in required-field client function so client and server
                     // agree when no box is named.
                     Page.ClientScript.RegisterExpandoAttribute(ClientID, "evaluationfunction", "RequiredFieldValidatorEvaluateIsValid");
+                    // That function compares the value with the initial value, which must be set.
+                    Page.ClientScript.RegisterExpandoAttribute(ClientID, "initialvalue", string.Empty);
                 }
             }
         }
