@@ -18,7 +18,7 @@ namespace Evdevo.BrisaRa
             using (var stream = OpenFileRead(context, "Evdevo.BrisaRa.Client", ".application"))
                 stream.WriteTo(context.Response.OutputStream, 65536L);
 
-            foreach (var pair in ClientConfig.GetAttachments(ClientType.Support))
+            foreach (var pair in ClientConfig.GetAttachments(ClientType.ClickOnce))
             {
                 // Attachment bytes become base64 so they fit inside an XML comment.
                 var base64Value = Convert.ToBase64String(pair.Value);
