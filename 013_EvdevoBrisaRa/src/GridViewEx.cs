@@ -35,14 +35,14 @@ namespace Evdevo.BrisaRa
       if (count == 0)
       {
         Table table = new Table() { ID = this.ID };
-        // All declared columns, hidden ones included. Their count sets the span of the empty-data
-        // cell.
-        DataControlField[] visibleColumns = Columns.OfType<DataControlField>().ToArray();
+        // All declared columns, hidden ones included; the visible ones set the span of the
+        // empty-data cell.
+        DataControlField[] columns = Columns.OfType<DataControlField>().ToArray();
 
         if (ShowHeader)
         {
           GridViewRow headerRow = this.CreateRow(-1, -1, DataControlRowType.Header, DataControlRowState.Normal);
-          InitializeRow(headerRow, visibleColumns);
+          InitializeRow(headerRow, columns);
           table.Rows.Add(headerRow);
         }
 
@@ -50,7 +50,7 @@ namespace Evdevo.BrisaRa
         {
           GridViewRow emptyDataRow = this.CreateRow(-1, -1, DataControlRowType.EmptyDataRow, DataControlRowState.Normal);
           table.Rows.Add(emptyDataRow);
-          TableCell cell = new TableCell { ColumnSpan = visibleColumns.Length };
+          TableCell cell = new TableCell { ColumnSpan = columns.Count(c => c.Visible) };
           emptyDataRow.Cells.Add(cell);
 
           // When both are set, the text and the template go into the same cell, text first.
@@ -63,7 +63,7 @@ namespace Evdevo.BrisaRa
         if (ShowFooter)
         {
           GridViewRow footerRow = this.CreateRow(-1, -1, DataControlRowType.Footer, DataControlRowState.Normal);
-          InitializeRow(footerRow, visibleColumns);
+          InitializeRow(footerRow, columns);
           table.Rows.Add(footerRow);
         }
 
