@@ -223,7 +223,7 @@ namespace Evdevo.BrisaRa
                     var str = textControl.GetTrimmedOrNullText();
 
                     var propertyInfo = repeaterItemAndData.Item2.GetType().GetProperty(((Control)textControl).ID);
-                    var value = Convert.ChangeType(str, propertyInfo.PropertyType);
+                    var value = str == null ? null : Convert.ChangeType(str, Nullable.GetUnderlyingType(propertyInfo.PropertyType) ?? propertyInfo.PropertyType);
                     propertyInfo.SetValue(repeaterItemAndData.Item2, value, null);
                 }
             }
@@ -552,36 +552,35 @@ namespace Evdevo.BrisaRa
         /// </summary>
         public static IEnumerable<T> EnumerateIgnoringLazyException<T>(this IEnumerable<T> items)
         {
-            var itemsEnumerator = items.GetEnumerator();
-
-            while (true)
-            {
-                try
+            using (var itemsEnumerator = items.GetEnumerator())
+                while (true)
                 {
-                    if (!itemsEnumerator.MoveNext())
+                    try
+                    {
+                        if (!itemsEnumerator.MoveNext())
+                            break;
+                    }
+                    catch
+                    {
                         break;
-                }
-                catch
-                {
-                    break;
-                }
+                    }
 
-                // C# forbids yield return inside a try block that has a catch clause, so the value
-                // is captured first and yielded outside.
-                T current = default(T);
-                var exceptionOccurred = false;
-                try
-                {
-                    current = itemsEnumerator.Current;
-                }
-                catch
-                {
-                    exceptionOccurred = true;
-                }
+                    // C# forbids yield return inside a try block that has a catch clause, so the value
+                    // is captured first and yielded outside.
+                    T current = default(T);
+                    var exceptionOccurred = false;
+                    try
+                    {
+                        current = itemsEnumerator.Current;
+                    }
+                    catch
+                    {
+                        exceptionOccurred = true;
+                    }
 
-                if (!exceptionOccurred)
-                    yield return current;
-            }
+                    if (!exceptionOccurred)
+                        yield return current;
+                }
         }
 
         /// <summary>
