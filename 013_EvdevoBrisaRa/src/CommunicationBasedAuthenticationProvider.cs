@@ -28,7 +28,8 @@ namespace Evdevo.BrisaRa
         public override void PrepareOneTimePassword(string userName, string userKey, ResourceManager resources)
         {
             var numberBytes = new byte[4];
-            new RNGCryptoServiceProvider().GetBytes(numberBytes);
+            using (var random = new RNGCryptoServiceProvider())
+                random.GetBytes(numberBytes);
             // A random 32-bit number reduced to the digit count; the modulo gives the low digits a
             // slight bias.
             var number = BitConverter.ToUInt32(numberBytes, 0);

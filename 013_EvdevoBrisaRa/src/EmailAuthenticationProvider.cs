@@ -17,16 +17,18 @@ namespace Evdevo.BrisaRa
 
         protected override void SendOneTimePassword(string userName, string userKey, string oneTimePassword, ResourceManager resources)
         {
-            var message = new MailMessage();
+            using (var message = new MailMessage())
+            {
+                // The user key is the destination email address.
+                message.To.Add(userKey);
+                // The subject and body resources are format strings that receive the code.
+                message.Subject = resources.GetString("EmailAuthenticationProviderSubjectFormat").FormatV(oneTimePassword);
+                message.Body = resources.GetString("EmailAuthenticationProviderBodyFormat").FormatV(oneTimePassword);
 
-            // The user key is the destination email address.
-            message.To.Add(userKey);
-            // The subject and body resources are format strings that receive the code.
-            message.Subject = resources.GetString("EmailAuthenticationProviderSubjectFormat").FormatV(oneTimePassword);
-            message.Body = resources.GetString("EmailAuthenticationProviderBodyFormat").FormatV(oneTimePassword);
-
-            // Mail settings come from the application configuration used by SmtpClient.
-            new SmtpClient().Send(message);
+                // Mail settings come from the application configuration used by SmtpClient.
+                using (var smtpClient = new SmtpClient())
+                    smtpClient.Send(message);
+            }
         }
     }
 }

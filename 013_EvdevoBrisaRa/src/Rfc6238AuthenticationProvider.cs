@@ -52,9 +52,9 @@ namespace Evdevo.BrisaRa
             // assuming a little-endian host.
             var stepBytes = BitConverter.GetBytes(step).Reverse().ToArray();
 
-            var hmac = new HMACSHA1(secretBytes, true);
-
-            var hash = hmac.ComputeHash(stepBytes);
+            byte[] hash;
+            using (var hmac = new HMACSHA1(secretBytes, true))
+                hash = hmac.ComputeHash(stepBytes);
 
             // Dynamic truncation: the low nibble of the last byte picks a 4-byte window, 0 to 15,
             // always within the 20-byte SHA-1 hash.
