@@ -199,6 +199,7 @@ namespace Evdevo.BrisaRa.Tests
             Assert.Equal("Administrator", (string)user.Element("Roles").Element("string"));
             var role = XDocument.Load(Path.Combine(root, "App_Data", "Role.xml")).Root.Elements("Role").Single();
             Assert.Contains(role.Element("PermissionEntries").Elements(), e => (string)e.Attribute("Name") == "Administer");
+            Assert.Contains(role.Element("PermissionEntries").Elements(), e => (string)e.Attribute("Name") == "ViewSessionWithoutConsent");
             Assert.Contains("<add key=\"IsSetup\" value=\"true\" />", File.ReadAllText(Path.Combine(root, "web.config")));
 
             // The saved web.config restarts the domain; then the setup page is refused.
@@ -232,6 +233,7 @@ namespace Evdevo.BrisaRa.Tests
             var key = "JBSWY3DPEHPK3PXP";
             AddUser("admin", "Secret1!", null, "Administrator");
             AddUser("tech", "TechPw1", "goog:" + key);
+            AddUser("yubi", "YubiPw1", "yubi:cccccccccccb");
             StartWebServer();
 
             // Anonymous: sent to the login page with where it came from and why.
@@ -254,6 +256,9 @@ namespace Evdevo.BrisaRa.Tests
             page = ReadBody(Request(loginPath));
             var asked = PostBack(loginPath, page, new Dictionary<string, string> { { "UserNameBox", "tech" }, { "PasswordBox", "TechPw1" }, { "LoginButton", "Login" } }, out response2);
             Assert.Contains("Enter your one-time password.", asked);
+            // The password stays for the code's step, but is neither in the page nor readable in its view state.
+            var viewState = Regex.Match(asked, "id=\"__VIEWSTATE\" value=\"([^\"]+)\"").Groups[1].Value;
+            Assert.DoesNotContain("TechPw1", asked + Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
             var wrong = PostBack(loginPath, asked, new Dictionary<string, string> { { "OneTimePasswordBox", "000000" }, { "LoginButton", "Login" } }, out response2);
             Assert.Contains("Wrong one-time password.", wrong);
             PostBack(loginPath, wrong, new Dictionary<string, string> { { "OneTimePasswordBox", GetTimeBasedCode(S.Extensions.ParseBase32String(key)) }, { "LoginButton", "Login" } }, out response2);
@@ -262,6 +267,11 @@ namespace Evdevo.BrisaRa.Tests
             // Signed in without the Administer permission: sent to log in as someone else.
             using (var response = Request("/Administration"))
                 Assert.EndsWith("Reason=" + (int)S.LoginReason.PermissionsInsufficient, response.Headers["Location"]);
+
+            // A code shorter than a hardware key's prefix is wrong, not an error.
+            cookies = new CookieContainer();
+            asked = PostBack(loginPath, ReadBody(Request(loginPath)), new Dictionary<string, string> { { "UserNameBox", "yubi" }, { "PasswordBox", "YubiPw1" }, { "LoginButton", "Login" } }, out response2);
+            Assert.Contains("Wrong one-time password.", PostBack(loginPath, asked, new Dictionary<string, string> { { "OneTimePasswordBox", "123456" }, { "LoginButton", "Login" } }, out response2));
         }
 
         [Fact]
