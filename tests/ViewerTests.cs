@@ -268,6 +268,21 @@ namespace Evdevo.BrisaRa.Tests
             PumpUntil(() => client.HostMainForm.TopMost);
         }
 
+        [Fact]
+        public void WindowShownAfterItsDelayStaysHiddenOnceHidden()
+        {
+            Join();
+            PumpUntil(() => client.HostMainForm.Visible);
+            // Every delayed show asked for while the window was hidden has come by now.
+            var until = DateTime.Now.AddSeconds(1.5);
+            PumpUntil(() => DateTime.Now > until);
+
+            client.HostMainForm.Hide();
+            until = DateTime.Now.AddSeconds(1.5);
+            PumpUntil(() => DateTime.Now > until);
+            Assert.False(client.HostMainForm.Visible);
+        }
+
         /// <summary>
         /// A start message and the codec's rows deflated (raw, sync-flushed) as one data message.
         /// </summary>

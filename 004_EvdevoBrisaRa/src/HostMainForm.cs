@@ -147,7 +147,11 @@ namespace Evdevo.BrisaRa
         SystemContextMenuStrip.Show(point);
       }
       else if (m.Msg == NativeMethods.WM_TIMER)
+      {
+        // The timer is one-shot: it is killed when it fires, so a form hidden later stays hidden.
+        WindowsNative.KillTimer(Handle, m.WParam);
         base.Show();
+      }
     }
 
     protected override void OnLoad(EventArgs e)
