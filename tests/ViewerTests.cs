@@ -283,6 +283,38 @@ namespace Evdevo.BrisaRa.Tests
             Assert.False(client.HostMainForm.Visible);
         }
 
+        [Fact]
+        public void FilesDroppedOnTheToolboxMakeItsFolderAndReplaceTheToolOfTheirName()
+        {
+            var title = ClientLaunchParameters.ApplicationTitle;
+            ClientLaunchParameters.ApplicationTitle = "BrisaRa-" + Guid.NewGuid().ToString("N");
+            var tool = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cmd");
+            string toolbox = null;
+            try
+            {
+                Join();
+                toolbox = client.GetApplicationDocumentsDirectoryPath();
+                var dragDrop = typeof(ToolStripItem).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic);
+                System.Action drop = () => dragDrop.Invoke(MenuItem("Tools", "Toolbox"), new object[] { new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { tool }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+
+                // The toolbox folder does not exist yet.
+                File.WriteAllText(tool, "echo one two three");
+                drop();
+                Assert.Equal("echo one two three", File.ReadAllText(Path.Combine(toolbox, Path.GetFileName(tool))));
+
+                File.WriteAllText(tool, "echo one");
+                drop();
+                Assert.Equal("echo one", File.ReadAllText(Path.Combine(toolbox, Path.GetFileName(tool))));
+            }
+            finally
+            {
+                ClientLaunchParameters.ApplicationTitle = title;
+                File.Delete(tool);
+                if (toolbox != null && Directory.Exists(toolbox))
+                    Directory.Delete(toolbox, true);
+            }
+        }
+
         /// <summary>
         /// A start message and the codec's rows deflated (raw, sync-flushed) as one data message.
         /// </summary>

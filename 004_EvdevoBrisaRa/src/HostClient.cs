@@ -952,6 +952,7 @@ namespace Evdevo.BrisaRa {
 		void OnToolboxItemDragDrop(object sender, DragEventArgs e) {
 			if (WindowsFileData.IsValidFileDatas(e.Data)) {
 				var applicationDocumentsDirectoryPath = GetApplicationDocumentsDirectoryPath();
+				applicationDocumentsDirectoryPath.EnsureDirectoryExists();
 
 				foreach (var fileData in WindowsFileData.GetFileDatas(e.Data)) {
 					// Dropped items are copied under the toolbox folder using their relative
@@ -964,7 +965,7 @@ namespace Evdevo.BrisaRa {
 							Directory.CreateDirectory(newPath);
 						else {
 							using (var stream = fileData.OpenReadStream()) {
-								using (var newFileStream = File.OpenWrite(newPath))
+								using (var newFileStream = File.Create(newPath))
 									stream.WriteTo(newFileStream);
 							}
 						}
