@@ -594,9 +594,11 @@ namespace Evdevo.BrisaRa {
 			// SHGetFileInfo leaves hIcon zero when there is no icon, and then the item is left
 			// without an image.
 			if (info.hIcon != default(IntPtr)) {
-				var icon = Icon.FromHandle(info.hIcon);
+				using (var icon = Icon.FromHandle(info.hIcon))
+					fileSystemItem.Image = icon.ToBitmap();
 
-				fileSystemItem.Image = icon.ToBitmap();
+				// The icon does not own the handle SHGetFileInfo made; the bitmap is a copy.
+				NativeMethods.DestroyIcon(info.hIcon);
 			}
 		}
 

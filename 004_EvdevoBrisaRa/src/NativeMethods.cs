@@ -71,6 +71,9 @@ namespace Evdevo.BrisaRa
         [DllImport("shell32", CharSet = CharSet.Auto)]
         public static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, ref SHFILEINFO psfi, uint cbFileInfo, uint uFlags);
 
+        [DllImport("user32")]
+        public static extern bool DestroyIcon(IntPtr hIcon);
+
         [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern IntPtr LoadLibrary(string lpFileName);
 
