@@ -630,8 +630,7 @@ namespace Evdevo.BrisaRa {
 		}
 
 		void SaveScreenToFile() {
-			var screen = HostMainForm.ScreenPanel.CopyScreen();
-
+			using (var screen = HostMainForm.ScreenPanel.CopyScreen())
 			using (var dialog = new SaveFileDialog()) {
 				// The counter rises until the name does not yet exist in the documents directory,
 				// so a new suggestion never overwrites an earlier save.

@@ -176,8 +176,8 @@ namespace Evdevo.BrisaRa
       }
       else
       {
-        var path = CreateRoundedPath(ClientRectangle, BorderRadius);
-        Region = new Region(path);
+        using (var path = CreateRoundedPath(ClientRectangle, BorderRadius))
+          Region = new Region(path);
 
         Invalidate();
       }
@@ -312,6 +312,7 @@ namespace Evdevo.BrisaRa
           e.Graphics.FillPath(Fill, windowBorderPath);
           e.Graphics.DrawPath(borderPen, windowBorderPath);
           e.Graphics.DrawRectangle(borderPen, windowBorderRectangle.X, windowBorderRectangle.Y, windowBorderRectangle.Width, windowBorderRectangle.Height);
+          windowBorderPath.Dispose();
         }
       }
     }
@@ -742,6 +743,10 @@ namespace Evdevo.BrisaRa
           image = ToolStripRenderer.CreateDisabledImage(image);
 
         e.Graphics.DrawImage(image, e.ImageRectangle, new Rectangle(Point.Empty, e.ImageRectangle.Size), GraphicsUnit.Pixel);
+
+        // The disabled copy is made for this one paint.
+        if (image != e.Image)
+          image.Dispose();
       }
 
       /// <summary>
