@@ -191,6 +191,31 @@ namespace Evdevo.BrisaRa.Tests
             }
         }
 
+        [Fact]
+        public void VirtualFileDataKeepsComingWhileOtherFilesOpenAndClose()
+        {
+            var receiver = new VirtualFileReceiver();
+            var stream = receiver.OpenReadStream(0);
+            Exception failure = null;
+            // A reader thread opens and closes other files while this thread, as the message thread,
+            // delivers the data of file 0.
+            var reader = new Thread(() =>
+            {
+                try
+                {
+                    for (var id = 0; id < 1000000; id++)
+                        receiver.OpenReadStream(id % 50 + 1).Dispose();
+                }
+                catch (Exception ex) { failure = ex; }
+            });
+            reader.Start();
+            var delivered = 0;
+            for (; reader.IsAlive; delivered++)
+                receiver.ProcessMessage(new VirtualFileDataMessage { ID = 0, Data = new ArraySegment<byte>(new byte[1]) });
+            Assert.Null(failure);
+            Assert.Equal(delivered, stream.Position);
+        }
+
         sealed class DirectoryProvider : IDirectoryProvider
         {
             public string Path;

@@ -7,6 +7,9 @@ namespace Evdevo.BrisaRa
   public class VirtualFileReceiver : IMessagePreparer
   {
     Dictionary<Int32, Stream> streams;
+    // Streams are opened and disposed on reader threads while their data comes on the message
+    // thread.
+    readonly Object syncLock = new Object();
     EventHandler<MessageEventArgs> messageReady;
 
     /// <summary>
@@ -31,12 +34,15 @@ namespace Evdevo.BrisaRa
       // does not throw on a reopened file.
       TryDisposeStream(id);
 
-      if (streams == null)
-        streams = new Dictionary<Int32, Stream>();
-
       var stream = new Stream(this, id);
 
-      streams.Add(id, stream);
+      lock (syncLock)
+      {
+        if (streams == null)
+          streams = new Dictionary<Int32, Stream>();
+
+        streams.Add(id, stream);
+      }
 
       // Asks for the first 100000 bytes before any Read is made, once the stream is there to take
       // them: data that comes for an ID with no stream is dropped.
@@ -48,14 +54,18 @@ namespace Evdevo.BrisaRa
     void TryDisposeStream(Int32 fileID)
     {
       Stream stream = null;
-      if (streams != null && streams.TryGetValue(fileID, out stream))
-        stream.DisposeQuietly();
+      lock (syncLock)
+        if (streams == null || !streams.TryGetValue(fileID, out stream))
+          return;
+
+      stream.DisposeQuietly();
     }
 
     void RemoveStream(Int32 fileID)
     {
-      if (streams != null)
-        streams.Remove(fileID);
+      lock (syncLock)
+        if (streams != null)
+          streams.Remove(fileID);
     }
 
     void RequestPosition(Int32 fileID, Int32 position)
@@ -76,8 +86,11 @@ namespace Evdevo.BrisaRa
     public void ProcessMessage(VirtualFileDataMessage virtualFileDataMessage)
     {
       Stream stream = null;
-      if (streams.TryGetValue(virtualFileDataMessage.ID, out stream))
-        stream.Write(virtualFileDataMessage.Data.Array, virtualFileDataMessage.Data.Offset, virtualFileDataMessage.Data.Count);
+      lock (syncLock)
+        if (!streams.TryGetValue(virtualFileDataMessage.ID, out stream))
+          return;
+
+      stream.Write(virtualFileDataMessage.Data.Array, virtualFileDataMessage.Data.Offset, virtualFileDataMessage.Data.Count);
     }
 
     public event EventHandler<MessageEventArgs> MessageReady
@@ -111,9 +124,15 @@ namespace Evdevo.BrisaRa
       {
         base.Dispose(disposing);
 
+        // Set under the queue's lock, so a Write that comes at the same time does not count it
+        // back up.
+        Boolean released;
+        lock (queue)
+          released = Extensions.SetValue(ref position, -1);
+
         // The release request is sent only when position changes to -1, so disposing twice sends
         // it once.
-        if (Extensions.SetValue(ref position, -1))
+        if (released)
         {
           // Position 0 tells the sender to close its stream; it is not a request for data.
           receiver.RequestPosition(ID, 0);
@@ -193,6 +212,10 @@ namespace Evdevo.BrisaRa
 
         lock (queue)
         {
+          // Data that comes after the stream was disposed is dropped, and the position stays -1.
+          if (position == -1)
+            return;
+
           queue.Enqueue(new Entry
           {
             ArraySegment = new ArraySegment<Byte>(bytes)
