@@ -70,11 +70,12 @@ namespace Evdevo.BrisaRa
         num2 = ~num2;
       if ((double) num1 == (double) zoomScale)
         return CommandState.Selected;
-      // Zoom-out is disabled at the smallest standard scale, zoom-in at the largest.
+      // Zoom-out is disabled at or below the smallest standard scale, zoom-in at or above the
+      // largest.
       if ((double) num1 == (double) float.MinValue)
         return num2 == 0 ? CommandState.None : CommandState.Available;
       if ((double) num1 == (double) float.MaxValue)
-        return num2 == Theme.StandardZoomScales.Length - 1 ? CommandState.None : CommandState.Available;
+        return (double) zoomScale >= (double) Theme.StandardZoomScales[Theme.StandardZoomScales.Length - 1] ? CommandState.None : CommandState.Available;
       // Fixed-scale buttons are shown only when hosted in an embedded MDI form; the step buttons
       // are always shown.
       if (this.GetAncestorsLayoutType() != LayoutedControlContainerType.EmbeddedMdiForm)
