@@ -123,6 +123,8 @@ namespace Evdevo.BrisaRa
         case "Deferred":
           {
             this.OnLayoutReal(e);
+            // The scheduled pass has run, so the next request reaches the ancestor again.
+            this.IsDeferredLayoutScheduled = false;
 
             break;
           }
