@@ -246,6 +246,7 @@ namespace Evdevo.BrisaRa
       [PreserveSig]
       void VSSetShader(ID3D11VertexShader pVertexShader, IntPtr ppClassInstances, int NumClassInstances);
       void DrawIndexed();
+      [PreserveSig]
       void Draw(int VertexCount, int StartVertexLocation);
       /// <summary>
       /// Not PreserveSig: the mapped-subresource out parameter becomes the return value, and a
