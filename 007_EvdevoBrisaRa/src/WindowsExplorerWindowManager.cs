@@ -84,6 +84,7 @@ namespace Evdevo.BrisaRa
                     };
 
                     explorerProcess.Start();
+                    explorerProcess.Dispose();
 
                     do
                     {
