@@ -594,9 +594,11 @@ namespace Evdevo.BrisaRa {
 			// SHGetFileInfo leaves hIcon zero when there is no icon, and then the item is left
 			// without an image.
 			if (info.hIcon != default(IntPtr)) {
-				var icon = Icon.FromHandle(info.hIcon);
+				using (var icon = Icon.FromHandle(info.hIcon))
+					fileSystemItem.Image = icon.ToBitmap();
 
-				fileSystemItem.Image = icon.ToBitmap();
+				// The icon does not own the handle SHGetFileInfo made; the bitmap is a copy.
+				NativeMethods.DestroyIcon(info.hIcon);
 			}
 		}
 
@@ -628,8 +630,7 @@ namespace Evdevo.BrisaRa {
 		}
 
 		void SaveScreenToFile() {
-			var screen = HostMainForm.ScreenPanel.CopyScreen();
-
+			using (var screen = HostMainForm.ScreenPanel.CopyScreen())
 			using (var dialog = new SaveFileDialog()) {
 				// The counter rises until the name does not yet exist in the documents directory,
 				// so a new suggestion never overwrites an earlier save.
@@ -952,6 +953,7 @@ namespace Evdevo.BrisaRa {
 		void OnToolboxItemDragDrop(object sender, DragEventArgs e) {
 			if (WindowsFileData.IsValidFileDatas(e.Data)) {
 				var applicationDocumentsDirectoryPath = GetApplicationDocumentsDirectoryPath();
+				applicationDocumentsDirectoryPath.EnsureDirectoryExists();
 
 				foreach (var fileData in WindowsFileData.GetFileDatas(e.Data)) {
 					// Dropped items are copied under the toolbox folder using their relative
@@ -964,7 +966,7 @@ namespace Evdevo.BrisaRa {
 							Directory.CreateDirectory(newPath);
 						else {
 							using (var stream = fileData.OpenReadStream()) {
-								using (var newFileStream = File.OpenWrite(newPath))
+								using (var newFileStream = File.Create(newPath))
 									stream.WriteTo(newFileStream);
 							}
 						}
